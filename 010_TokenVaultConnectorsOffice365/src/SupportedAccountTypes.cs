@@ -1,0 +1,10 @@
+namespace TokenVault.Connectors.Office365
+{
+	internal enum SupportedAccountTypes
+	{
+		MyOrganization,
+		AnyOrganizationsAndPersonal,
+		AnyOrganizations,
+		Personal
+	}
+}

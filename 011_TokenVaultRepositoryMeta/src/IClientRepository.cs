@@ -1,0 +1,25 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace TokenVault.RepositoryMeta
+{
+    public interface IClientRepository
+    {
+        /// <summary>
+        /// The thumbnail parameter holds the certificate thumbprint.
+        /// </summary>
+        void Add(string clientName, string thumbnail, byte[] publicKey);
+
+        bool ExistsWithSubject(string subject);
+
+        bool ExistsWithThumbprint(string thumbprint);
+
+        /// <summary>
+        /// Returns true and a non-null key only when a client with this thumbprint exists.
+        /// </summary>
+        bool FindByThumbprint(string thumbprint, [NotNullWhen(true)]out byte[] publicKeyData);
+
+        Client[] GetAll();
+
+        void Remove(params int[] clientIDs);
+    }
+}
