@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests (the README's one test command; .ci/run calls it).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build Security.sln -c Release
+dotnet test tests/TokenVault.Tests/TokenVault.Tests.csproj -c Release --no-build
