@@ -165,7 +165,7 @@ namespace EvneLio.CommonActions
             // OpenOrCreate lets the preamble probe run on a new file; the Truncate open below
             // needs the file to exist.
             using (var fileStream = File.Open(filePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
-            using (var streamReader = new StreamReader(fileStream, true))
+            using (var streamReader = new StreamReader(fileStream, new UTF8Encoding(false), true))
             {
                 var buffer = new char[10];
                 streamReader.Read(buffer, 0, buffer.Length);

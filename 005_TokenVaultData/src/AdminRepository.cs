@@ -17,10 +17,10 @@ public class AdminRepository : IAdminRepository
     public bool AreThereAnyAdmins()
     {
         using var log = Logger.CreateFunctionLogger();
-        // Only AdminStatus.USER counts here; DOMAIN_USER accounts do not, unlike
+        // Only AdminStatus.Explicit counts here; Implicit accounts do not, unlike
         // AreThereAnyAdminsFor.
         var ret = db.AdministratorGroups.Any()
-               || db.UserEntities.Any(u => u.AdminStatus.HasValue && u.AdminStatus.Value == AdminStatus.USER);
+               || db.UserEntities.Any(u => u.AdminStatus.HasValue && u.AdminStatus.Value == AdminStatus.Explicit);
 
         log.ReturnValue = ret.ToString();
         return ret;
@@ -38,7 +38,7 @@ public class AdminRepository : IAdminRepository
         // are dropped.
         var ret = db.AdministratorGroups.Any(g => (g.Domain == null) == azureActiveDirectory && !exceptGroups.Contains(g.Id))
                || db.UserEntities.Any(u =>
-                                            (u.AdminStatus == AdminStatus.DOMAIN_USER || u.AdminStatus == AdminStatus.USER)
+                                            (u.AdminStatus == AdminStatus.Implicit || u.AdminStatus == AdminStatus.Explicit)
                                           && (u.Domain == null && u.SamAccountName == null) == azureActiveDirectory
                                           && !exceptUsers.Contains(u.Id));
 
@@ -54,7 +54,7 @@ public class AdminRepository : IAdminRepository
 
     public IEnumerable<Administrator> GetAdminUsers()
     {
-        return this.db.UserEntities.Where(u => u.AdminStatus == AdminStatus.USER).Select(u => new Administrator { Id = u.Id, Name = u.UserPrincipalName });
+        return this.db.UserEntities.Where(u => u.AdminStatus == AdminStatus.Explicit).Select(u => new Administrator { Id = u.Id, Name = u.UserPrincipalName });
     }
 
     public void RegisterAdminGroup(AdministratorGroup group)
@@ -96,7 +96,7 @@ public class AdminRepository : IAdminRepository
         {
             u = new User
             {
-                AdminStatus = AdminStatus.USER,
+                AdminStatus = AdminStatus.Explicit,
                 UserPrincipalName = userPrincipalName,
                 DateCreated = DateTime.UtcNow,
                 DateModified = DateTime.UtcNow,
@@ -110,7 +110,7 @@ public class AdminRepository : IAdminRepository
         else
         {
             // An existing account is promoted in place; its other fields are left unchanged.
-            u.AdminStatus = AdminStatus.USER;
+            u.AdminStatus = AdminStatus.Explicit;
             db.SaveChanges();
 
             log.ReturnValue = $"Success, updated user account (userID: {u.Id})";
@@ -133,7 +133,7 @@ public class AdminRepository : IAdminRepository
 
             // This operation must be atomic. Hence we have to check one more time if there are any admins
             if (!db.AdministratorGroups.Any()
-             && !db.UserEntities.Any(u => u.AdminStatus.HasValue && u.AdminStatus.Value == AdminStatus.USER))
+             && !db.UserEntities.Any(u => u.AdminStatus.HasValue && u.AdminStatus.Value == AdminStatus.Explicit))
             {
                 RegisterAdminUser(new Administrator() { Name = userPrincipalName });
                 log.Info($"There were no registered Token Vault administrators yet. \"{userPrincipalName}\" has been registered as an administrator.");
@@ -143,7 +143,7 @@ public class AdminRepository : IAdminRepository
             {
                 // Someone else won the race; this caller counts as admin only if that winner was
                 // this same user.
-                register = db.UserEntities.FirstOrDefault(u => EF.Functions.Like(u.UserPrincipalName, userPrincipalName))?.AdminStatus == AdminStatus.USER;
+                register = db.UserEntities.FirstOrDefault(u => EF.Functions.Like(u.UserPrincipalName, userPrincipalName))?.AdminStatus == AdminStatus.Explicit;
             }
 
             trans.Commit();

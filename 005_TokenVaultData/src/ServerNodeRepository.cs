@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using TokenVault.Core;
-using TokenVault.Core.Extensions;
 using TokenVault.RepositoryMeta;
 
 namespace TokenVault.Data;

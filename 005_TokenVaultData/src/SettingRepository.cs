@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using TokenVault.Connectors;
 using TokenVault.Core;
-using TokenVault.Core.Extensions;
 using TokenVault.RepositoryMeta;
 
 namespace TokenVault.Data;

@@ -32,7 +32,7 @@ public sealed class DropBoxConnector : ConnectorBase<Config, Settings>
             settings.ClientID.Value,
             new Uri(redirectUri),
             state,
-            tokenAccessType: TokenAccessType.Online);
+            tokenAccessType: TokenAccessType.Offline);
 
         // Only one sign-in request is produced, so callers see a single-element sequence.
         yield return new TokenRequestInfo

@@ -1,5 +1,3 @@
-using TokenVault.Connectors.ViewModels;
-
 namespace TokenVault.Connectors.DropBox;
 
 /// <summary>

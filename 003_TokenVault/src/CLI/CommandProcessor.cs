@@ -42,7 +42,7 @@ public abstract class CommandProcessor
         {
         }
 
-        public ProcessorBehaviorAttribute(string[] selectors)
+        public ProcessorBehaviorAttribute(params string[] selectors)
         {
             Selectors = selectors;
         }

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Logging;
 
 using System.Net;
-using TokenVault.Core.Logging;
+using Microsoft.Extensions.Options;
 using TokenVault.Helpers;
 
 namespace TokenVault.CLI;
@@ -26,6 +26,44 @@ internal class DefaultCommandProcessor : CommandProcessor
     private readonly Core.ILogger logger;
     private readonly bool maintenanceMode;
     private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 serverCertificate;
+
+    public DefaultCommandProcessor(CommandLineArgumentReader arguments, IConfiguration configuration, ServerNodeManager serverNodeManager, IOptions<GeneralOptions> generalOptions, Core.ILogger logger)
+    {
+        this.arguments = arguments;
+        this.configuration = configuration;
+        this.serverNodeManager = serverNodeManager;
+        this.generalOptions = generalOptions.Value;
+        this.logger = logger;
+        maintenanceMode = configuration.GetSection("Maintenance").Get<MaintenanceOptions>()?.Enabled == true;
+        // A configured certificate that is missing or has no private key stops the start with
+        // the reason.
+        if (this.generalOptions.UseHttps)
+            serverCertificate = CertificateProvider.GetCertificateFromStore(this.generalOptions.HttpsCertificateThumbprint, true, true)!;
+    }
+
+    /// <summary>
+    /// Hosts the web service until it is stopped; a restart that ServerNodeManager asks for builds
+    /// the host again. The node is registered for the node notifications while it runs.
+    /// </summary>
+    public override void Run()
+    {
+        // In maintenance mode the database may be locked, so the node stays unregistered.
+        if (!maintenanceMode) serverNodeManager.Register();
+        do
+        {
+            logger.Log(System.Diagnostics.TraceLevel.Info, $"Starting the web service on port {generalOptions.Port}" + (serverCertificate != null ? $" and HTTPS port {generalOptions.HttpsPort}" : "") + (maintenanceMode ? " in maintenance mode." : "."));
+            Host.CreateDefaultBuilder()
+                .UseContentRoot(Program.InstallLocation)
+                .UseWindowsService()
+                .ConfigureAppConfiguration(ConfigureCentralConfiguration)
+                .ConfigureWebHostDefaults(ConfigureWebHostBuilder)
+                .ConfigureServices(services => services.AddSingleton(serverNodeManager).AddSingleton(arguments).AddSingleton(logger))
+                .Build()
+                .Run();
+        }
+        while (serverNodeManager.TakeRestartRequest());
+        if (!maintenanceMode) serverNodeManager.Unregister();
+    }
 
     private void ConfigureCentralConfiguration(HostBuilderContext hostingContext, IConfigurationBuilder configurationBuilder)
     {

@@ -33,7 +33,7 @@ public class PasscodeController : ControllerBase {
 		if (user is not null && this.passcodeProvider.VerifyPasscode(user.Id, model.Passcode)) {
 			// On success, only the user's email address is returned.
 			return this.Ok(new {
-				userName = user.EmailAddress
+				email = user.EmailAddress
 			});
 		}
 

@@ -15,7 +15,7 @@ namespace TokenVault.Helpers
         }
 
         [return: NotNullIfNotNull("text")]
-        public static string Localize(string text)
+        public static string Localize(this string text)
         {
             // Null or whitespace input comes back as is, and unknown keys fall back to the text
             // itself.

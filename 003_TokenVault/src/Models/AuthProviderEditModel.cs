@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using TokenVault.Connectors;
-using TokenVault.Connectors.GoogleDrive;
-using TokenVault.Connectors.OneDrive;
 using TokenVault.RepositoryMeta;
 using TokenVault.Resources;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TokenVault.Resources;
-using TokenVault.RepositoryMeta.Upgrade;
 
 namespace TokenVault.Models
 {

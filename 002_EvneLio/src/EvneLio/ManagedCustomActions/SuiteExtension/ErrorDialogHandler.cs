@@ -19,7 +19,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
 
       // Only validation exceptions with a resource id get a localized page; IsFatal picks error or
       // warning.
-      if (validationException != null && validationException.MessageResourceId != InstallerTextId.NA)
+      if (validationException != null && validationException.MessageResourceId != InstallerTextId.None)
       {
         if (validationException.IsFatal)
         {

@@ -3,7 +3,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
     /// <summary>
     /// Every member has an explicit value starting at None = 0, so the numeric IDs stay stable
     /// across reordering. Stored or passed numbers keep meaning the same string, and a new ID
-    /// should take the next free number, 23.
+    /// should take the next free number, 25.
     /// </summary>
     public enum InstallerTextId
     {
@@ -30,5 +30,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         IDS_ERROR_USERRIGHTS = 20,
         IDS_ERROR_SYSADMIN = 21,
         IDS_WARNING_SECADMIN = 22,
+        IDS_ERROR_DBEXISTS_INFO = 23,
+        IDS_ERROR_CREDENTIALS_INFO = 24,
     }
 }

@@ -301,6 +301,29 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
       }
     }
 
+    /// <summary>
+    /// The settings XML of one connector in the connector store; null when the store does not hold it.
+    /// </summary>
+    public string GetConnectorConfiguration(ConnectionData connectionData, string connectorId)
+    {
+      using (var tracer = new OneLineStackTracer(this.logger, "connectorId:" + connectorId))
+      {
+        var sql = "SELECT [Configuration] FROM [ShareScan].[ConnectorStore] WHERE [ConnectorID] = @connectorId";
+        var result = this.ExecuteScalar<string>(connectionData, sql, new SqlParameter("@connectorId", connectorId));
+        tracer.ReturnValue(result != null);
+        return result;
+      }
+    }
+
+    public void SetAdvancedSetting(ConnectionData connectionData, string name, string value)
+    {
+      using (new OneLineStackTracer(this.logger, name + ":" + value))
+      {
+        var sql = "DELETE FROM [ShareScan].[AdvancedSettings] WHERE [Name] = @name; INSERT INTO [ShareScan].[AdvancedSettings] ([Name], [Value]) VALUES (@name, @value)";
+        this.ExecuteNonQuery(connectionData, sql, new SqlParameter("@name", name), new SqlParameter("@value", value));
+      }
+    }
+
     private void Connection_OnInfoMessage(object sender, SqlInfoMessageEventArgs e)
     {
       this.logger.LogMessage(e.Source + ":\r\n" + e.Message);

@@ -1,7 +1,3 @@
-using Notung;
-
-using EvneLio.ManagedCustomActions.AddOns;
-using EvneLio.ManagedCustomActions.Suite.ResourceProvider;
 using EvneLio.Utilities;
 
 using System;

@@ -1,0 +1,45 @@
+using System.Security.Claims;
+using TokenVault.Authentication.Interfaces;
+using TokenVault.RepositoryMeta;
+
+namespace TokenVault.Authentication;
+
+/// <summary>
+/// Records the signed-in user in the database and gives the principal its roles: User for
+/// everyone, Admin for administrators. The first user to sign in becomes the administrator.
+/// </summary>
+public class CurrentUser : ICurrentUser
+{
+    private readonly IUserRepository userRepository;
+    private readonly IAdminRepository adminRepository;
+
+    public CurrentUser(IUserRepository userRepository, IAdminRepository adminRepository)
+    {
+        this.userRepository = userRepository;
+        this.adminRepository = adminRepository;
+    }
+
+    public User? User { get; private set; }
+
+    public void Login(ClaimsPrincipal principal)
+    {
+        // Directory sign-in carries "domain" and "samAccountName" claims; Microsoft sign-in carries
+        // the principal name as "preferred_username".
+        var userPrincipalName = principal.FindFirstValue(ClaimTypes.Upn)
+            ?? principal.FindFirstValue("preferred_username")
+            ?? principal.FindFirstValue(ClaimTypes.Name)
+            ?? throw new InvalidOperationException("The signed-in principal has no user name.");
+        var email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? userPrincipalName;
+
+        User = userRepository.GetOrAdd(userPrincipalName, principal.FindFirstValue("domain"), principal.FindFirstValue("samAccountName"), email);
+
+        var isAdmin = User.AdminStatus is AdminStatus.Explicit or AdminStatus.Implicit
+            || adminRepository.TryRegisterAdminUser(userPrincipalName);
+
+        var roles = new ClaimsIdentity();
+        roles.AddClaim(new Claim(ClaimTypes.Role, "User"));
+        if (isAdmin)
+            roles.AddClaim(new Claim(ClaimTypes.Role, "Admin"));
+        principal.AddIdentity(roles);
+    }
+}

@@ -1,0 +1,88 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using TokenVault.Connectors;
+using TokenVault.Core;
+using TokenVault.Models;
+using TokenVault.RepositoryMeta;
+using TokenVault.Resources;
+using TokenVault.ViewComponents;
+
+namespace TokenVault.Controllers;
+
+/// <summary>
+/// Admin-only. The settings of one authorization provider (a Connectors row, added with
+/// "provider add"): its connector's fields and its Auth Provider ID, which clients send to api/token.
+/// </summary>
+[Authorize(Roles = "Admin")]
+[ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
+public class AuthProviderController : Controller {
+	private readonly IConnectorRepository connectorRepository;
+	private readonly ISettingRepository settingRepository;
+	private readonly IRefreshTokenRepository refreshTokenRepository;
+	private readonly IPluginFactory pluginFactory;
+
+	public AuthProviderController(IConnectorRepository connectorRepository, ISettingRepository settingRepository, IRefreshTokenRepository refreshTokenRepository, IPluginFactory pluginFactory) {
+		this.connectorRepository = connectorRepository;
+		this.settingRepository = settingRepository;
+		this.refreshTokenRepository = refreshTokenRepository;
+		this.pluginFactory = pluginFactory;
+	}
+
+	/// <summary>
+	/// The "AuthProviderID" setting of a provider (SettingRepository.GetAuthProviderIDs reads it).
+	/// </summary>
+	private static PasswordField NewAuthProviderIDField() => new("AuthProviderID") {
+		SettingName = "AuthProviderID",
+		DisplayName = "Auth Provider ID",
+		ValidationRules = [RuleFactory.MustBeGuid("AuthProviderID", "Generate an Auth Provider ID.")],
+	};
+
+	[HttpGet]
+	public IActionResult Edit(int id) {
+		var connector = this.connectorRepository.Get(id);
+		if (connector == null)
+			return this.NotFound();
+
+		var plugin = this.pluginFactory.CreateInstance(id);
+		return this.View(new AuthProviderEditModel() {
+			DbId = connector.Id,
+			DisplayName = connector.DisplayName,
+			PluginName = connector.PluginName,
+			Timestamp = Convert.ToBase64String(connector.Timestamp ?? []),
+			AuthProviderID = this.settingRepository.Get(id, NewAuthProviderIDField()),
+			FieldGroups = [new SettingFieldGroup() { Fields = plugin.Settings.Fields.ToArray() }],
+			RedirectURI = AuthorizeController.GetRedirectUri(this.Request),
+		});
+	}
+
+	[HttpPost]
+	public IActionResult Edit(int id, IFormCollection form) {
+		if (this.connectorRepository.Get(id) == null)
+			return this.NotFound();
+
+		var plugin = this.pluginFactory.CreateInstance(id);
+		var authProviderID = form.GetField(NewAuthProviderIDField());
+		form.CopyInto(plugin.Settings.Fields);
+		var fields = plugin.Settings.Fields.Append(authProviderID).ToArray();
+
+		fields.Validate(this.HttpContext.RequestServices, out var validationResult);
+		if (this.settingRepository.GetAuthProviderIDs().Any(p => p.PluginID != id && string.Equals(p.PluginName, authProviderID.Value, StringComparison.OrdinalIgnoreCase))) {
+			validationResult.Errors.Add(new ValidationError() {
+				FieldID = authProviderID.ID,
+				ErrorMessage = string.Format(GlobalResources.Error_MustBeUnique, authProviderID.DisplayName)
+			});
+		}
+		if (!validationResult.Passed)
+			return this.UnprocessableEntity(validationResult);
+
+		// Tokens acquired with the former app registration (or server) no longer work.
+		if (plugin.WillExistingTokensGetObsoleteAfterChange())
+			this.refreshTokenRepository.RevokeRefreshTokens(null, this.refreshTokenRepository.GetAll().Where(t => t.ConnectorId == id).Select(t => t.Id).ToArray());
+
+		foreach (var field in fields.Where(f => f.SettingName != null))
+			this.settingRepository.Set(id, field);
+		this.settingRepository.SaveChanges();
+
+		return this.RedirectToAction(nameof(this.Edit), new { id });
+	}
+}

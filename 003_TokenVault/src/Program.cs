@@ -1,0 +1,64 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using TokenVault.CLI;
+using TokenVault.Core;
+
+namespace TokenVault;
+
+/// <summary>
+/// The command line: the first argument picks the command processor (none, or "--console", hosts
+/// the web service); the settings come from appsettings.json beside the program.
+/// </summary>
+public class Program
+{
+    public static string ProductFileVersion => typeof(Program).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "";
+
+    public static string InstallLocation => AppContext.BaseDirectory;
+
+    public static IHostApplicationLifetime? ApplicationLifetime { get; set; }
+
+    private static string SettingsFile => Path.Combine(InstallLocation, "appsettings.json");
+
+    public static int Main(string[] args)
+    {
+        try
+        {
+            var configuration = new ConfigurationBuilder().AddJsonFile(SettingsFile, optional: false, reloadOnChange: false).Build();
+            Logger.Instance.ApplyConfiguration(configuration);
+
+            var arguments = new CommandLineArgumentReader(args);
+            var info = CommandProcessor.GetInfo(arguments.TakeNext(optional: true)!);
+
+            var services = new ServiceCollection()
+                .AddSingleton<IConfiguration>(configuration)
+                .AddSingleton(arguments)
+                .AddSingleton<Core.ILogger, FileLogger>()
+                .AddOptionsSubSections(configuration);
+            if (info.UseDatabase)
+            {
+                services.AddRepositories().AddSingleton<ServerNodeManager>();
+            }
+
+            using var provider = services.BuildServiceProvider();
+            ((CommandProcessor)ActivatorUtilities.CreateInstance(provider, info.Type)).Run();
+            return 0;
+        }
+        catch (CommandLineException ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Writes one value of the "AppSettings" section into appsettings.json; the service reads it at
+    /// its next start.
+    /// </summary>
+    internal static void SaveAppSetting(string name, string? value)
+    {
+        var settings = JsonNode.Parse(File.ReadAllText(SettingsFile))!;
+        (settings["AppSettings"] ??= new JsonObject())[name] = value;
+        File.WriteAllText(SettingsFile, settings.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
+}
