@@ -115,7 +115,9 @@ public static class ServiceCollectionExtensions
         services.TryAddScoped<ISettingRepository, SettingRepository>();
         services.TryAddScoped<IUserRepository, UserRepository>();
         services.TryAddSingleton<IEncryptionService>(provider => new CertificateEncryptionService(GetServiceCertificate(provider)!));
-        services.AddDataProtection().PersistKeysToDbContext<DB>();
+        // One application name, so that nodes installed in different folders read each other's
+        // protected data (cookies, "Node" tokens).
+        services.AddDataProtection().SetApplicationName("TokenVault").PersistKeysToDbContext<DB>();
         return services;
     }
 

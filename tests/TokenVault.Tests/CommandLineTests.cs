@@ -121,7 +121,7 @@ public sealed class CommandLineTests : IDisposable
 
             // A node's calls: the Node scheme with the data protection keys the nodes share in the database.
             var keys = new ServiceCollection().AddSingleton(new ConnectionData(connectionString)).AddDbContext<DB>();
-            keys.AddDataProtection().SetApplicationName(AppContext.BaseDirectory).PersistKeysToDbContext<DB>();
+            keys.AddDataProtection().SetApplicationName("TokenVault").PersistKeysToDbContext<DB>();
             var node = NodeAuthenticationHandler.CreateAuthorizationHeader(keys.BuildServiceProvider().GetRequiredService<IDataProtectionProvider>(), "other-node");
             var announce = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/AnnounceNewCertificate")
             {

@@ -21,20 +21,31 @@ public class CurrentUser : ICurrentUser
 
     public User? User { get; private set; }
 
+    private bool isAdmin;
+
+    /// <summary>
+    /// Called for each sign-in event of the request; the database is asked once, and the roles are
+    /// added once to each principal.
+    /// </summary>
     public void Login(ClaimsPrincipal principal)
     {
-        // Directory sign-in carries "domain" and "samAccountName" claims; Microsoft sign-in carries
-        // the principal name as "preferred_username".
-        var userPrincipalName = principal.FindFirstValue(ClaimTypes.Upn)
-            ?? principal.FindFirstValue("preferred_username")
-            ?? principal.FindFirstValue(ClaimTypes.Name)
-            ?? throw new InvalidOperationException("The signed-in principal has no user name.");
-        var email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? userPrincipalName;
+        if (User == null)
+        {
+            // Directory sign-in carries "domain" and "samAccountName" claims; Microsoft sign-in
+            // carries the principal name as "preferred_username".
+            var userPrincipalName = principal.FindFirstValue(ClaimTypes.Upn)
+                ?? principal.FindFirstValue("preferred_username")
+                ?? principal.FindFirstValue(ClaimTypes.Name)
+                ?? throw new InvalidOperationException("The signed-in principal has no user name.");
+            var email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? userPrincipalName;
 
-        User = userRepository.GetOrAdd(userPrincipalName, principal.FindFirstValue("domain"), principal.FindFirstValue("samAccountName"), email);
+            User = userRepository.GetOrAdd(userPrincipalName, principal.FindFirstValue("domain"), principal.FindFirstValue("samAccountName"), email);
+            isAdmin = User.AdminStatus is AdminStatus.Explicit or AdminStatus.Implicit
+                || adminRepository.TryRegisterAdminUser(userPrincipalName);
+        }
 
-        var isAdmin = User.AdminStatus is AdminStatus.Explicit or AdminStatus.Implicit
-            || adminRepository.TryRegisterAdminUser(userPrincipalName);
+        if (principal.IsInRole("User"))
+            return;
 
         var roles = new ClaimsIdentity();
         roles.AddClaim(new Claim(ClaimTypes.Role, "User"));

@@ -19,12 +19,14 @@ public class AuthProviderController : Controller {
 	private readonly IConnectorRepository connectorRepository;
 	private readonly ISettingRepository settingRepository;
 	private readonly IRefreshTokenRepository refreshTokenRepository;
+	private readonly IUserRepository userRepository;
 	private readonly IPluginFactory pluginFactory;
 
-	public AuthProviderController(IConnectorRepository connectorRepository, ISettingRepository settingRepository, IRefreshTokenRepository refreshTokenRepository, IPluginFactory pluginFactory) {
+	public AuthProviderController(IConnectorRepository connectorRepository, ISettingRepository settingRepository, IRefreshTokenRepository refreshTokenRepository, IUserRepository userRepository, IPluginFactory pluginFactory) {
 		this.connectorRepository = connectorRepository;
 		this.settingRepository = settingRepository;
 		this.refreshTokenRepository = refreshTokenRepository;
+		this.userRepository = userRepository;
 		this.pluginFactory = pluginFactory;
 	}
 
@@ -42,9 +44,13 @@ public class AuthProviderController : Controller {
 		var connector = this.connectorRepository.Get(id);
 		if (connector == null)
 			return this.NotFound();
+		return this.View(this.GetModel(connector));
+	}
 
+	private AuthProviderEditModel GetModel(Connector connector) {
+		var id = connector.Id;
 		var plugin = this.pluginFactory.CreateInstance(id);
-		return this.View(new AuthProviderEditModel() {
+		return new AuthProviderEditModel() {
 			DbId = connector.Id,
 			DisplayName = connector.DisplayName,
 			PluginName = connector.PluginName,
@@ -52,12 +58,13 @@ public class AuthProviderController : Controller {
 			AuthProviderID = this.settingRepository.Get(id, NewAuthProviderIDField()),
 			FieldGroups = [new SettingFieldGroup() { Fields = plugin.Settings.Fields.ToArray() }],
 			RedirectURI = AuthorizeController.GetRedirectUri(this.Request),
-		});
+		};
 	}
 
 	[HttpPost]
 	public IActionResult Edit(int id, IFormCollection form) {
-		if (this.connectorRepository.Get(id) == null)
+		var connector = this.connectorRepository.Get(id);
+		if (connector == null)
 			return this.NotFound();
 
 		var plugin = this.pluginFactory.CreateInstance(id);
@@ -66,7 +73,8 @@ public class AuthProviderController : Controller {
 		var fields = plugin.Settings.Fields.Append(authProviderID).ToArray();
 
 		fields.Validate(this.HttpContext.RequestServices, out var validationResult);
-		if (this.settingRepository.GetAuthProviderIDs().Any(p => p.PluginID != id && string.Equals(p.PluginName, authProviderID.Value, StringComparison.OrdinalIgnoreCase))) {
+		// Read untracked (GetValue), since Set below updates the same rows.
+		if (this.connectorRepository.GetAll().ToArray().Any(c => c.Id != id && string.Equals(this.settingRepository.GetValue(c.Id, authProviderID.SettingName!), authProviderID.Value, StringComparison.OrdinalIgnoreCase))) {
 			validationResult.Errors.Add(new ValidationError() {
 				FieldID = authProviderID.ID,
 				ErrorMessage = string.Format(GlobalResources.Error_MustBeUnique, authProviderID.DisplayName)
@@ -77,12 +85,13 @@ public class AuthProviderController : Controller {
 
 		// Tokens acquired with the former app registration (or server) no longer work.
 		if (plugin.WillExistingTokensGetObsoleteAfterChange())
-			this.refreshTokenRepository.RevokeRefreshTokens(null, this.refreshTokenRepository.GetAll().Where(t => t.ConnectorId == id).Select(t => t.Id).ToArray());
+			this.refreshTokenRepository.RevokeRefreshTokens(null, this.userRepository.GetAll().ToArray().SelectMany(u => this.refreshTokenRepository.GetAll(u.Id, id).ToArray()).Select(t => t.Id).ToArray());
 
 		foreach (var field in fields.Where(f => f.SettingName != null))
 			this.settingRepository.Set(id, field);
 		this.settingRepository.SaveChanges();
 
-		return this.RedirectToAction(nameof(this.Edit), new { id });
+		// The page's form is posted in the background; the saved settings replace it.
+		return this.PartialView(nameof(this.Edit), this.GetModel(connector));
 	}
 }

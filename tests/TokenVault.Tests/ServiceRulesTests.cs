@@ -15,12 +15,12 @@ using Xunit;
 namespace TokenVault.Tests;
 
 /// <summary>
-/// TokenIssuanceService and PasscodeProvider with the service's own registrations (AddRepositories,
+/// TokenIssuanceService, PasscodeProvider and CurrentUser with the service's own registrations (AddRepositories,
 /// AddConnectors) against the SQL Server stand-in; the provider's token endpoint is a handler that
 /// refuses the refresh token "revoked" and rotates any other.
 /// </summary>
 [Collection(SqlServerCollection.Name)]
-public class TokenIssuanceTests(SqlServerFixture sql)
+public class ServiceRulesTests(SqlServerFixture sql)
 {
     private sealed class TokenEndpoint : HttpMessageHandler
     {
@@ -106,5 +106,24 @@ public class TokenIssuanceTests(SqlServerFixture sql)
         for (var i = 0; i < PasscodeProvider.MaxFailureCount; i++)
             Assert.False(passcodes.VerifyPasscode(id, "000000" == passcode ? "111111" : "000000"));
         Assert.False(passcodes.VerifyPasscode(id, passcode));
+    }
+
+    [Fact]
+    public void Login_GivesEveryoneTheUserRole_AndTheFirstUserTheAdminRole()
+    {
+        var services = Services(sql.NewDatabase());
+        ClaimsPrincipal SignIn(string name)
+        {
+            var principal = new ClaimsPrincipal(new ClaimsIdentity([new Claim("preferred_username", name)], "OpenIdConnect"));
+            new CurrentUser(services.GetRequiredService<IUserRepository>(), services.GetRequiredService<IAdminRepository>()).Login(principal);
+            return principal;
+        }
+
+        var first = SignIn("erin@contoso.example");
+        var second = SignIn("frank@contoso.example");
+
+        Assert.True(first.IsInRole("User") && first.IsInRole("Admin"));
+        Assert.True(second.IsInRole("User") && !second.IsInRole("Admin"));
+        Assert.True(SignIn("erin@contoso.example").IsInRole("Admin"));
     }
 }
