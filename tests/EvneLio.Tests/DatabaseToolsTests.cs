@@ -49,7 +49,7 @@ namespace EvneLio.Tests
 
             Run(new DatabaseTools().CreateCatalog, CustomActionReturnValue.Success, "ShareScan");
             Run(new DatabaseTools().InstallDB, CustomActionReturnValue.Success, "ShareScan", "Feat_Database=True",
-                "DBSQLFile=" + Path.Combine(Root, "stubs", "ShareScanDatabase", "ShareScan.sql"), "DBUser=sscan", "DBUserPw=" + RuntimePassword);
+                "DBSQLFile=" + Path.Combine(Root, "stubs", "ProductDatabase", "Schema.sql"), "DBUser=sscan", "DBUserPw=" + RuntimePassword);
             Run(new DatabaseTools().ExecuteSql, CustomActionReturnValue.Success, "master", "DBSQLScript=CREATE LOGIN [low] WITH PASSWORD = 'Low-Passw0rd!'\r\nGO\r\n" +
                 "CREATE LOGIN [boss] WITH PASSWORD = 'Boss-Passw0rd!'\r\nGO\r\nALTER SERVER ROLE [sysadmin] ADD MEMBER [boss]");
         }

@@ -94,7 +94,7 @@ public class TokenIssuanceService : ITokenIssuanceService
             return Failed(log, TokenVaultErrorCode.CannotAcquireAccessToken, ex.Message, connector);
         }
 
-        if (string.IsNullOrEmpty(result.AccessToken))
+        if (string.IsNullOrEmpty(result?.AccessToken))
             return Failed(log, TokenVaultErrorCode.CannotAcquireAccessToken, $"\"{connector.DisplayName}\" returned no access token.", connector);
 
         // Services that rotate refresh tokens return a new one with each access token.
