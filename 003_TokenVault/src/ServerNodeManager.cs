@@ -30,11 +30,6 @@ public class ServerNodeManager
         nodeIP = this.options.NodeIP ?? Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? IPAddress.Loopback.ToString();
     }
 
-    /// <summary>
-    /// Set by the announcements; the node runs on with its old settings until it is restarted.
-    /// </summary>
-    public bool RestartRequired { get; private set; }
-
     public void RestartNodes(HttpContext context)
     {
         NotifyOtherNodes(context, "RestartNodes", []);
@@ -45,21 +40,18 @@ public class ServerNodeManager
     public void AnnounceRestartRequired(HttpContext context)
     {
         NotifyOtherNodes(context, "AnnounceRestartRequired", []);
-        RestartRequired = true;
     }
 
     public void AnnounceNewCertificate(string newCertificateThumbprint, HttpContext context)
     {
         NotifyOtherNodes(context, "AnnounceNewCertificate", new() { ["newCertificateThumbprint"] = newCertificateThumbprint });
         Program.SaveAppSetting("HttpsCertificateThumbprint", newCertificateThumbprint);
-        RestartRequired = true;
     }
 
     public void AnnounceNewDatabaseConnection(ConnectionData connectionData, HttpContext context)
     {
         NotifyOtherNodes(context, "AnnounceNewDatabaseConnection", new() { ["connectionString"] = connectionData.GetConnectionString() });
         Program.SaveAppSetting("DatabaseConnectionString", connectionData.GetConnectionString());
-        RestartRequired = true;
     }
 
     internal void Register() => nodeID = serverNodeRepository.Register(nodeIP).Id;

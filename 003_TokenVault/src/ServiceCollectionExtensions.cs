@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Options;
 using Microsoft.Identity.Web;
 using TokenVault.Authentication;
@@ -46,10 +45,10 @@ public static class ServiceCollectionExtensions
         return services;
     }
 
-    public static IServiceCollection AddRateLimiting(this IServiceCollection services, IConfiguration configuration)
-    {
-        return services.Configure<RateLimitingOptions>(configuration.GetSection("RateLimiting"));
-    }
+    /// <summary>
+    /// Nothing limits requests yet (RateLimitingChecker has no caller), so there is nothing to add.
+    /// </summary>
+    public static IServiceCollection AddRateLimiting(this IServiceCollection services, IConfiguration configuration) => services;
 
     public static IServiceCollection AddCookieAuthentication(this IServiceCollection services, Action<CookieAuthenticationOptions> configure)
     {
@@ -86,15 +85,9 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Repositories wait on table locks synchronously, so the thread pool starts with more threads
-    /// than cores instead of growing slowly under load.
+    /// Nothing in the service reads a thread setting, so there is nothing to add.
     /// </summary>
-    public static IServiceCollection AddThreadControl(this IServiceCollection services)
-    {
-        ThreadPool.GetMinThreads(out var workerThreads, out var completionPortThreads);
-        ThreadPool.SetMinThreads(Math.Max(workerThreads, 4 * Environment.ProcessorCount), completionPortThreads);
-        return services;
-    }
+    public static IServiceCollection AddThreadControl(this IServiceCollection services) => services;
 
     /// <summary>
     /// The database (from AppSettings:DatabaseConnectionString), the repositories, the
@@ -145,38 +138,22 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
-    /// One check: the database answers.
+    /// The health check services; the pipeline maps no health endpoint, so no check is added.
     /// </summary>
     public static IServiceCollection AddHealthChecks(this IServiceCollection services, IConfiguration configuration)
     {
-        HealthCheckServiceCollectionExtensions.AddHealthChecks(services).AddCheck("Database", () =>
-        {
-            var connectionData = configuration.Get<AppSettings>()?.DatabaseConnectionData;
-            if (connectionData == null)
-                return HealthCheckResult.Unhealthy("No database connection string is configured.");
-            try
-            {
-                using var connection = connectionData.ToSqlConnection();
-                connection.Open();
-                return HealthCheckResult.Healthy();
-            }
-            catch (Exception ex)
-            {
-                return HealthCheckResult.Unhealthy(ex.Message, ex);
-            }
-        });
+        HealthCheckServiceCollectionExtensions.AddHealthChecks(services);
         return services;
     }
 
     /// <summary>
-    /// The options sections: "AppSettings" (GeneralOptions), "DirectoryService", "Maintenance", and
-    /// the AppSettings bound from the root.
+    /// The options sections: "AppSettings" (GeneralOptions), "DirectoryService", and the AppSettings
+    /// bound from the root.
     /// </summary>
     public static IServiceCollection AddOptionsSubSections(this IServiceCollection services, IConfiguration configuration)
     {
         services.Configure<GeneralOptions>(configuration.GetSection("AppSettings"));
         services.Configure<DirectoryServiceOptions>(configuration.GetSection("DirectoryService"));
-        services.Configure<MaintenanceOptions>(configuration.GetSection("Maintenance"));
         services.TryAddSingleton(provider => configuration.Get<AppSettings>() ?? new AppSettings());
         return services;
     }

@@ -90,9 +90,9 @@ namespace TokenVault.Connectors.iManageWork
             return new FieldValidationRule
             {
                 ErrorConditionJs = $"(ServerURL.toLowerCase() === 'https://cloudimanage.com' || ServerURL.toLowerCase().endsWith('.cloudimanage.com')) && (!{field} || {field}.length === 0)",
-                ErrorConditionCSharp = e => !string.IsNullOrWhiteSpace(e.values["ServerURL"])
-                    && (string.Equals(e.values["ServerURL"], "https://cloudimanage.com", StringComparison.OrdinalIgnoreCase) || e.values["ServerURL"].EndsWith(".cloudimanage.com", StringComparison.OrdinalIgnoreCase))
-                    && string.IsNullOrWhiteSpace(e.values[field]),
+                ErrorConditionCSharp = e => !string.IsNullOrWhiteSpace(e.context["ServerURL"])
+                    && (string.Equals(e.context["ServerURL"], "https://cloudimanage.com", StringComparison.OrdinalIgnoreCase) || e.context["ServerURL"].EndsWith(".cloudimanage.com", StringComparison.OrdinalIgnoreCase))
+                    && string.IsNullOrWhiteSpace(e.context[field]),
                 ErrorMessage = errorMessage,
             };
         }

@@ -51,13 +51,13 @@ namespace TokenVault.Connectors.Office365
 					new FieldValidationRule
 					{
 						ErrorConditionJs = "!TenantName && [" + string.Join(',', scopeSetsWhichRequireTenantName.Select(x => "'" + x + "'")) + "].some(function(val) { return ScopeSets.indexOf(val) >= 0; })",
-						ErrorConditionCSharp = e => string.IsNullOrEmpty(e.values[nameof(TenantName)]) && IsOneOf(e.values[nameof(ScopeSets)]),
+						ErrorConditionCSharp = e => string.IsNullOrEmpty(e.context[nameof(TenantName)]) && IsOneOf(e.context[nameof(ScopeSets)]),
 						ErrorMessage = string.Format(Glossary["Error_TenantName_Is_Required_For_ScopeSets"], string.Join(',', scopeSetsWhichRequireTenantName.Select(x => Glossary["ScopeSet_" + x])))
 					},
 					new FieldValidationRule
 					{
 						ErrorConditionJs = FormattableString.Invariant($"!TenantName && SupportedAccountTypes === '{(int)TokenVault.Connectors.Office365.SupportedAccountTypes.MyOrganization}'"),
-						ErrorConditionCSharp = e => string.IsNullOrEmpty(e.values[nameof(TenantName)]) && e.values[nameof(SupportedAccountTypes)] == ((int)TokenVault.Connectors.Office365.SupportedAccountTypes.MyOrganization).ToString(),
+						ErrorConditionCSharp = e => string.IsNullOrEmpty(e.context[nameof(TenantName)]) && e.context[nameof(SupportedAccountTypes)] == ((int)TokenVault.Connectors.Office365.SupportedAccountTypes.MyOrganization).ToString(),
 						ErrorMessage = string.Format(Glossary["Error_Required"])
 					}
 				},

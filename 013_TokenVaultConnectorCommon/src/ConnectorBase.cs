@@ -13,10 +13,6 @@ public interface IConnector
 
     IEnumerable<TokenRequestInfo> GetTokenRequests(string redirectUri);
 
-    string? GetLogOutUrl();
-
-    RefreshTokenInfo GetRefreshTokenInfo(RefreshTokenInfo refreshTokenInfo);
-
     /// <summary>
     /// After the settings were changed (values against their stored DbValue): true when tokens
     /// acquired before no longer fit them.

@@ -11,14 +11,10 @@ public class SettingFields
     public DomainFields Domain { get; } = new();
 
     /// <summary>
-    /// The global settings (rows of Settings without a plug-in): the SettingField properties of
-    /// this class that have a SettingName.
+    /// The global settings (rows of Settings without a plug-in): none, since the service's own code
+    /// reads no such row.
     /// </summary>
-    public SettingField[] GetSettingFields() => GetType().GetProperties()
-        .Where(p => typeof(SettingField).IsAssignableFrom(p.PropertyType))
-        .Select(p => (SettingField)p.GetValue(this)!)
-        .Where(f => f.SettingName != null)
-        .ToArray();
+    public SettingField[] GetSettingFields() => [];
 
     public class DomainFields
     {

@@ -63,9 +63,6 @@ namespace Box.V2.Auth
 
         [JsonPropertyName("expires_in")]
         public int ExpiresIn { get; set; }
-
-        [JsonPropertyName("token_type")]
-        public string TokenType { get; set; }
     }
 
     public class AuthRepository
@@ -101,12 +98,6 @@ namespace Box.V2.Models
 {
     public class BoxUser
     {
-        [JsonPropertyName("id")]
-        public string Id { get; set; }
-
-        [JsonPropertyName("name")]
-        public string Name { get; set; }
-
         [JsonPropertyName("login")]
         public string Login { get; set; }
     }

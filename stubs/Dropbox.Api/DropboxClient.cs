@@ -34,9 +34,6 @@ namespace Dropbox.Api.Users
 {
     public class FullAccount
     {
-        [JsonPropertyName("account_id")]
-        public string AccountId { get; set; }
-
         [JsonPropertyName("email")]
         public string Email { get; set; }
     }

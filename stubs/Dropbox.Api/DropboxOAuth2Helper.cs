@@ -28,15 +28,6 @@ namespace Dropbox.Api
         [JsonPropertyName("refresh_token")]
         public string RefreshToken { get; set; }
 
-        [JsonPropertyName("expires_in")]
-        public int? ExpiresIn { get; set; }
-
-        [JsonPropertyName("uid")]
-        public string Uid { get; set; }
-
-        [JsonPropertyName("token_type")]
-        public string TokenType { get; set; }
-
         /// <summary>The state of the authorize request; a code exchange does not return one.</summary>
         [JsonPropertyName("state")]
         public string State { get; set; }

@@ -1,4 +1,4 @@
--- Stand-in for the host product's database objects (schema ShareScan), which are not part of this project: only the objects
+-- Stand-in for the host product's database objects (its schema), which are not part of this project: only the objects
 -- that EvneLio's jobs read and write (GetShareScanDBVersion, VerifyDBUser_ShareScan, FillCatalogOtions,
 -- MigrateConnectorStore, MigrateDocumentumConfig). Installed like the product's schema, by
 -- DatabaseTools.InstallDB (DBSQLFile), which passes the runtime user as @userName, @userPassword, @winAuth.

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft SQL Server: CREATE/ALTER/DROP and GRANT/DENY/REVOKE on the stand-in's SQLite files.
+// Stand-in for Microsoft SQL Server: CREATE/ALTER and GRANT/DENY/REVOKE on the stand-in's SQLite files.
 namespace SqlServerStandIn;
 
 public partial class Session
@@ -25,21 +25,6 @@ public partial class Session
     bool unique = false;
     while (st[i].Is("UNIQUE", "CLUSTERED", "NONCLUSTERED")) { unique |= st[i].Is("UNIQUE"); i++; }
     var kind = st[i++].U;
-    if (st[0].Is("DROP"))
-    {
-      bool ifExists = st[i].Is("IF") && st[i + 1].Is("EXISTS"); if (ifExists) i += 2;
-      foreach (var part in Split(st, i, ","))
-      {
-        int j = 0; var n = Name(part, ref j);
-        switch (kind)
-        {
-          case "TABLE": NeedDb("ALTER"); W($"DROP TABLE {(ifExists ? "IF EXISTS " : "")}{Qn(SqliteName(n))}"); break;
-          case "DATABASE": DropDatabase(n.name); break;
-          default: throw Unsupported(st);
-        }
-      }
-      return;
-    }
     switch (kind)
     {
       case "DATABASE" when create:
@@ -83,16 +68,15 @@ public partial class Session
       case "LOGIN" when create:
       {
         var n = st[i].T;
-        if (st[i + 1].Is("FROM") && st[i + 2].Is("WINDOWS")) { CreateLogin(n, null, true, Option(st, "DEFAULT_DATABASE")); return; }
+        if (st[i + 1].Is("FROM") && st[i + 2].Is("WINDOWS")) { CreateLogin(n, null, true); return; }
         if (!st[i + 1].Is("WITH") || !st[i + 2].Is("PASSWORD")) throw Unsupported(st);
-        CreateLogin(n, Str(st, i + 4), false, Option(st, "DEFAULT_DATABASE"));
+        CreateLogin(n, Str(st, i + 4), false);
         return;
       }
       case "USER" when create:
       {
         var n = st[i].T; string login = n;
         if (i + 2 < st.Count && st[i + 1].Is("FOR", "FROM") && st[i + 2].Is("LOGIN")) login = st[i + 3].T;
-        else if (i + 2 < st.Count && st[i + 1].Is("WITHOUT")) login = null;
         CreateUser(n, login);
         return;
       }
@@ -107,12 +91,6 @@ public partial class Session
     int d = 0;
     for (int i = from; i < t.Count; i++) { if (t[i].Sym("(")) d++; else if (t[i].Sym(")")) d--; else if (d == 0 && t[i].Is(stop)) return i; }
     return t.Count;
-  }
-
-  static string Option(List<Tok> st, string name)
-  {
-    int i = st.FindIndex(x => x.Is(name));
-    return i >= 0 && i + 2 < st.Count && st[i + 1].Sym("=") ? st[i + 2].T : null;
   }
 
   void RoleMember(List<Tok> st, int i, bool server)
@@ -139,12 +117,12 @@ public partial class Session
     W(add ? "INSERT OR IGNORE INTO " + M + "__srvroles VALUES (@a, @b)" : "DELETE FROM " + M + "__srvroles WHERE role = @a AND member = @b", role, login);
   }
 
-  void CreateLogin(string name, string password, bool windows, string defdb)
+  void CreateLogin(string name, string password, bool windows)
   {
     NeedServer("ALTER ANY LOGIN", 15247, "User does not have permission to perform this action.");
     if (Q1("SELECT 1 FROM " + M + "__logins WHERE name = @a", name) != null) throw new SqlError(15025, $"The server principal '{name}' already exists.");
-    W("INSERT INTO " + M + "__logins(id, name, password, windows, defdb, created) VALUES ((SELECT max(max(id), 256) + 1 FROM " + M + "__logins), @a, @b, @c, @d, @e)",
-      name, password, windows ? 1L : 0L, defdb ?? "master", Val.Dt(DateTime.Now));
+    W("INSERT INTO " + M + "__logins(id, name, password, windows, created) VALUES ((SELECT max(max(id), 256) + 1 FROM " + M + "__logins), @a, @b, @c, @d)",
+      name, password, windows ? 1L : 0L, Val.Dt(DateTime.Now));
   }
 
   void CreateUser(string name, string login)
@@ -154,17 +132,6 @@ public partial class Session
     if (login != null && Q1("SELECT 1 FROM " + M + "__logins WHERE name = @a", login) == null) throw new SqlError(15007, $"'{login}' is not a valid login or you do not have permission.");
     if (login != null && Q1("SELECT name FROM main.__users WHERE login = @a", login) is string other) throw new SqlError(15063, $"The login already has an account under a different user name ({other}).");
     W("INSERT INTO main.__users(name, login) VALUES (@a, @b)", name, login);
-  }
-
-  void DropDatabase(string name)
-  {
-    if (tranCount > 0) throw new SqlError(226, "DROP DATABASE statement not allowed within multi-statement transaction.");
-    if (Q1("SELECT owner FROM " + M + "__databases WHERE name = @a", name) is not string owner) throw new SqlError(3701, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.");
-    if (!IsSysAdmin(Login) && !Eq(owner, Login) || Eq(name, "master")) throw new SqlError(3701, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.", 14);
-    if (Eq(name, Db)) throw new SqlError(3702, $"Cannot drop database \"{name}\" because it is currently in use.");
-    W("DELETE FROM " + M + "__databases WHERE name = @a", name);
-    Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-    foreach (var f in new[] { "", "-wal", "-shm" }) File.Delete(Server.PathOf(name) + f);
   }
 
   void CreateTable(List<Tok> st, int i)

@@ -11,7 +11,7 @@ namespace SqlServerStandIn;
 
 public enum T { Int, BigInt, SmallInt, TinyInt, Bit, Float, NVarChar, VarBinary, DateTime, DateTime2, DateTimeOffset, Guid }
 
-public class Column { public string Name; public T Type; public bool Max, Identity; }
+public class Column { public string Name; public T Type; public bool Max; }
 
 public class SqlError(int number, string message, int cls = 16) : Exception(message)
 {
@@ -256,15 +256,9 @@ static class Functions
 
   public static void Register(SqliteConnection c, Session s)
   {
-    c.CreateFunction<object>("getdate", (object[] a) => Val.Dt(DateTime.Now), false);
-    c.CreateFunction<object>("sysdatetime", (object[] a) => Val.Dt(DateTime.Now), false);
-    c.CreateFunction<object>("getutcdate", (object[] a) => Val.Dt(DateTime.UtcNow), false);
     c.CreateFunction<object>("sysutcdatetime", (object[] a) => Val.Dt(DateTime.UtcNow), false);
-    c.CreateFunction<object>("sysdatetimeoffset", (object[] a) => Val.Dto(DateTimeOffset.Now), false);
-    c.CreateFunction<object>("newid", (object[] a) => Val.Guid(Guid.NewGuid()), false);
     c.CreateFunction<object>("__rv", (object[] a) => Server.NextRowVersion(), false);
     c.CreateFunction<object>("__objid", (object[] a) => (long)Session.ObjId(S(a[0])), true);
-    c.CreateFunction<object>("isnull", (object[] a) => a[0] is null or DBNull ? a[1] : a[0], true);
     c.CreateFunction<object>("len", (object[] a) => S(a[0]) is string x ? (object)(long)x.TrimEnd(' ').Length : null, true);
     c.CreateFunction<object>("charindex", (object[] a) => S(a[0]) is string f && S(a[1]) is string x ? (object)(long)(x.IndexOf(f, Math.Max(0, (a.Length > 2 ? Convert.ToInt32(a[2]) : 1) - 1), StringComparison.OrdinalIgnoreCase) + 1) : null, true);
     c.CreateFunction<object>("__left", (object[] a) => S(a[0]) is string x ? x[..Math.Min(x.Length, Convert.ToInt32(a[1]))] : null, true);
@@ -279,48 +273,32 @@ static class Functions
     c.CreateFunction<object>("datediff", (object[] a) => DateDiff(S(a[0]), a[1], a[2]), true);
     c.CreateFunction<object>("serverproperty", (object[] a) => (S(a[0]) ?? "").ToLowerInvariant() switch
     {
-      "engineedition" => 3L, "edition" => "Developer Edition (64-bit)", "productversion" => "16.0.1000.6", "productlevel" => "RTM",
-      "servername" or "machinename" => Environment.MachineName, "islocaldb" or "isclustered" or "isintegratedsecurityonly" => 0L,
-      "collation" => "SQL_Latin1_General_CP1_CI_AS", "instancedefaultdatapath" or "instancedefaultbackuppath" => s?.Server.Data, _ => null,
+      "engineedition" => 3L, "instancedefaultbackuppath" => s?.Server.Data, _ => null,
     }, true);
     if (s == null) return;
     c.CreateFunction<object>("original_login", (object[] a) => s.Login, false);
-    c.CreateFunction<object>("suser_sname", (object[] a) => s.Login, false);
-    c.CreateFunction<object>("user_name", (object[] a) => s.DbUser(s.Login), false);
     c.CreateFunction<object>("db_name", (object[] a) => a.Length == 0 || a[0] is null or DBNull ? s.Db : s.Q1("SELECT name FROM " + s.M + "__databases WHERE dbid = @a", a[0]), false);
   }
 
   static object DateAdd(string part, object n, object d)
   {
+    Second(part, "dateadd");
     var v = Val.Date(d, out var off); if (v == null || n is null or DBNull) return null;
-    var k = Convert.ToDouble(n, Inv);
-    DateTime Add(DateTime x) => Part(part) switch
-    {
-      "y" => x.AddYears((int)k), "q" => x.AddMonths(3 * (int)k), "m" => x.AddMonths((int)k), "d" => x.AddDays((long)k), "w" => x.AddDays(7 * (long)k),
-      "h" => x.AddHours((long)k), "n" => x.AddMinutes((long)k), "s" => x.AddSeconds((long)k), "ms" => x.AddMilliseconds((long)k),
-      "mcs" => x.AddTicks((long)k * 10), "ns" => x.AddTicks((long)k / 100), _ => throw new SqlError(155, $"'{part}' is not a recognized dateadd option."),
-    };
-    return off ? Val.Dto(new DateTimeOffset(Add(((DateTimeOffset)v).DateTime), ((DateTimeOffset)v).Offset)) : Val.Dt(Add((DateTime)v));
+    var k = (long)Convert.ToDouble(n, Inv);
+    return off ? Val.Dto(((DateTimeOffset)v).AddSeconds(k)) : Val.Dt(((DateTime)v).AddSeconds(k));
   }
 
   static object DateDiff(string part, object a, object b)
   {
+    Second(part, "datediff");
     var x = Val.Date(a, out var ox); var y = Val.Date(b, out var oy); if (x == null || y == null) return null;
     DateTime X = ox ? ((DateTimeOffset)x).UtcDateTime : (DateTime)x, Y = oy ? ((DateTimeOffset)y).UtcDateTime : (DateTime)y;
-    long Units(long unit) => Y.Ticks / unit - X.Ticks / unit;
-    return Part(part) switch
-    {
-      "y" => (long)(Y.Year - X.Year), "q" => (long)((Y.Year * 12 + Y.Month - 1) / 3 - (X.Year * 12 + X.Month - 1) / 3), "m" => (long)(Y.Year * 12 + Y.Month - X.Year * 12 - X.Month),
-      "d" => Units(TimeSpan.TicksPerDay), "w" => Units(TimeSpan.TicksPerDay * 7), "h" => Units(TimeSpan.TicksPerHour), "n" => Units(TimeSpan.TicksPerMinute),
-      "s" => Units(TimeSpan.TicksPerSecond), "ms" => Units(TimeSpan.TicksPerMillisecond), "mcs" => Units(10), "ns" => Units(1) * 100,
-      _ => throw new SqlError(155, $"'{part}' is not a recognized datediff option."),
-    };
+    return Y.Ticks / TimeSpan.TicksPerSecond - X.Ticks / TimeSpan.TicksPerSecond;
   }
 
-  static string Part(string p) => (p ?? "").ToLowerInvariant() switch
+  /// <summary>Seconds are the one date part the project's statements (the session cache's) use.</summary>
+  static void Second(string part, string function)
   {
-    "year" or "yy" or "yyyy" => "y", "quarter" or "qq" or "q" => "q", "month" or "mm" or "m" => "m", "day" or "dd" or "d" => "d",
-    "week" or "wk" or "ww" => "w", "hour" or "hh" => "h", "minute" or "mi" or "n" => "n", "second" or "ss" or "s" => "s",
-    "millisecond" or "ms" => "ms", "microsecond" or "mcs" => "mcs", "nanosecond" or "ns" => "ns", var o => o,
-  };
+    if ((part ?? "").ToLowerInvariant() is not ("second" or "ss" or "s")) throw new SqlError(155, $"'{part}' is not a recognized {function} option.");
+  }
 }

@@ -6,9 +6,8 @@ public partial class Session
 {
   class Rw { public string Sql; public HashSet<string> Params = new(StringComparer.OrdinalIgnoreCase); public bool Lock; public List<string> Hints; }
 
-  static readonly HashSet<string> LockHints = new(StringComparer.OrdinalIgnoreCase) { "TABLOCKX", "TABLOCK", "XLOCK", "UPDLOCK", "HOLDLOCK", "SERIALIZABLE" };
-  static readonly HashSet<string> AllHints = new(LockHints, StringComparer.OrdinalIgnoreCase) { "NOLOCK", "ROWLOCK", "PAGLOCK", "READPAST", "READCOMMITTED", "READUNCOMMITTED", "REPEATABLEREAD", "NOWAIT", "INDEX", "FORCESEEK", "READCOMMITTEDLOCK" };
-  static readonly HashSet<string> StrFuncs = new(StringComparer.OrdinalIgnoreCase) { "QUOTENAME", "REPLACE", "CONCAT", "__left", "__right", "substr", "UPPER", "LOWER", "LTRIM", "RTRIM", "TRIM", "DB_NAME", "SUSER_SNAME", "ORIGINAL_LOGIN", "USER_NAME", "SPACE", "REVERSE", "CHAR", "NCHAR", "FORMAT" };
+  static readonly HashSet<string> LockHints = new(StringComparer.OrdinalIgnoreCase) { "TABLOCKX", "HOLDLOCK" };
+  static readonly HashSet<string> StrFuncs = new(StringComparer.OrdinalIgnoreCase) { "QUOTENAME", "REPLACE", "CONCAT", "__left", "__right", "substr", "UPPER", "LOWER", "LTRIM", "RTRIM", "TRIM", "DB_NAME", "ORIGINAL_LOGIN", "SPACE", "REVERSE", "CHAR", "NCHAR", "FORMAT" };
   static readonly HashSet<string> CharTypes = new(StringComparer.OrdinalIgnoreCase) { "nvarchar", "varchar", "nchar", "char", "sysname", "ntext", "text" };
   static readonly string[] Legacy = ["sysdatabases", "syslogins", "sysobjects", "sysusers"];
   int permTables;
@@ -26,12 +25,11 @@ public partial class Session
         t[i] = x.U switch
         {
           "@@ROWCOUNT" => new Tok(K.Var, "@_rc"), "@@TRANCOUNT" => new Tok(K.Num, tranCount.ToString()), "@@SERVERNAME" => new Tok(K.Str, Environment.MachineName),
-          "@@VERSION" => new Tok(K.Str, "Microsoft SQL Server 2022 (stand-in over SQLite)"), "@@SPID" => new Tok(K.Num, "51"), "@@ERROR" => new Tok(K.Num, "0"),
-          "@@IDENTITY" => new Tok(K.Raw, "last_insert_rowid()"), "@@LANGUAGE" => new Tok(K.Str, "us_english"), _ => throw new SqlError(102, "Unsupported global variable " + x.T),
+          _ => throw new SqlError(102, "Unsupported global variable " + x.T),
         };
       }
       else if (x.K != K.Id) continue;
-      else if (x.Is("CONVERT", "TRY_CONVERT") && call)
+      else if (x.Is("CONVERT") && call)
       {
         int c = Close(t, i + 1); var a = Split(t.GetRange(i + 2, c - i - 2), 0, ",");
         if (a.Count < 2) throw Unsupported(src);
@@ -39,18 +37,10 @@ public partial class Session
         t.InsertRange(i, [new Tok(K.Id, "CAST"), new Tok(K.Sym, "("), .. a[1], new Tok(K.Id, "AS"), .. a[0], new Tok(K.Sym, ")")]);
         i--;
       }
-      else if (x.Is("DATEADD", "DATEDIFF", "DATEDIFF_BIG", "DATEPART", "DATENAME") && call && i + 2 < t.Count && t[i + 2].K == K.Id)
-      {
-        t[i + 2] = new Tok(K.Str, t[i + 2].T);
-        if (x.Is("DATEDIFF_BIG")) t[i] = new Tok(K.Id, "DATEDIFF");
-      }
+      else if (x.Is("DATEADD", "DATEDIFF") && call && i + 2 < t.Count && t[i + 2].K == K.Id) t[i + 2] = new Tok(K.Str, t[i + 2].T);
       else if (call && x.Is("ISNULL")) t[i] = new Tok(K.Id, "ifnull");
-      else if (call && x.Is("SUBSTRING")) t[i] = new Tok(K.Id, "substr");
       else if (call && x.Is("LEFT", "RIGHT")) t[i] = new Tok(K.Id, "__" + x.T.ToLowerInvariant());
-      else if (call && x.Is("SCOPE_IDENTITY")) t[i] = new Tok(K.Id, "last_insert_rowid");
-      else if (!call && x.Is("SYSTEM_USER", "SESSION_USER")) t[i] = new Tok(K.Raw, "suser_sname()");
-      else if (!call && x.Is("CURRENT_USER")) t[i] = new Tok(K.Raw, "user_name()");
-      else if (call && x.Is("IS_SRVROLEMEMBER", "IS_MEMBER", "IS_ROLEMEMBER", "OBJECT_ID", "DB_ID", "SUSER_ID"))
+      else if (call && x.Is("IS_SRVROLEMEMBER", "IS_MEMBER", "IS_ROLEMEMBER", "OBJECT_ID", "DB_ID"))
       {
         int c = Close(t, i + 1);
         var a = c == i + 2 ? [] : Split(t.GetRange(i + 2, c - i - 2), 0, ",").Select(e => Literal(e, sc, src)).ToList();
@@ -87,10 +77,10 @@ public partial class Session
       if (mapped != null) { t.RemoveRange(i, j - i); t.Insert(i, new Tok(K.QId, mapped)); }
       int h = i + 1;
       if (h + 1 < t.Count && t[h].Is("WITH") && t[h + 1].Sym("(")) h++;
-      if (h + 1 < t.Count && t[h].Sym("(") && t[h + 1].K == K.Id && AllHints.Contains(t[h + 1].T) && (mapped != null || t[i].Name))
+      if (h + 1 < t.Count && t[h].Sym("(") && t[h + 1].K == K.Id && LockHints.Contains(t[h + 1].T) && (mapped != null || t[i].Name))
       {
         int c = Close(t, h);
-        if (t.GetRange(h, c - h).Any(y => y.K == K.Id && LockHints.Contains(y.T))) rw.Lock = true;
+        rw.Lock = true;
         t.RemoveRange(i + 1, c - i);
       }
     }
@@ -194,7 +184,6 @@ public partial class Session
       if (it.Count > 0 && it[0].K == K.Var && (it.Count == 1 || it[1].Is("AS") || it.Count == 2)) h = sc.Vars.TryGetValue(it[0].T, out var v) ? v.Type : null;
       for (int i = 0; i + 2 < it.Count; i++)
         if (it[i].Is("AS") && it[i + 1].K == K.Id && Val.TypeOf(it[i + 1].T) != null && (it[i + 2].Sym(")") || it[i + 2].Sym("("))) h = it[i + 1].T;
-      if (it.Count > 0 && it[0].Is("COUNT_BIG")) h = "bigint";
       r.Add(h);
     }
     return r;

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server: logins, server roles, users, database roles, permissions, the catalog
-// views computed from them, and the DDL (databases, tables, indexes, views, procedures, security).
+// views computed from them, and the DDL (databases, tables, indexes, procedures, security).
 namespace SqlServerStandIn;
 
 public partial class Session
@@ -149,7 +149,7 @@ public partial class Session
       }
       case "OBJECT_ID": return A(0) != null && FindObject(A(0)) is { } o ? ObjId(o.schema + "." + o.name) : null;
       case "DB_ID": return a.Count == 0 ? Q1("SELECT dbid FROM " + M + "__databases WHERE name = @a", Db) : Q1("SELECT dbid FROM " + M + "__databases WHERE name = @a", A(0));
-      default: return Q1("SELECT id FROM " + M + "__logins WHERE name = @a", a.Count > 0 ? A(0) : Login);
+      default: throw new SqlError(195, $"'{f}' is not a recognized built-in function name.");
     }
   }
 
@@ -197,7 +197,6 @@ public partial class Session
     switch (key.ToLowerInvariant())
     {
       case "sys.sysdatabases": Fill(key, ["name " + N, "dbid smallint", "sid varbinary", "mode smallint", "status int", "crdate datetime", "filename " + N], dbs.Value.Select(d => new object[] { d[0], d[1], null, 0L, 0L, d[2], Server.PathOf((string)d[0]) })); break;
-      case "sys.databases": Fill(key, ["name " + N, "database_id int", "create_date datetime", "compatibility_level tinyint", "state tinyint", "state_desc " + N, "owner_sid varbinary"], dbs.Value.Select(d => new object[] { d[0], d[1], d[2], 160L, 0L, "ONLINE", null })); break;
       case "sys.server_principals": Fill(key, ["name " + N, "principal_id int", "type " + N, "type_desc " + N, "is_disabled bit", "is_fixed_role bit", "default_database_name " + N, "create_date datetime"], Principals()); break;
       case "sys.syslogins":
         Fill(key, ["name " + N, "loginname " + N, "dbname " + N, "isntname int", "sysadmin int", "securityadmin int", "serveradmin int", "dbcreator int", "hasaccess int", "denylogin int", "createdate datetime"],

@@ -11,7 +11,7 @@ public partial class Session
   public TdsOut Out;
   public string Login, Db, LoginDb;
   SqliteConnection conn;
-  bool noCount, xactAbort, inRpc, holdsLock, sqliteTx;
+  bool noCount, inRpc, holdsLock, sqliteTx;
   int tranCount; byte[] txId = new byte[8];
   readonly List<string> savepoints = []; readonly HashSet<string> wroteAfter = [];
   long rowCount;
@@ -48,7 +48,7 @@ public partial class Session
   {
     if (sqliteTx) { sqliteTx = false; X("ROLLBACK"); }
     tranCount = 0; Release(); savepoints.Clear(); wroteAfter.Clear();
-    noCount = xactAbort = false;
+    noCount = false;
     if (!Db.Equals(LoginDb, StringComparison.OrdinalIgnoreCase)) Open(LoginDb);
   }
 
@@ -130,7 +130,6 @@ public partial class Session
   {
     var (n, m) = e is SqlError se ? (se.Number, se.Message) : e is SqliteException q ? Map(q) : e is FormatException or InvalidCastException or OverflowException ? (245, "Conversion failed: " + e.Message) : (102, "The stand-in could not run this statement: " + e.Message);
     Out.Error(n, e is SqlError s2 ? s2.Class : 16, m);
-    if (xactAbort && tranCount > 0) Rollback();
   }
 
   static (int, string) Map(SqliteException q)
@@ -200,7 +199,7 @@ public partial class Session
   static readonly HashSet<string> StartKw = new(StringComparer.OrdinalIgnoreCase)
   {
     "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "CREATE", "ALTER", "DROP", "GRANT", "DENY", "REVOKE", "DECLARE", "SET", "IF", "ELSE",
-    "BEGIN", "END", "EXEC", "EXECUTE", "PRINT", "USE", "RETURN", "COMMIT", "ROLLBACK", "SAVE", "TRUNCATE", "WHILE", "RAISERROR", "THROW",
+    "BEGIN", "END", "EXEC", "EXECUTE", "PRINT", "USE", "RETURN", "COMMIT", "ROLLBACK", "SAVE", "WHILE", "RAISERROR", "THROW",
   };
 
   void ExecList(List<Tok> t, Scope sc)
@@ -273,11 +272,9 @@ public partial class Session
       if (cond) return j;
       var prev = t[j - 1];
       if (prev.Sym(",") || prev.Is("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "ON", "GRANT", "DENY", "REVOKE", "AS", "FOR")) continue;
-      if (x.Is("SELECT") && (first.Is("INSERT") && !values && !select || first.Is("WITH") && !select)) { select = true; continue; }
+      if (x.Is("SELECT") && first.Is("INSERT") && !values && !select) { select = true; continue; }
       if (x.Is("SET") && (first.Is("UPDATE") && !set || first.Is("ALTER", "MERGE"))) { set = true; continue; }
-      if (x.Is("INSERT", "UPDATE", "DELETE") && first.Is("MERGE", "WITH")) continue;
-      if (x.Is("EXEC", "EXECUTE") && first.Is("INSERT") && !values && !select) continue;
-      if (x.Is("DROP") && first.Is("ALTER")) continue;
+      if (x.Is("INSERT", "UPDATE", "DELETE") && first.Is("MERGE")) continue;
       return j;
     }
     return t.Count;
@@ -309,7 +306,7 @@ public partial class Session
     var k = st[0];
     switch (k.K == K.Id ? k.U : "")
     {
-      case "SELECT": case "INSERT": case "UPDATE": case "DELETE": case "MERGE": case "WITH": case "TRUNCATE": Dml(st, sc); break;
+      case "SELECT": case "INSERT": case "UPDATE": case "DELETE": case "MERGE": Dml(st, sc); break;
       case "DECLARE": Declare(st, sc); break;
       case "SET": Set(st, sc); break;
       case "PRINT": Out.Info(Convert.ToString(Val.To(T.NVarChar, Eval(st.GetRange(1, st.Count - 1), sc)))); break;
@@ -319,7 +316,7 @@ public partial class Session
       case "COMMIT": Commit(); break;
       case "ROLLBACK": if (st.Count > 2 && st[1].Is("TRAN", "TRANSACTION")) Rollback(st[2].T); else Rollback(); break;
       case "SAVE": Save(st.Count > 2 ? st[2].T : throw Unsupported(st)); break;
-      case "CREATE": case "ALTER": case "DROP": Ddl(st, sc); break;
+      case "CREATE": case "ALTER": Ddl(st, sc); break;
       case "GRANT": case "DENY": case "REVOKE": Grant(st); break;
       default: throw Unsupported(st);
     }
@@ -361,12 +358,6 @@ public partial class Session
     };
   }
 
-  static readonly HashSet<string> Options = new(StringComparer.OrdinalIgnoreCase)
-  {
-    "ANSI_NULLS", "ANSI_PADDING", "ANSI_WARNINGS", "ANSI_NULL_DFLT_ON", "ARITHABORT", "CONCAT_NULL_YIELDS_NULL", "QUOTED_IDENTIFIER", "NUMERIC_ROUNDABORT",
-    "DATEFORMAT", "DATEFIRST", "LANGUAGE", "LOCK_TIMEOUT", "DEADLOCK_PRIORITY", "TRANSACTION", "TEXTSIZE", "IDENTITY_INSERT", "CURSOR_CLOSE_ON_COMMIT", "STATISTICS", "ROWCOUNT",
-  };
-
   void Set(List<Tok> st, Scope sc)
   {
     if (st.Count >= 3 && st[1].K == K.Var)
@@ -379,9 +370,7 @@ public partial class Session
     var name = st.Count > 1 ? st[1].U : "";
     bool on = st.Count > 2 && st[^1].Is("ON");
     if (name == "NOCOUNT") noCount = on;
-    else if (name == "XACT_ABORT") xactAbort = on;
-    else if (name == "IMPLICIT_TRANSACTIONS" && !on) { }
-    else if (!Options.Contains(name)) throw Unsupported(st);
+    else if (name != "IMPLICIT_TRANSACTIONS" || on) throw Unsupported(st);
   }
 
   // ---------- expressions and statements on SQLite ----------
@@ -402,7 +391,6 @@ public partial class Session
   void Dml(List<Tok> st, Scope sc)
   {
     if (st[0].Is("MERGE")) { Merge(st, sc); return; }
-    if (st[0].Is("TRUNCATE")) { st = [new Tok(K.Id, "DELETE"), new Tok(K.Id, "FROM"), .. st.Skip(2)]; }
     if (st[0].Is("SELECT") && st.Count > 2 && st[1].K == K.Var && st[2].Sym("="))
     {
       int from = st.FindIndex(x => x.Is("FROM")); if (from < 0) from = st.Count;
@@ -427,7 +415,7 @@ public partial class Session
     }
     var result = Run(st, sc, out var cols, out var affected);
     if (cols != null) Out.ResultSet(cols, result);
-    StmtDone(cols != null && st[0].Is("SELECT", "WITH") ? result.Count : affected, st[0].Is("SELECT") ? 0xC1 : 0xC3);
+    StmtDone(cols != null && st[0].Is("SELECT") ? result.Count : affected, st[0].Is("SELECT") ? 0xC1 : 0xC3);
   }
 
   /// <summary>EF's batched insert: MERGE t USING (VALUES (...), ...) AS i (cols) ON 1=0 WHEN NOT MATCHED THEN
@@ -602,8 +590,6 @@ public partial class Session
         CopyOut(args, sc, names, 2, caller);
         return;
       }
-      case "sp_addrolemember": Role(A(0), A(1), true); return;
-      case "sp_addsrvrolemember": ServerRole(A(1), A(0), true); return;
     }
     var row = Q("SELECT params, body FROM main.__procs WHERE name = @a", schema + "." + p).FirstOrDefault();
     if (row == null) throw new SqlError(2812, $"Could not find stored procedure '{proc}'.");

@@ -327,7 +327,7 @@ public class TdsOut
   public virtual void ResultSet(Column[] cols, List<object[]> rows)
   {
     U8(0x81); U16(cols.Length);
-    foreach (var c in cols) { I32(0); U16(c.Identity ? 0x11 : 0x09); TypeInfo(c); BStr(c.Name ?? ""); }
+    foreach (var c in cols) { I32(0); U16(0x09); TypeInfo(c); BStr(c.Name ?? ""); }
     foreach (var r in rows) { U8(0xD1); for (int i = 0; i < cols.Length; i++) Value(cols[i], r[i]); }
   }
 

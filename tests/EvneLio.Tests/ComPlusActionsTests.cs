@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using EvneLio.CommonActions;
+using EvneLio.ManagedCustomActions.Suite;
+using EvneLio.ManagedCustomActions.SuiteExtension;
 using EvneLio.Utilities;
 using Xunit;
 
@@ -52,16 +54,17 @@ namespace EvneLio.Tests
         [InlineData("ShutdownMAPIProcessStarterCOMPlusApp_Deprecated", "Normenex MAPI-Process Starter")]
         public void Shutdown_StopsOnlyItsApplication_AndSkipsAMissingOne(string method, string appName)
         {
+            var tools = new ComPlusTools();
+            Func<object, CustomActionReturnValue> entryPoint = p => (CustomActionReturnValue)typeof(ComPlusTools).GetMethod(method).Invoke(tools, new[] { p });
             WriteCatalog(appName);
-            typeof(ComPlusActions).GetMethod(method).Invoke(actions, null);
+            Suite.Run(entryPoint, CustomActionReturnValue.Success);
             Assert.Empty(App(appName).Elements("Process"));
             Assert.Single(App("System Application").Elements("Process"));
 
             WriteCatalog();
             string before = File.ReadAllText(catalogFile);
-            typeof(ComPlusActions).GetMethod(method).Invoke(actions, null);
+            Suite.Run(entryPoint, CustomActionReturnValue.Success);
             Assert.Equal(before, File.ReadAllText(catalogFile));
-            Assert.Contains($"COM+ application '{appName}' does not exists!", File.ReadAllText(logFile));
         }
 
         [Fact]

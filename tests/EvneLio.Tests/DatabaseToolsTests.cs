@@ -14,7 +14,7 @@ namespace EvneLio.Tests
 {
     /// <summary>
     /// Starts the SQL Server stand-in from the repository's build output (stubs/SqlServer, built by
-    /// the solution before these tests run) on a free port, and installs the ShareScan stand-in schema
+    /// the solution before these tests run) on a free port, and installs the product schema stand-in
     /// into the catalog "ShareScan" with the entry points CreateCatalog and InstallDB.
     /// </summary>
     public class SqlServerFixture : IDisposable

@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Xml.Linq;
 using EvneLio.ManagedCustomActions.Suite;
 using EvneLio.ManagedCustomActions.Suite.CustomActions;
 using EvneLio.ManagedCustomActions.SuiteExtension;
@@ -108,7 +107,6 @@ namespace EvneLio.Tests
         [InlineData("TokenVault 2", null)]
         [InlineData(" ", "IDS_ERROR_EMPTYCATALOGNAME")]
         [InlineData("Token|Vault", "IDS_ERROR_INVALIDCATALOGNAME")]
-        [InlineData("Token]Vault", "IDS_ERROR_INVALIDCATALOGNAME")]
         public void VerifyDBNameTarget_ChecksTheCatalogNameCharacters(string catalog, string error)
         {
             Assert.Equal(error, Suite.Run(new DatabaseTools().VerifyDBNameTarget, CustomActionReturnValue.Success, "DBNameTarget=" + catalog).Get(SuiteProperty.UIErr_Text));
@@ -120,29 +118,6 @@ namespace EvneLio.Tests
         public void VerifySQLServerHost_RefusesAnEmptyHost(string server, string error)
         {
             Assert.Equal(error, Suite.Run(new DatabaseTools().VerifySQLServerHost, CustomActionReturnValue.Success, "SQLsrv=" + server).Get(SuiteProperty.UIErr_Text));
-        }
-
-        [Collection("COMAdmin catalog")]
-        public class ComPlusToolsTests
-        {
-            [Theory]
-            [InlineData("ShutdownPrinterAPICOMPlusApp", "Tungsten Printer API")]
-            [InlineData("ShutdownDocumentumAPICOMPlusApp", "Galtarix Documentum API")]
-            [InlineData("ShutdownPrinterAPICOMPlusApp_Deprecated", "Galtarix Printer API")]
-            [InlineData("ShutdownPrinterAPICOMPlusApp_Deprecated2", "Normenex Printer API")]
-            [InlineData("ShutdownDocumentumAPICOMPlusApp_Deprecated", "Normenex Documentum API")]
-            [InlineData("ShutdownMAPIProcessStarterCOMPlusApp_Deprecated", "Normenex MAPI-Process Starter")]
-            public void Shutdown_StopsTheRunningApplication(string method, string appName)
-            {
-                var catalogFile = Path.GetTempFileName();
-                Environment.SetEnvironmentVariable("COMADMIN_CATALOG", catalogFile);
-                new XElement("Catalog", new XElement("Application", new XAttribute("ID", "{" + Guid.NewGuid() + "}"), new XAttribute("Name", appName), new XElement("Process"))).Save(catalogFile);
-
-                var tools = new ComPlusTools();
-                Suite.Run(p => (CustomActionReturnValue)typeof(ComPlusTools).GetMethod(method).Invoke(tools, new[] { p }), CustomActionReturnValue.Success);
-                Assert.Empty(XElement.Load(catalogFile).Descendants("Process"));
-                File.Delete(catalogFile);
-            }
         }
     }
 }

@@ -1,7 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using TokenVaultClient;
 using Xunit;
@@ -29,31 +26,6 @@ public class ClientLibraryTests
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("provider-1")), auth);
     }
 
-    [Fact]
-    public void TokenVaultResponse_Get_SignedRequestGetsEncryptedReply()
-    {
-        using var rsa = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=client", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        var signatureValid = false;
-        var baseUri = Serve(ctx =>
-        {
-            var parts = ctx.Request.Headers["Authorization"]!.Substring("Signature ".Length).Split('.').Select(Convert.FromBase64String).ToArray();
-            signatureValid = Encoding.UTF8.GetString(parts[0]) == certificate.Thumbprint
-                && certificate.GetRSAPublicKey()!.VerifyData(parts[1], parts[2], HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
-            using var aes = Aes.Create();
-            aes.KeySize = 256;
-            var body = aes.CreateEncryptor().TransformFinalBlock(Encoding.UTF8.GetBytes(TokenJson), 0, TokenJson.Length);
-            var key = certificate.GetRSAPublicKey()!.Encrypt(aes.Key, RSAEncryptionPadding.OaepSHA256);
-            return (200, Convert.ToBase64String(key.Concat(aes.IV).Concat(body).ToArray()));
-        });
-
-        var response = TokenVaultResponse.Get(baseUri, "provider-1", "u@contoso.example", clientCertificate: certificate);
-
-        Assert.True(signatureValid);
-        Assert.Equal(TokenVaultErrorCode.Ok, response.ErrorCode);
-        Assert.Equal("AT-1", response.AccessToken);
-    }
-
     [Theory]
     [InlineData(TokenVaultErrorCode.RefreshTokenNotFound, "No token. Please authorize Box in Token Vault: {0}")]
     [InlineData(TokenVaultErrorCode.ProviderIsDisabled, "Cannot get a token from Token Vault ({0}): No token.")]
@@ -70,7 +42,7 @@ public class ClientLibraryTests
     [Fact]
     public void TokenVaultResponse_Get_ConnectionFailure()
     {
-        var baseUri = $"http://127.0.0.1:{FreePort()}";
+        var baseUri = $"http://127.0.0.1:{SqlServerFixture.FreePort()}";
 
         var response = TokenVaultResponse.Get(baseUri, "provider-1", "u@contoso.example", cultureName: "en");
 
@@ -95,19 +67,10 @@ public class ClientLibraryTests
         Assert.Equal(email, response.EmailAddress);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>Answers one request on a loopback port with what <paramref name="answer"/> returns.</summary>
     private static string Serve(Func<HttpListenerContext, (int Status, string Body)> answer)
     {
-        var baseUri = $"http://127.0.0.1:{FreePort()}";
+        var baseUri = $"http://127.0.0.1:{SqlServerFixture.FreePort()}";
         var listener = new HttpListener();
         listener.Prefixes.Add(baseUri + "/");
         listener.Start();

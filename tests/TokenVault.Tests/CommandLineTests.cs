@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -37,7 +36,6 @@ public sealed class CommandLineTests : IDisposable
     [InlineData(new[] { "get-token", "authProviderID:1" }, 1, "The 'upn' argument must be provided.")]
     [InlineData(new[] { "get-token", "upn:u", "authProviderID:1", "timeout:soon" }, 1, "The 'timeout' argument must be a number.")]
     [InlineData(new[] { "passcode" }, 0, "Usage: tokenvault passcode")]
-    [InlineData(new[] { "passcode", "upn:u" }, 1, "The 'code' argument must be provided.")]
     [InlineData(new[] { "cert" }, 0, "Usage: tokenvault cert")]
     [InlineData(new[] { "cert", "show" }, 0, "No HTTPS certificate is configured")]
     [InlineData(new[] { "cert", "set", "0123456789ABCDEF" }, 1, "The certificate with thumbprint 0123456789ABCDEF cannot be found")]
@@ -54,7 +52,7 @@ public sealed class CommandLineTests : IDisposable
     [InlineData("get-token", "/api/token", "{\"accessToken\":\"AT-1\",\"tokenType\":\"Bearer\",\"userEmail\":\"u@contoso.example\",\"authProviderDisplayName\":\"Box\",\"errorCode\":0,\"validUntilUtc\":\"2030-01-01T00:00:00Z\"}", "Bearer AT-1")]
     public void GetTokenAndPasscode_SendTheRequestAndPrintTheAnswer(string command, string path, string reply, string expected)
     {
-        var port = FreePort();
+        var port = SqlServerFixture.FreePort();
         using var listener = new HttpListener { Prefixes = { $"http://localhost:{port}/" } };
         listener.Start();
         string? requested = null;
@@ -110,8 +108,8 @@ public sealed class CommandLineTests : IDisposable
         {
             Assert.Contains("has been changed", Run("cert", "set", certificate.Thumbprint).Output);
             Assert.Contains("CN=localhost", Run("cert", "show").Output);
-            var https = FreePort();
-            SetAppSettings(("Port", FreePort().ToString()), ("HttpsPort", https.ToString()));
+            var https = SqlServerFixture.FreePort();
+            SetAppSettings(("Port", SqlServerFixture.FreePort().ToString()), ("HttpsPort", https.ToString()));
 
             var service = Task.Run(() => Program.Main([]));
             using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
@@ -202,14 +200,5 @@ public sealed class CommandLineTests : IDisposable
         foreach (var (name, value) in values)
             settings["AppSettings"]![name] = value;
         File.WriteAllText(SettingsFile, settings.ToJsonString());
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

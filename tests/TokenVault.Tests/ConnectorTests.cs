@@ -35,7 +35,6 @@ public class ConnectorTests
 
         Assert.Equal($"https://{host}/neWeb2/OAuth.aspx?client_id=cid&scope=full&response_type=code&redirect_uri={Redirect}&ie7warn=N",
             Assert.Single(connector.GetTokenRequests(Redirect)).RequestUri);
-        Assert.Equal($"https://{host}/neWeb2/logout.aspx", connector.GetLogOutUrl());
     }
 
     [Theory]

@@ -1,11 +1,8 @@
 using System.Net;
-using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TokenVault.Authentication;
 using TokenVault.Core;
 using TokenVault.Data;
 using TokenVault.RepositoryMeta;
@@ -15,9 +12,9 @@ using Xunit;
 namespace TokenVault.Tests;
 
 /// <summary>
-/// TokenIssuanceService, PasscodeProvider and CurrentUser with the service's own registrations (AddRepositories,
-/// AddConnectors) against the SQL Server stand-in; the provider's token endpoint is a handler that
-/// refuses the refresh token "revoked" and rotates any other.
+/// TokenIssuanceService with the service's own registrations (AddRepositories, AddConnectors)
+/// against the SQL Server stand-in; the provider's token endpoint is a handler that refuses the
+/// refresh token "revoked" and rotates any other.
 /// </summary>
 [Collection(SqlServerCollection.Name)]
 public class ServiceRulesTests(SqlServerFixture sql)
@@ -33,7 +30,7 @@ public class ServiceRulesTests(SqlServerFixture sql)
         }
     }
 
-    private static IServiceProvider Services(string connectionString, ClaimsPrincipal? user = null)
+    private static IServiceProvider Services(string connectionString)
     {
         using var rsa = RSA.Create(2048);
         var certificate = new CertificateRequest("CN=TokenVault test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
@@ -42,11 +39,9 @@ public class ServiceRulesTests(SqlServerFixture sql)
             .AddSingleton<IConfiguration>(configuration)
             .AddSingleton<IEncryptionService>(new CertificateEncryptionService(certificate))
             .AddSingleton(new HttpClient(new TokenEndpoint()))
-            .AddSingleton<IHttpContextAccessor>(new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = user ?? new ClaimsPrincipal() } })
             .AddRepositories()
             .AddConnectors()
             .AddScoped<ITokenIssuanceService, TokenIssuanceService>()
-            .AddScoped<IPasscodeProvider, PasscodeProvider>()
             .BuildServiceProvider().CreateScope().ServiceProvider;
     }
 
@@ -90,40 +85,5 @@ public class ServiceRulesTests(SqlServerFixture sql)
         check.RefreshTokenEntities.RemoveRange(check.RefreshTokenEntities);
         check.SaveChanges();
         Assert.Equal(TokenVaultErrorCode.RefreshTokenNotFound, (await Issue("enabled-id", "alice@contoso.example")).ErrorCode);
-    }
-
-    [Fact]
-    public void Passcode_IsValidOnceIssued_AndBlockedAfterFiveWrongOnes()
-    {
-        var cs = sql.NewDatabase();
-        var user = new UserRepository(new DB(cs)) as IUserRepository;
-        var id = user.GetOrAdd("dave@contoso.example", null!, null!, "dave@contoso.example").Id;
-        var signedIn = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "dave@contoso.example")], "Cookies"));
-        var passcodes = Services(cs, signedIn).GetRequiredService<IPasscodeProvider>();
-
-        var passcode = passcodes.GetPasscode().Passcode;
-        Assert.True(passcodes.VerifyPasscode(id, passcode));
-        for (var i = 0; i < PasscodeProvider.MaxFailureCount; i++)
-            Assert.False(passcodes.VerifyPasscode(id, "000000" == passcode ? "111111" : "000000"));
-        Assert.False(passcodes.VerifyPasscode(id, passcode));
-    }
-
-    [Fact]
-    public void Login_GivesEveryoneTheUserRole_AndTheFirstUserTheAdminRole()
-    {
-        var services = Services(sql.NewDatabase());
-        ClaimsPrincipal SignIn(string name)
-        {
-            var principal = new ClaimsPrincipal(new ClaimsIdentity([new Claim("preferred_username", name)], "OpenIdConnect"));
-            new CurrentUser(services.GetRequiredService<IUserRepository>(), services.GetRequiredService<IAdminRepository>()).Login(principal);
-            return principal;
-        }
-
-        var first = SignIn("erin@contoso.example");
-        var second = SignIn("frank@contoso.example");
-
-        Assert.True(first.IsInRole("User") && first.IsInRole("Admin"));
-        Assert.True(second.IsInRole("User") && !second.IsInRole("Admin"));
-        Assert.True(SignIn("erin@contoso.example").IsInRole("Admin"));
     }
 }

@@ -29,10 +29,7 @@ public sealed class SqlServerFixture : IDisposable
             root = root.Parent ?? throw new InvalidOperationException("Security.sln not found above " + AppContext.BaseDirectory);
         var dll = Path.Combine(root.FullName, "stubs", "SqlServer", "bin", configuration, "net10.0", "SqlServer.dll");
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        port = FreePort();
         Directory.CreateDirectory(dataFolder);
 
         process = Process.Start(new ProcessStartInfo("dotnet")
@@ -93,6 +90,18 @@ public sealed class SqlServerFixture : IDisposable
                 new SqlCommand(batch, connection).ExecuteNonQuery();
         }
         return builder.ConnectionString;
+    }
+
+    /// <summary>
+    /// A loopback port that nothing listens on now.
+    /// </summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public void Dispose()

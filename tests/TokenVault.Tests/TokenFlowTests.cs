@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -70,11 +69,11 @@ public sealed class TokenFlowTests : IDisposable
             Program.ApplicationLifetime!.StopApplication();
             service.Wait();
         }
-        var https = FreePort();
+        var https = SqlServerFixture.FreePort();
         baseUri = $"https://localhost:{https}";
         var settings = JsonNode.Parse(originalSettings)!;
         settings["AppSettings"]!["DatabaseConnectionString"] = connectionString;
-        settings["AppSettings"]!["Port"] = FreePort();
+        settings["AppSettings"]!["Port"] = SqlServerFixture.FreePort();
         settings["AppSettings"]!["HttpsPort"] = https;
         settings["AppSettings"]!["HttpsCertificateThumbprint"] = serverCertificate.Thumbprint;
         settings["AppSettings"]!["AllowRegisteredClientsOnly"] = allowRegisteredClientsOnly;
@@ -210,7 +209,7 @@ public sealed class TokenFlowTests : IDisposable
     /// Follows redirects, types its account into the stand-in's sign-in forms and posts its
     /// form_post pages, keeping the service's cookies.
     /// </summary>
-    private sealed class Browser(int proxyPort, string account)
+    internal sealed class Browser(int proxyPort, string account)
     {
         private readonly HttpClient client = new(new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{proxyPort}", BypassOnLocal: true), AllowAutoRedirect = false, CookieContainer = new() });
 
@@ -257,14 +256,5 @@ public sealed class TokenFlowTests : IDisposable
         using var store = new X509Store(name, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
         change(store);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -66,18 +65,6 @@ public class WebPagesTests(SqlServerFixture sql)
         return client;
     }
 
-    /// <summary>
-    /// What a browser posts for a page's form: each input's value, each select's selected option.
-    /// </summary>
-    private static Dictionary<string, StringValues> FormEntries(string html)
-    {
-        var entries = Regex.Matches(html, "<input [^>]*name=\"([^\"]*)\" value=\"([^\"]*)\"")
-            .ToDictionary(m => WebUtility.HtmlDecode(m.Groups[1].Value), m => new StringValues(WebUtility.HtmlDecode(m.Groups[2].Value)));
-        foreach (Match select in Regex.Matches(html, "<select [^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
-            entries[select.Groups[1].Value] = Regex.Match(select.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Groups[1].Value;
-        return entries;
-    }
-
     [Fact]
     public async Task SignIn_MakesTheFirstUserAdmin_AndNoLaterOne()
     {
@@ -119,14 +106,14 @@ public class WebPagesTests(SqlServerFixture sql)
         Assert.Contains(">CONTOSO</a>", list);
         Assert.Contains(">FABRIKAM</a>", list);
 
-        var entries = FormEntries(await admin.GetStringAsync($"/Domains/Edit/{contoso.Id}"));
+        var entries = TokenFlowTests.Browser.FormOf(await admin.GetStringAsync($"/Domains/Edit/{contoso.Id}"));
         var fields = new SettingFields().Domain;
-        var form = new FormCollection(entries);
+        var form = new FormCollection(entries.ToDictionary(e => e.Key, e => new StringValues(e.Value)));
         Assert.Equal(("CONTOSO", contoso.Id, Convert.ToBase64String(contoso.Timestamp)), (form.GetField(fields.Name).Value, form.GetField(fields.Name).DbID, Convert.ToBase64String(form.GetField(fields.Name).DbTimestamp!)));
         Assert.Equal(("1", "svc", "s3cret"), (form.GetField(fields.AccessMode).Value, form.GetField(fields.UserName).Value, form.GetField(fields.Password).Value));
 
         entries["Settings.Name"] = "fabrikam";
-        var duplicate = await admin.PostAsync("/Domains/Edit", new FormUrlEncodedContent(entries.ToDictionary(e => e.Key, e => e.Value.ToString())));
+        var duplicate = await admin.PostAsync("/Domains/Edit", new FormUrlEncodedContent(entries));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, duplicate.StatusCode);
         Assert.Contains("Domain name must be unique.", await duplicate.Content.ReadAsStringAsync());
 

@@ -24,6 +24,13 @@ public class CurrentUser : ICurrentUser
     private bool isAdmin;
 
     /// <summary>
+    /// Directory sign-in carries the principal name as the UPN claim, Microsoft sign-in as
+    /// "preferred_username".
+    /// </summary>
+    public static string? GetUserPrincipalName(ClaimsPrincipal principal) =>
+        principal.FindFirstValue(ClaimTypes.Upn) ?? principal.FindFirstValue("preferred_username") ?? principal.FindFirstValue(ClaimTypes.Name);
+
+    /// <summary>
     /// Called for each sign-in event of the request; the database is asked once, and the roles are
     /// added once to each principal.
     /// </summary>
@@ -31,11 +38,8 @@ public class CurrentUser : ICurrentUser
     {
         if (User == null)
         {
-            // Directory sign-in carries "domain" and "samAccountName" claims; Microsoft sign-in
-            // carries the principal name as "preferred_username".
-            var userPrincipalName = principal.FindFirstValue(ClaimTypes.Upn)
-                ?? principal.FindFirstValue("preferred_username")
-                ?? principal.FindFirstValue(ClaimTypes.Name)
+            // Directory sign-in also carries "domain" and "samAccountName" claims.
+            var userPrincipalName = GetUserPrincipalName(principal)
                 ?? throw new InvalidOperationException("The signed-in principal has no user name.");
             var email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? userPrincipalName;
 

@@ -1,4 +1,3 @@
-using System.Security.Claims;
 using OtpNet;
 using TokenVault.Core;
 using TokenVault.RepositoryMeta;
@@ -44,9 +43,7 @@ public class PasscodeProvider : IPasscodeProvider
     public OneTimePasscode GetPasscode()
     {
         var principal = httpContextAccessor.HttpContext?.User;
-        var userName = principal?.Identity?.IsAuthenticated == true
-            ? principal.FindFirstValue(ClaimTypes.Upn) ?? principal.FindFirstValue("preferred_username") ?? principal.FindFirstValue(ClaimTypes.Name)
-            : null;
+        var userName = principal?.Identity?.IsAuthenticated == true ? CurrentUser.GetUserPrincipalName(principal) : null;
         var user = userName == null ? null : userRepository.FindByUserPrincipalName(userName);
         if (user == null)
             return null!;

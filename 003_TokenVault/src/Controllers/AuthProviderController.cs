@@ -41,7 +41,8 @@ public class AuthProviderController : Controller {
 
 	[HttpGet]
 	public IActionResult Edit(int id) {
-		var connector = this.connectorRepository.Get(id);
+		// Get throws for an unknown ID; the page answers 404 instead.
+		var connector = this.connectorRepository.GetAll().FirstOrDefault(c => c.Id == id);
 		if (connector == null)
 			return this.NotFound();
 		return this.View(this.GetModel(connector));
@@ -63,7 +64,7 @@ public class AuthProviderController : Controller {
 
 	[HttpPost]
 	public IActionResult Edit(int id, IFormCollection form) {
-		var connector = this.connectorRepository.Get(id);
+		var connector = this.connectorRepository.GetAll().FirstOrDefault(c => c.Id == id);
 		if (connector == null)
 			return this.NotFound();
 

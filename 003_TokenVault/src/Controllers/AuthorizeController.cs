@@ -1,4 +1,3 @@
-using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -49,17 +48,13 @@ public class AuthorizeController : Controller {
 
 	[HttpGet("authorize/{authProviderID}")]
 	public IActionResult Authorize(string authProviderID, string? user) {
-		var connectorID = this.settingRepository.GetAuthProviderIDs()
-			.Where(p => string.Equals(p.PluginName, authProviderID, StringComparison.OrdinalIgnoreCase))
-			.Select(p => (int?)p.PluginID).FirstOrDefault();
-		var connector = connectorID == null ? null : this.connectorRepository.Get(connectorID.Value);
+		var connector = TokenIssuanceService.FindConnector(this.settingRepository, this.connectorRepository, authProviderID);
 		if (connector == null)
 			return this.NotFound("The authorization provider ID is invalid.");
 		if (!connector.Enabled)
 			return this.StatusCode(StatusCodes.Status403Forbidden, $"The authorization provider \"{connector.DisplayName}\" is disabled.");
 
-		var principal = this.User;
-		var userName = principal.FindFirstValue(ClaimTypes.Upn) ?? principal.FindFirstValue("preferred_username") ?? principal.FindFirstValue(ClaimTypes.Name);
+		var userName = Authentication.CurrentUser.GetUserPrincipalName(this.User);
 		if (user != null && !string.Equals(user, userName, StringComparison.OrdinalIgnoreCase))
 			return this.StatusCode(StatusCodes.Status403Forbidden, $"You are signed in as \"{userName}\", the link is for \"{user}\". Sign in as \"{user}\" and open the link again.");
 		var signedInUser = userName == null ? null : this.userRepository.FindByUserPrincipalName(userName);

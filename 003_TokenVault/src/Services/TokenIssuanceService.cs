@@ -57,10 +57,7 @@ public class TokenIssuanceService : ITokenIssuanceService
         if (string.IsNullOrEmpty(authProviderID))
             return Failed(log, TokenVaultErrorCode.ProviderIdIsNotSpecified, "The authorization provider ID is not specified.");
 
-        var connectorID = settingRepository.GetAuthProviderIDs()
-            .Where(p => string.Equals(p.Item2, authProviderID, StringComparison.OrdinalIgnoreCase))
-            .Select(p => (int?)p.Item1).FirstOrDefault();
-        var connector = connectorID == null ? null : connectorRepository.GetAll().FirstOrDefault(c => c.Id == connectorID);
+        var connector = FindConnector(settingRepository, connectorRepository, authProviderID);
         if (connector == null)
             return Failed(log, TokenVaultErrorCode.InvalidProviderID, "The authorization provider ID is invalid.");
 
@@ -113,6 +110,18 @@ public class TokenIssuanceService : ITokenIssuanceService
             UserEmail = user.EmailAddress,
             AuthProviderDisplayName = connector.DisplayName,
         };
+    }
+
+    /// <summary>
+    /// The Connectors row whose "AuthProviderID" setting is <paramref name="authProviderID"/>
+    /// (ignoring case), or null.
+    /// </summary>
+    internal static Connector? FindConnector(ISettingRepository settingRepository, IConnectorRepository connectorRepository, string authProviderID)
+    {
+        var connectorID = settingRepository.GetAuthProviderIDs()
+            .Where(p => string.Equals(p.PluginName, authProviderID, StringComparison.OrdinalIgnoreCase))
+            .Select(p => (int?)p.PluginID).FirstOrDefault();
+        return connectorID == null ? null : connectorRepository.GetAll().FirstOrDefault(c => c.Id == connectorID);
     }
 
     /// <summary>

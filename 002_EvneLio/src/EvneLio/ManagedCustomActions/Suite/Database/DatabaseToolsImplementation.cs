@@ -80,7 +80,7 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
     }
 
     /// <summary>
-    /// Lists the catalogs that hold a ShareScan schema version, separated by "|" (a character no
+    /// Lists the catalogs that hold a host product schema version, separated by "|" (a character no
     /// catalog name may contain).
     /// </summary>
     public void FillCatalogOtions(ISuiteWrapper suiteWrapper, ILogger logger)
@@ -101,7 +101,7 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
     }
 
     /// <summary>
-    /// The ShareScan version of the catalog, as the TokenVault setup reads it (its database feature).
+    /// The host product version of the catalog, as the TokenVault setup reads it (its database feature).
     /// </summary>
     public void GetShareScanDBVersion_TV(ISuiteWrapper suiteWrapper, ILogger logger)
     {
