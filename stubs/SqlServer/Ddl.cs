@@ -1,4 +1,6 @@
-// Stand-in for Microsoft SQL Server: CREATE/ALTER and GRANT/DENY/REVOKE on the stand-in's SQLite files.
+// Stand-in for Microsoft SQL Server: CREATE/ALTER, BACKUP/RESTORE and GRANT/DENY/REVOKE on the stand-in's SQLite files.
+using Microsoft.Data.Sqlite;
+
 namespace SqlServerStandIn;
 
 public partial class Session
@@ -35,7 +37,7 @@ public partial class Session
         NeedServer("CREATE ANY DATABASE", 262, "CREATE DATABASE permission denied in database 'master'.");
         if (IsDatabase(n)) throw new SqlError(1801, $"Database '{n}' already exists. Choose a different database name.");
         Server.Open(n, null).Dispose();
-        W("INSERT INTO " + M + "__databases VALUES (@a, (SELECT max(dbid) + 1 FROM " + M + "__databases), @b, @c)", n, Login, Val.Dt(DateTime.Now));
+        AddDatabase(n);
         return;
       }
       case "TABLE" when create: NeedDb("CREATE TABLE"); CreateTable(st, i); return;
@@ -84,6 +86,58 @@ public partial class Session
       case "SERVER" when st[i].Is("ROLE"): RoleMember(st, i + 1, true); return;
     }
     throw Unsupported(st);
+  }
+
+  void AddDatabase(string n) => W("INSERT INTO " + M + "__databases VALUES (@a, (SELECT max(dbid) + 1 FROM " + M + "__databases), @b, @c)", n, Login, Val.Dt(DateTime.Now));
+
+  /// <summary>BACKUP DATABASE d TO DISK = f [WITH COPY_ONLY, INIT]: a consistent copy of d's SQLite file (SQLite's
+  /// backup API) that names the database it holds. RESTORE DATABASE d FROM DISK = f [WITH REPLACE, RECOVERY,
+  /// MOVE logical TO file]: d made from such a copy; an existing d only with REPLACE. A relative f is in the data
+  /// folder. The stand-in keeps every database's file in its data folder, so a MOVE only has to name a file of the backup.</summary>
+  void BackupRestore(List<Tok> st, Scope sc)
+  {
+    bool backup = st[0].Is("BACKUP");
+    if (st.Count < 7 || !st[1].Is("DATABASE") || !st[3].Is(backup ? "TO" : "FROM") || !st[4].Is("DISK") || !st[5].Sym("=")) throw Unsupported(st);
+    if (tranCount > 0) throw new SqlError(3021, "Cannot perform a backup or restore operation within a transaction.");
+    var db = st[2].K == K.Var ? Literal([st[2]], sc, st) as string : st[2].Name ? st[2].T : throw Unsupported(st);
+    int w = End(st, 6, ["WITH"]);
+    var file = Path.Combine(Server.Data, Convert.ToString(Eval(st.GetRange(6, w - 6), sc)).Replace('\\', Path.DirectorySeparatorChar));
+    bool init = false, replace = false; var moves = new List<string>();
+    foreach (var o in w < st.Count ? Split(st, w + 1, ",") : [])
+    {
+      int to = End(o, 1, ["TO"]);
+      if (o.Count == 1 && o[0].Is(backup ? ["COPY_ONLY", "INIT"] : ["REPLACE", "RECOVERY"])) { init |= o[0].Is("INIT"); replace |= o[0].Is("REPLACE"); }
+      else if (!backup && o[0].Is("MOVE") && to > 1 && to + 1 < o.Count) { moves.Add(Convert.ToString(Eval(o.GetRange(1, to - 1), sc))); Eval(o.GetRange(to + 1, o.Count - to - 1), sc); }
+      else throw Unsupported(st);
+    }
+    SqliteConnection OpenFile() { var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString()); c.Open(); return c; }
+    var name = Q1("SELECT name FROM " + M + "__databases WHERE name = @a", db) as string;
+    if (backup)
+    {
+      if (name == null) throw new SqlError(911, $"Database '{db}' does not exist. Make sure that the name is entered correctly.");
+      if (File.Exists(file) && !init) throw Unsupported(st); // the stand-in keeps one backup set per file
+      File.Delete(file);
+      using var source = Server.Open(name, null); using var copy = OpenFile();
+      source.BackupDatabase(copy);
+      using var cmd = copy.CreateCommand(); cmd.CommandText = "PRAGMA journal_mode=DELETE; CREATE TABLE __backup AS SELECT @a AS name"; cmd.Parameters.AddWithValue("@a", name); cmd.ExecuteNonQuery();
+      return;
+    }
+    if (!File.Exists(file)) throw new SqlError(3201, $"Cannot open backup device '{file}'. Operating system error 2(The system cannot find the file specified.).");
+    using var backupFile = OpenFile();
+    string from;
+    using (var cmd = backupFile.CreateCommand())
+      try { cmd.CommandText = "SELECT name FROM __backup"; from = (string)cmd.ExecuteScalar(); }
+      catch (SqliteException) { throw new SqlError(3241, $"The media family on device '{file}' is incorrectly formed. SQL Server cannot process this media family."); }
+    foreach (var m in moves)
+      if (!Eq(m, from) && !Eq(m, from + "_log")) throw new SqlError(3234, $"Logical file '{m}' is not part of database '{db}'. Use RESTORE FILELISTONLY to list the logical file names.");
+    if (name != null && !replace) throw new SqlError(3154, $"The backup set holds a backup of a database other than the existing '{name}' database.");
+    if (name == null) NeedServer("CREATE ANY DATABASE", 262, "CREATE DATABASE permission denied in database 'master'.");
+    using (var target = Server.Open(name ?? db, null))
+    {
+      backupFile.BackupDatabase(target);
+      using var cmd = target.CreateCommand(); cmd.CommandText = "DROP TABLE __backup"; cmd.ExecuteNonQuery();
+    }
+    if (name == null) AddDatabase(db);
   }
 
   static int End(List<Tok> t, int from, string[] stop)

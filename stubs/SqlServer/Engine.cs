@@ -273,7 +273,8 @@ static class Functions
     c.CreateFunction<object>("datediff", (object[] a) => DateDiff(S(a[0]), a[1], a[2]), true);
     c.CreateFunction<object>("serverproperty", (object[] a) => (S(a[0]) ?? "").ToLowerInvariant() switch
     {
-      "engineedition" => 3L, "instancedefaultbackuppath" => s?.Server.Data, _ => null,
+      "engineedition" => 3L, "instancedefaultbackuppath" => s?.Server.Data,
+      "instancedefaultdatapath" or "instancedefaultlogpath" => s?.Server.Data + System.IO.Path.DirectorySeparatorChar, _ => null,
     }, true);
     if (s == null) return;
     c.CreateFunction<object>("original_login", (object[] a) => s.Login, false);

@@ -197,6 +197,10 @@ public partial class Session
     switch (key.ToLowerInvariant())
     {
       case "sys.sysdatabases": Fill(key, ["name " + N, "dbid smallint", "sid varbinary", "mode smallint", "status int", "crdate datetime", "filename " + N], dbs.Value.Select(d => new object[] { d[0], d[1], null, 0L, 0L, d[2], Server.PathOf((string)d[0]) })); break;
+      case "sys.master_files": // a database is its SQLite file, its log SQLite's write-ahead log beside it
+        Fill(key, ["database_id int", "file_id int", "type tinyint", "type_desc " + N, "name " + N, "physical_name " + N],
+          dbs.Value.SelectMany(d => new[] { new object[] { d[1], 1L, 0L, "ROWS", d[0], Server.PathOf((string)d[0]) }, [d[1], 2L, 1L, "LOG", d[0] + "_log", Server.PathOf((string)d[0]) + "-wal"] }).ToList());
+        break;
       case "sys.server_principals": Fill(key, ["name " + N, "principal_id int", "type " + N, "type_desc " + N, "is_disabled bit", "is_fixed_role bit", "default_database_name " + N, "create_date datetime"], Principals()); break;
       case "sys.syslogins":
         Fill(key, ["name " + N, "loginname " + N, "dbname " + N, "isntname int", "sysadmin int", "securityadmin int", "serveradmin int", "dbcreator int", "hasaccess int", "denylogin int", "createdate datetime"],

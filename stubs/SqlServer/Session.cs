@@ -199,7 +199,7 @@ public partial class Session
   static readonly HashSet<string> StartKw = new(StringComparer.OrdinalIgnoreCase)
   {
     "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "CREATE", "ALTER", "DROP", "GRANT", "DENY", "REVOKE", "DECLARE", "SET", "IF", "ELSE",
-    "BEGIN", "END", "EXEC", "EXECUTE", "PRINT", "USE", "RETURN", "COMMIT", "ROLLBACK", "SAVE", "WHILE", "RAISERROR", "THROW",
+    "BEGIN", "END", "EXEC", "EXECUTE", "PRINT", "USE", "RETURN", "COMMIT", "ROLLBACK", "SAVE", "WHILE", "RAISERROR", "THROW", "BACKUP", "RESTORE",
   };
 
   void ExecList(List<Tok> t, Scope sc)
@@ -317,6 +317,7 @@ public partial class Session
       case "ROLLBACK": if (st.Count > 2 && st[1].Is("TRAN", "TRANSACTION")) Rollback(st[2].T); else Rollback(); break;
       case "SAVE": Save(st.Count > 2 ? st[2].T : throw Unsupported(st)); break;
       case "CREATE": case "ALTER": Ddl(st, sc); break;
+      case "BACKUP": case "RESTORE": BackupRestore(st, sc); break;
       case "GRANT": case "DENY": case "REVOKE": Grant(st); break;
       default: throw Unsupported(st);
     }

@@ -41,10 +41,11 @@ namespace EvneLio.Tests
             listener.Stop();
 
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{dataDir}\" --sa-password {SaPassword}")
-            { UseShellExecute = false, RedirectStandardOutput = true });
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             string line;
             while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("listening on")) { }
             System.Threading.Tasks.Task.Run(() => process.StandardOutput.ReadToEnd());
+            System.Threading.Tasks.Task.Run(() => process.StandardError.ReadToEnd());
             Server = "127.0.0.1," + port;
 
             Run(new DatabaseTools().CreateCatalog, CustomActionReturnValue.Success, "ShareScan");
@@ -169,6 +170,16 @@ namespace EvneLio.Tests
             Assert.Equal("", sql.Run(tools.GetShareScanDBVersion, CustomActionReturnValue.Success, "NoSuchCatalog").Get(SuiteProperty.Feat_ShareScanDatabase_VersionFound));
             Assert.Equal("ShareScan", sql.Run(tools.FillCatalogOtions, CustomActionReturnValue.Success, "master").Get(SuiteProperty.UICat_ExistingShareScanCatalogList));
             sql.Run(tools.FillCatalogOtions, CustomActionReturnValue.InstallFailure, "master", "SAUserPw=wrong");
+        }
+
+        [Fact]
+        public void CopyDB_CopiesTheCatalog_ButNotOntoAnExistingOne()
+        {
+            sql.Run(tools.CreateCatalog, CustomActionReturnValue.Success, "Original");
+            sql.Run(tools.ExecuteSql, CustomActionReturnValue.Success, "Original", "DBSQLScript=CREATE TABLE [dbo].[Kept] ([Name] nvarchar(20))\r\nGO\r\nINSERT INTO [dbo].[Kept] VALUES ('copied')");
+            sql.Run(tools.CopyDB, CustomActionReturnValue.Success, "Original", "DBNameTarget=Copy");
+            Assert.Equal("copied", sql.Scalar("Copy", "SELECT [Name] FROM [dbo].[Kept]"));
+            sql.Run(tools.CopyDB, CustomActionReturnValue.InstallFailure, "Original", "DBNameTarget=Copy");
         }
 
         [Fact]

@@ -73,7 +73,7 @@ public class RepositoryTests(SqlServerFixture sql)
     public void ReportNotificationFailure_DropsANodeOnlyAfterThreeFailuresAndFiveMinutesInactive()
     {
         var cs = sql.NewDatabase();
-        var node = new ServerNodeRepository(new DB(cs)).Register("10.0.0.7");
+        var node = new ServerNodeRepository(new DB(cs)).Register("127.0.0.7");
         for (var i = 0; i < 3; i++)
             new ServerNodeRepository(new DB(cs)).ReportNotificationFailure(node.Id);
         Assert.Equal(3, new ServerNodeRepository(new DB(cs)).GetNode(node.Id).FailureCount);
