@@ -2,13 +2,16 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TokenVault.CLI;
+using TokenVault.Connectors;
 using TokenVault.Core;
+using TokenVault.RepositoryMeta;
 
 namespace TokenVault;
 
 /// <summary>
 /// The command line: the first argument picks the command processor (none, or "--console", hosts
-/// the web service); the settings come from appsettings.json beside the program.
+/// the web service); the settings come from appsettings.json beside the program, and the
+/// service-wide ones from the database.
 /// </summary>
 public class Program
 {
@@ -24,11 +27,9 @@ public class Program
     {
         try
         {
-            var configuration = new ConfigurationBuilder().AddJsonFile(SettingsFile, optional: false, reloadOnChange: false).Build();
-            Logger.Instance.ApplyConfiguration(configuration);
-
             var arguments = new CommandLineArgumentReader(args);
             var info = CommandProcessor.GetInfo(arguments.TakeNext(optional: true)!);
+            var configuration = LoadConfiguration(info.UseDatabase);
 
             var services = new ServiceCollection()
                 .AddSingleton<IConfiguration>(configuration)
@@ -49,6 +50,28 @@ public class Program
             Console.Error.WriteLine(ex.Message);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// appsettings.json with, for a command that uses the database, the service-wide settings stored
+    /// there (SettingFields.GetSettingFields) over its "AppSettings" section; the log takes its
+    /// settings from the result.
+    /// </summary>
+    internal static IConfiguration LoadConfiguration(bool useDatabase)
+    {
+        var configuration = new ConfigurationManager();
+        configuration.AddJsonFile(SettingsFile, optional: false, reloadOnChange: false);
+        if (useDatabase)
+        {
+            using var provider = new ServiceCollection().AddSingleton<IConfiguration>(configuration).AddRepositories().BuildServiceProvider();
+            var settings = provider.GetRequiredService<ISettingRepository>();
+            configuration.AddInMemoryCollection(new SettingFields().GetSettingFields()
+                .Select(field => KeyValuePair.Create("AppSettings:" + field.SettingName, (string?)settings.GetValue(null, field.SettingName!)))
+                .Where(setting => setting.Value != null));
+        }
+
+        Logger.Instance.ApplyConfiguration(configuration);
+        return configuration;
     }
 
     /// <summary>

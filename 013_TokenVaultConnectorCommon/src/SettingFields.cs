@@ -11,10 +11,11 @@ public class SettingFields
     public DomainFields Domain { get; } = new();
 
     /// <summary>
-    /// The global settings (rows of Settings without a plug-in): none, since the service's own code
-    /// reads no such row.
+    /// The service-wide settings (rows of Settings without a plug-in), the same for every node; a
+    /// command that uses the database reads them over the "AppSettings" section of appsettings.json.
     /// </summary>
-    public SettingField[] GetSettingFields() => [];
+    public SettingField[] GetSettingFields() =>
+        [.. new[] { "AllowRegisteredClientsOnly", "LoggingTraceLevel", "PreserveLogFilesInDays" }.Select(name => new TextField(name) { SettingName = name, DisplayName = name })];
 
     public class DomainFields
     {

@@ -26,7 +26,15 @@ public sealed class CommandLineTests : IDisposable
 
     public CommandLineTests(SqlServerFixture sql) => SetAppSettings(("DatabaseConnectionString", connectionString = sql.NewDatabase()));
 
-    public void Dispose() => File.WriteAllText(SettingsFile, originalSettings);
+    private readonly List<X509Certificate2> certificates = [];
+
+    public void Dispose()
+    {
+        File.WriteAllText(SettingsFile, originalSettings);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        certificates.ForEach(store.Remove);
+    }
 
     [Theory]
     [InlineData(new[] { "--help" }, 0, "cert        Manage TokenVault HTTPS certificate.")]
@@ -71,12 +79,23 @@ public sealed class CommandLineTests : IDisposable
     }
 
     [Fact]
-    public void Config_ListsTheSettings_AndRejectsUnknownNames()
+    public async Task Config_SetsAServiceWideSetting_ThatTheServiceReadsAtItsStart()
     {
-        Assert.Contains("Name", Run("config", "get").Output);
+        Assert.Contains("has been changed to \"true\"", Run("config", "set", "AllowRegisteredClientsOnly", "true").Output);
+        Assert.Matches(@"AllowRegisteredClientsOnly\s+\| true", Run("config", "get").Output);
+        Assert.Equal("true", Run("config", "get", "AllowRegisteredClientsOnly").Output.Trim());
         Assert.Contains("Usage: tokenvault config set", Run("config", "set").Output);
         AssertError("Setting named \"Nope\" does not exist!", "config", "get", "Nope");
         AssertError("Setting named \"Nope\" does not exist!", "config", "set", "Nope", "1");
+
+        Run("cert", "set", AddCertificate().Thumbprint);
+        using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var (https, service) = await StartService(client);
+        var reply = await (await client.GetAsync($"https://localhost:{https}/api/token?user=u%40contoso.example")).Content.ReadAsStringAsync();
+        Assert.Contains($"\"errorCode\":{(int)TokenVaultClient.TokenVaultErrorCode.SignatureIsNotPresent}", reply);
+
+        Program.ApplicationLifetime!.StopApplication();
+        Assert.Equal(0, await service);
     }
 
     [Fact]
@@ -96,24 +115,16 @@ public sealed class CommandLineTests : IDisposable
     }
 
     [Fact]
-    public async Task NoCommand_HostsTheService_ApiManageTakesNodeCalls()
+    public async Task NoCommand_HostsTheService_ApiManageTakesNodeCalls_ARestartServesTheAnnouncedCertificate()
     {
-        using var rsa = RSA.Create(2048);
-        using var created = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        using var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(certificate);
-        try
+        var (certificate, announced) = (AddCertificate(), AddCertificate());
         {
             Assert.Contains("has been changed", Run("cert", "set", certificate.Thumbprint).Output);
             Assert.Contains("CN=localhost", Run("cert", "show").Output);
-            var https = SqlServerFixture.FreePort();
-            SetAppSettings(("Port", SqlServerFixture.FreePort().ToString()), ("HttpsPort", https.ToString()));
-
-            var service = Task.Run(() => Program.Main([]));
-            using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-            await AssertNewGuidAnswers(client, https, service);
+            string? served = null;
+            using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, served_, _, _) => (served = served_!.Thumbprint) != null });
+            var (https, service) = await StartService(client);
+            Assert.Equal(certificate.Thumbprint, served);
             var manage = await client.PostAsync($"https://localhost:{https}/api/Manage/AnnounceRestartRequired", null);
             Assert.Equal(HttpStatusCode.Unauthorized, manage.StatusCode);
 
@@ -123,24 +134,21 @@ public sealed class CommandLineTests : IDisposable
             var node = NodeAuthenticationHandler.CreateAuthorizationHeader(keys.BuildServiceProvider().GetRequiredService<IDataProtectionProvider>(), "other-node");
             var announce = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/AnnounceNewCertificate")
             {
-                Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["newCertificateThumbprint"] = "ABCD" }),
+                Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["newCertificateThumbprint"] = announced.Thumbprint }),
                 Headers = { Authorization = node },
             };
             Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(announce)).StatusCode);
-            Assert.Equal("ABCD", JsonNode.Parse(File.ReadAllText(SettingsFile))!["AppSettings"]!["HttpsCertificateThumbprint"]!.GetValue<string>());
+            Assert.Equal(announced.Thumbprint, JsonNode.Parse(File.ReadAllText(SettingsFile))!["AppSettings"]!["HttpsCertificateThumbprint"]!.GetValue<string>());
 
             var lifetime = Program.ApplicationLifetime;
             var restart = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/RestartNodes") { Headers = { Authorization = node } };
             Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(restart)).StatusCode);
             for (var i = 0; Program.ApplicationLifetime == lifetime && i < 100; i++) await Task.Delay(200);
             await AssertNewGuidAnswers(client, https, service);
+            Assert.Equal(announced.Thumbprint, served);
 
             Program.ApplicationLifetime!.StopApplication();
             Assert.Equal(0, await service);
-        }
-        finally
-        {
-            store.Remove(certificate);
         }
     }
 
@@ -157,6 +165,33 @@ public sealed class CommandLineTests : IDisposable
         Assert.Null(reader.GetParameter("lang", false));
         Assert.Equal("TIMEOUT:7", reader.TakeNext(optional: true));
         Assert.Null(reader.TakeNext(optional: false));
+    }
+
+    /// <summary>
+    /// A certificate for localhost in the user's personal store until the test ends.
+    /// </summary>
+    private X509Certificate2 AddCertificate()
+    {
+        using var rsa = RSA.Create(2048);
+        using var created = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        certificates.Add(certificate);
+        return certificate;
+    }
+
+    /// <summary>
+    /// The service as started without a command, on free ports, once it answers.
+    /// </summary>
+    private static async Task<(int Https, Task<int> Service)> StartService(HttpClient client)
+    {
+        var https = SqlServerFixture.FreePort();
+        SetAppSettings(("Port", SqlServerFixture.FreePort().ToString()), ("HttpsPort", https.ToString()));
+        var service = Task.Run(() => Program.Main([]));
+        await AssertNewGuidAnswers(client, https, service);
+        return (https, service);
     }
 
     private static async Task AssertNewGuidAnswers(HttpClient client, int https, Task<int> service)

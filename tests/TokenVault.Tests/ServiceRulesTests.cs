@@ -82,6 +82,10 @@ public class ServiceRulesTests(SqlServerFixture sql)
         using var check = new DB(services.GetRequiredService<ConnectionData>().GetConnectionString());
         Assert.Equal("rt-2", encryption.DecryptString(check.RefreshTokenEntities.Single(t => t.UserId == alice.Id).EncryptedToken));
 
+        check.RefreshTokenEntities.Single(t => t.UserId == alice.Id).TokenName = "One";
+        check.RefreshTokenEntities.Add(new RefreshToken { UserId = alice.Id, ConnectorId = enabled.Id, TokenName = "Other", Account = "alice", EncryptedToken = encryption.EncryptString("rt-3"), DateCreated = DateTime.UtcNow, DateModified = DateTime.UtcNow });
+        check.SaveChanges();
+        Assert.Equal(TokenVaultErrorCode.InvalidScopeSet, (await Issue("enabled-id", "alice@contoso.example")).ErrorCode);
         check.RefreshTokenEntities.RemoveRange(check.RefreshTokenEntities);
         check.SaveChanges();
         Assert.Equal(TokenVaultErrorCode.RefreshTokenNotFound, (await Issue("enabled-id", "alice@contoso.example")).ErrorCode);

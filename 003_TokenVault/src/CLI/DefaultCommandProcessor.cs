@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Logging;
 
 using System.Net;
-using Microsoft.Extensions.Options;
 using TokenVault.Helpers;
 
 namespace TokenVault.CLI;
@@ -20,30 +19,55 @@ namespace TokenVault.CLI;
 internal class DefaultCommandProcessor : CommandProcessor
 {
     private readonly CommandLineArgumentReader arguments;
-    private readonly IConfiguration configuration;
+    private IConfiguration configuration;
     private readonly ServerNodeManager serverNodeManager;
-    private readonly GeneralOptions generalOptions;
+    private GeneralOptions generalOptions;
     private readonly Core.ILogger logger;
     private readonly bool maintenanceMode;
-    private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 serverCertificate;
+    private System.Security.Cryptography.X509Certificates.X509Certificate2 serverCertificate;
 
-    public DefaultCommandProcessor(CommandLineArgumentReader arguments, IConfiguration configuration, ServerNodeManager serverNodeManager, IOptions<GeneralOptions> generalOptions, Core.ILogger logger)
+    public DefaultCommandProcessor(CommandLineArgumentReader arguments, IConfiguration configuration, ServerNodeManager serverNodeManager, Core.ILogger logger)
     {
         this.arguments = arguments;
-        this.configuration = configuration;
         this.serverNodeManager = serverNodeManager;
-        this.generalOptions = generalOptions.Value;
         this.logger = logger;
         maintenanceMode = configuration.GetSection("Maintenance").Get<MaintenanceOptions>()?.Enabled == true;
-        // A configured certificate that is missing or has no private key stops the start with
-        // the reason.
-        if (this.generalOptions.UseHttps)
-            serverCertificate = CertificateProvider.GetCertificateFromStore(this.generalOptions.HttpsCertificateThumbprint, true, true)!;
+        UseConfiguration(configuration);
+    }
+
+    /// <summary>
+    /// Takes the settings and loads the configured certificate; one that is missing or has no
+    /// private key stops the start with the reason.
+    /// </summary>
+    private void UseConfiguration(IConfiguration configuration)
+    {
+        this.configuration = configuration;
+        generalOptions = configuration.GetSection("AppSettings").Get<GeneralOptions>() ?? new GeneralOptions();
+        serverCertificate = generalOptions.UseHttps ? CertificateProvider.GetCertificateFromStore(generalOptions.HttpsCertificateThumbprint, true, true)! : null;
+    }
+
+    /// <summary>
+    /// Before a restart, reads appsettings.json (which api/Manage's announcements changed) and the
+    /// stored settings again; a certificate that cannot be loaded stops the restart, logged.
+    /// </summary>
+    private bool Reload()
+    {
+        try
+        {
+            UseConfiguration(Program.LoadConfiguration(useDatabase: true));
+            return true;
+        }
+        catch (CommandLineException ex)
+        {
+            logger.Log(System.Diagnostics.TraceLevel.Error, ex.Message);
+            return false;
+        }
     }
 
     /// <summary>
     /// Hosts the web service until it is stopped; a restart that ServerNodeManager asks for builds
-    /// the host again. The node is registered for the node notifications while it runs.
+    /// the host again with the settings read again. The node is registered for the node
+    /// notifications while it runs.
     /// </summary>
     public override void Run()
     {
@@ -61,7 +85,7 @@ internal class DefaultCommandProcessor : CommandProcessor
                 .Build()
                 .Run();
         }
-        while (serverNodeManager.TakeRestartRequest());
+        while (serverNodeManager.TakeRestartRequest() && Reload());
         if (!maintenanceMode) serverNodeManager.Unregister();
     }
 

@@ -10,7 +10,7 @@ namespace TokenVault;
 public interface ITokenIssuanceService
 {
     /// <param name="authProviderID">The provider's "AuthProviderID" setting.</param>
-    /// <param name="scopeSetName">Null takes the user's only token of the provider.</param>
+    /// <param name="scopeSetName">Null takes the user's only token of the provider; with several, one must be named.</param>
     /// <param name="redirectUri">The redirect URI registered at the provider.</param>
     Task<TokenIssuanceResult> IssueTokenAsync(string? authProviderID, string userPrincipalName, string? scopeSetName, string redirectUri);
 }
@@ -75,7 +75,9 @@ public class TokenIssuanceService : ITokenIssuanceService
         if (scopeSetName != null && !plugin.GetTokenRequests(redirectUri).Any(r => r.TokenName == scopeSetName))
             return Failed(log, TokenVaultErrorCode.InvalidScopeSet, $"The scope set \"{scopeSetName}\" is not defined for the authorization provider \"{connector.DisplayName}\".", connector);
 
-        var refreshToken = refreshTokenRepository.Get(user.Id, connector.Id, scopeSetName, out _);
+        var refreshToken = refreshTokenRepository.Get(user.Id, connector.Id, scopeSetName, out var authorizedScopeSetCount);
+        if (refreshToken == null && scopeSetName == null && authorizedScopeSetCount > 1)
+            return Failed(log, TokenVaultErrorCode.InvalidScopeSet, $"The user has authorized several scope sets of \"{connector.DisplayName}\": a scope set must be named ({string.Join(", ", plugin.GetTokenRequests(redirectUri).Select(r => r.TokenName))}).", connector);
         if (refreshToken == null)
             return Failed(log, TokenVaultErrorCode.RefreshTokenNotFound, $"The user has not authorized \"{connector.DisplayName}\" yet: authorize/{authProviderID}?user={Uri.EscapeDataString(userPrincipalName)}", connector);
 
