@@ -118,38 +118,36 @@ public sealed class CommandLineTests : IDisposable
     public async Task NoCommand_HostsTheService_ApiManageTakesNodeCalls_ARestartServesTheAnnouncedCertificate()
     {
         var (certificate, announced) = (AddCertificate(), AddCertificate());
+        Assert.Contains("has been changed", Run("cert", "set", certificate.Thumbprint).Output);
+        Assert.Contains("CN=localhost", Run("cert", "show").Output);
+        string? served = null;
+        using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, presented, _, _) => { served = presented!.Thumbprint; return true; } });
+        var (https, service) = await StartService(client);
+        Assert.Equal(certificate.Thumbprint, served);
+        var manage = await client.PostAsync($"https://localhost:{https}/api/Manage/AnnounceRestartRequired", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, manage.StatusCode);
+
+        // A node's calls: the Node scheme with the data protection keys the nodes share in the database.
+        var keys = new ServiceCollection().AddSingleton(new ConnectionData(connectionString)).AddDbContext<DB>();
+        keys.AddDataProtection().SetApplicationName("TokenVault").PersistKeysToDbContext<DB>();
+        var node = NodeAuthenticationHandler.CreateAuthorizationHeader(keys.BuildServiceProvider().GetRequiredService<IDataProtectionProvider>(), "other-node");
+        var announce = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/AnnounceNewCertificate")
         {
-            Assert.Contains("has been changed", Run("cert", "set", certificate.Thumbprint).Output);
-            Assert.Contains("CN=localhost", Run("cert", "show").Output);
-            string? served = null;
-            using var client = new HttpClient(new HttpClientHandler { UseProxy = false, ServerCertificateCustomValidationCallback = (_, served_, _, _) => (served = served_!.Thumbprint) != null });
-            var (https, service) = await StartService(client);
-            Assert.Equal(certificate.Thumbprint, served);
-            var manage = await client.PostAsync($"https://localhost:{https}/api/Manage/AnnounceRestartRequired", null);
-            Assert.Equal(HttpStatusCode.Unauthorized, manage.StatusCode);
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["newCertificateThumbprint"] = announced.Thumbprint }),
+            Headers = { Authorization = node },
+        };
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(announce)).StatusCode);
+        Assert.Equal(announced.Thumbprint, JsonNode.Parse(File.ReadAllText(SettingsFile))!["AppSettings"]!["HttpsCertificateThumbprint"]!.GetValue<string>());
 
-            // A node's calls: the Node scheme with the data protection keys the nodes share in the database.
-            var keys = new ServiceCollection().AddSingleton(new ConnectionData(connectionString)).AddDbContext<DB>();
-            keys.AddDataProtection().SetApplicationName("TokenVault").PersistKeysToDbContext<DB>();
-            var node = NodeAuthenticationHandler.CreateAuthorizationHeader(keys.BuildServiceProvider().GetRequiredService<IDataProtectionProvider>(), "other-node");
-            var announce = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/AnnounceNewCertificate")
-            {
-                Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["newCertificateThumbprint"] = announced.Thumbprint }),
-                Headers = { Authorization = node },
-            };
-            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(announce)).StatusCode);
-            Assert.Equal(announced.Thumbprint, JsonNode.Parse(File.ReadAllText(SettingsFile))!["AppSettings"]!["HttpsCertificateThumbprint"]!.GetValue<string>());
+        var lifetime = Program.ApplicationLifetime;
+        var restart = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/RestartNodes") { Headers = { Authorization = node } };
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(restart)).StatusCode);
+        for (var i = 0; Program.ApplicationLifetime == lifetime && i < 100; i++) await Task.Delay(200);
+        await AssertNewGuidAnswers(client, https, service);
+        Assert.Equal(announced.Thumbprint, served);
 
-            var lifetime = Program.ApplicationLifetime;
-            var restart = new HttpRequestMessage(HttpMethod.Post, $"https://localhost:{https}/api/Manage/RestartNodes") { Headers = { Authorization = node } };
-            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(restart)).StatusCode);
-            for (var i = 0; Program.ApplicationLifetime == lifetime && i < 100; i++) await Task.Delay(200);
-            await AssertNewGuidAnswers(client, https, service);
-            Assert.Equal(announced.Thumbprint, served);
-
-            Program.ApplicationLifetime!.StopApplication();
-            Assert.Equal(0, await service);
-        }
+        Program.ApplicationLifetime!.StopApplication();
+        Assert.Equal(0, await service);
     }
 
     [Fact]
