@@ -29,7 +29,8 @@ public class Program
         {
             var arguments = new CommandLineArgumentReader(args);
             var info = CommandProcessor.GetInfo(arguments.TakeNext(optional: true)!);
-            var configuration = LoadConfiguration(info.UseDatabase);
+            // config reads and writes the stored settings itself, so a value that cannot be read stays mendable.
+            var configuration = LoadConfiguration(info.UseDatabase && info.Type != typeof(ConfigCommandProcessor));
 
             var services = new ServiceCollection()
                 .AddSingleton<IConfiguration>(configuration)

@@ -81,6 +81,11 @@ public sealed class CommandLineTests : IDisposable
     [Fact]
     public async Task Config_SetsAServiceWideSetting_ThatTheServiceReadsAtItsStart()
     {
+        Assert.Equal(0, Run("config", "set", "AllowRegisteredClientsOnly", "yes").Code);
+        var listed = Run("config", "get");
+        Assert.Equal(0, listed.Code);
+        Assert.Matches(@"AllowRegisteredClientsOnly\s+\| yes", listed.Output);
+        Assert.Equal((0, "Setting \"AllowRegisteredClientsOnly\" has been changed to \"\".\n"), Run("config", "set", "AllowRegisteredClientsOnly"));
         Assert.Contains("has been changed to \"true\"", Run("config", "set", "AllowRegisteredClientsOnly", "true").Output);
         Assert.Matches(@"AllowRegisteredClientsOnly\s+\| true", Run("config", "get").Output);
         Assert.Equal("true", Run("config", "get", "AllowRegisteredClientsOnly").Output.Trim());
