@@ -45,6 +45,11 @@ public class HttpClientLoggingHandler : DelegatingHandler
     private static readonly string[] sensitiveParameters = { "client_id", "client_secret", "code", "refresh_token" };
 
     /// <summary>
+    /// List all JSON response fields that carry tokens and need to be obscured when logging.
+    /// </summary>
+    private static readonly string[] sensitiveResponseFields = { "access_token", "refresh_token", "id_token" };
+
+    /// <summary>
     /// List all header names that needs to be obscured when logging.
     /// </summary>
     private static readonly string[] sensitiveHeaders = { "Authorization", "X-Auth-Token" };
@@ -97,7 +102,20 @@ public class HttpClientLoggingHandler : DelegatingHandler
         return $@"
             HTTP {(int)response.StatusCode} ({response.StatusCode}){Environment.NewLine}{Environment.NewLine}{GetHeadersLog(response.Headers, response.Content?.Headers)}
 
-            {(response.Content != null ? (await response.Content.ReadAsStringAsync()) : "-- no response body --")}";
+            {(response.Content != null ? RemoveSensitiveFields(await response.Content.ReadAsStringAsync()) : "-- no response body --")}";
+    }
+
+    /// <summary>
+    /// Removes the values of the token fields from the specified JSON response body.
+    /// </summary>
+    /// <param name="data">The http response body content</param>
+    /// <returns>The http response body content with obfuscated token values.</returns>
+    private static string RemoveSensitiveFields(string data)
+    {
+        return System.Text.RegularExpressions.Regex.Replace(
+            data,
+            "\"(" + string.Join('|', sensitiveResponseFields) + ")\"\\s*:\\s*\"[^\"]*\"",
+            "\"$1\":\"[REMOVED]\"");
     }
 
     /// <summary>

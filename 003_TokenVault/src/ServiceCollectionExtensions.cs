@@ -73,12 +73,13 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
-    /// The connectors' HttpClient: through the registered proxy, its traffic logged.
+    /// The connectors' HttpClient: through the registered proxy, its traffic logged. It is added
+    /// over the plain HttpClient that Microsoft sign-in's AddHttpClient registers.
     /// </summary>
     public static IServiceCollection AddHttpClients(this IServiceCollection services)
     {
         services.TryAddSingleton<Core.ILogger, FileLogger>();
-        services.TryAddSingleton(provider => new HttpClient(new HttpClientLoggingHandler(
+        services.AddSingleton(provider => new HttpClient(new HttpClientLoggingHandler(
             new HttpClientHandler { Proxy = provider.GetRequiredService<IWebProxy>(), UseProxy = true },
             provider.GetRequiredService<Core.ILogger>())));
         return services;

@@ -112,7 +112,7 @@ public class Startup
                 return Task.CompletedTask;
             };
         })
-        .Configure<OpenIdConnectOptions>(options =>
+        .Configure<OpenIdConnectOptions>(OpenIdConnectDefaults.AuthenticationScheme, options =>
         {
             // Keep the previously registered handler and run it first, so behaviour added by
             // Microsoft.Identity.Web still applies before the AJAX override.

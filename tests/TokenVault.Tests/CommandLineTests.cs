@@ -58,6 +58,7 @@ public sealed class CommandLineTests : IDisposable
     [Theory]
     [InlineData("passcode", "/api/passcode", "{\"email\":\"u@contoso.example\"}", "User email: u@contoso.example")]
     [InlineData("get-token", "/api/token", "{\"accessToken\":\"AT-1\",\"tokenType\":\"Bearer\",\"userEmail\":\"u@contoso.example\",\"authProviderDisplayName\":\"Box\",\"errorCode\":0,\"validUntilUtc\":\"2030-01-01T00:00:00Z\"}", "Bearer AT-1")]
+    [InlineData("get-token", "/api/token", "{\"accessToken\":\"AT-2\",\"tokenType\":\"Bearer\",\"authProviderDisplayName\":\"Box\",\"errorCode\":0,\"validUntilUtc\":\"2030-01-01T00:00:00Z\"}", "Bearer AT-2")]
     public void GetTokenAndPasscode_SendTheRequestAndPrintTheAnswer(string command, string path, string reply, string expected)
     {
         var port = SqlServerFixture.FreePort();

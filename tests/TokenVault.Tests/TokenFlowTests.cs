@@ -77,6 +77,7 @@ public sealed class TokenFlowTests : IDisposable
         settings["AppSettings"]!["HttpsPort"] = https;
         settings["AppSettings"]!["HttpsCertificateThumbprint"] = serverCertificate.Thumbprint;
         settings["AppSettings"]!["AllowRegisteredClientsOnly"] = allowRegisteredClientsOnly;
+        settings["AppSettings"]!["LoggingTraceLevel"] = "Verbose";
         settings["AuthenticationProvider"] = JsonNode.Parse("""{ "AuthenticationSchemes": [ "OpenIdConnect" ] }""");
         settings["AzureAd"]!["ClientId"] = "tokenvault-tests";
         settings["AzureAd"]!["ClientSecret"] = "sign-in-secret";
@@ -117,6 +118,9 @@ public sealed class TokenFlowTests : IDisposable
             ["Office365"] = [("TenantName", "contoso"), ("ScopeSets", "GraphFiles")],
         };
         var (boxID, boxConnectorID) = ("", 0);
+        var accessTokens = new List<string>();
+        string Log() => string.Concat(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Logs")).Order().Select(File.ReadAllText));
+        var logged = Log().Length;
         foreach (var (plugin, extra) in extraSettings)
         {
             var connector = new Connector { DisplayName = plugin + " files", PluginName = plugin, Enabled = true, DateCreated = DateTime.UtcNow, DateModified = DateTime.UtcNow };
@@ -150,7 +154,12 @@ public sealed class TokenFlowTests : IDisposable
             Assert.Equal((TokenVaultErrorCode.Ok, "user1@contoso.example", "Bearer", plugin + " files"), (first.ErrorCode, first.UserEmail, first.TokenType, first.AuthProviderDisplayName));
             Assert.Equal(TokenVaultErrorCode.Ok, second.ErrorCode);
             Assert.NotEqual(first.AccessToken, second.AccessToken);
+            accessTokens.AddRange([first.AccessToken, second.AccessToken]);
         }
+        // The connectors' traffic is logged (Verbose) without the tokens in it.
+        var log = Log()[logged..];
+        Assert.Contains("[REMOVED]", log);
+        Assert.DoesNotContain(accessTokens, log.Contains);
 
         using var clientKey = RSA.Create(2048);
         using var client = new CertificateRequest("CN=Client", clientKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
@@ -193,6 +202,10 @@ public sealed class TokenFlowTests : IDisposable
     {
         var user = new Browser(proxyPort, "user2@contoso.example");
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.Send(HttpMethod.Get, baseUri + "/api/passcode")).Status);
+        // A page's background request is not redirected to the sign-in: 401 with where to sign in.
+        using var ajax = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var challenge = await ajax.SendAsync(new HttpRequestMessage(HttpMethod.Get, baseUri + "/Home/Index") { Headers = { { "X-Requested-With", "XMLHttpRequest" } } });
+        Assert.Equal((HttpStatusCode.Unauthorized, "login.microsoftonline.com"), (challenge.StatusCode, challenge.Headers.Location?.Host));
         await user.Send(HttpMethod.Get, baseUri + "/Home/Index");
         var passcode = JsonNode.Parse((await user.Send(HttpMethod.Get, baseUri + "/api/passcode")).Body)!["passcode"]!.GetValue<string>();
         var wrong = passcode == "000000" ? "111111" : "000000";

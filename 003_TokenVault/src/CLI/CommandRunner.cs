@@ -28,6 +28,6 @@ public class CommandRunner
         // The shared start info is mutated on each call, so concurrent calls may race on
         // Arguments.
         processStartInfo.Arguments = arguments;
-        Process.Start(processStartInfo);
+        Process.Start(processStartInfo)?.Dispose();
     }
 }

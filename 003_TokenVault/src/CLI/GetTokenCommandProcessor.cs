@@ -185,8 +185,8 @@ internal class GetTokenCommandProcessor : CommandProcessor
             Console.ForegroundColor = ConsoleColor.DarkGray;
             Console.Write($"   {name,25} : ");
             // Values of 100 characters or more are dimmed to keep long entries from dominating the
-            // output; value must not be null.
-            Console.ForegroundColor = value.Length < 100 ? ConsoleColor.Gray : ConsoleColor.DarkGray;
+            // output; a null value prints as an empty one.
+            Console.ForegroundColor = (value?.Length ?? 0) < 100 ? ConsoleColor.Gray : ConsoleColor.DarkGray;
             Console.WriteLine(value);
         }
         finally

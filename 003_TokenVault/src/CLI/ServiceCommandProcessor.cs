@@ -24,7 +24,10 @@ internal class ServiceCommandProcessor : CommandProcessor
         {
             // The inner OS check satisfies the platform analyzer for the lambda; the outer check
             // already guarantees Windows.
-            ServiceController service = ServiceController.GetServices().FirstOrDefault(sc => OperatingSystem.IsWindows() && sc.ServiceName == "TokenVaultService");
+            ServiceController[] services = ServiceController.GetServices();
+            using ServiceController service = services.FirstOrDefault(sc => OperatingSystem.IsWindows() && sc.ServiceName == "TokenVaultService");
+            foreach (var other in services.Where(sc => sc != service))
+                other.Dispose();
 
             if (service != null)
             {
@@ -70,11 +73,14 @@ internal class ServiceCommandProcessor : CommandProcessor
                         }
                     }
 
-                    if (start)
+                    if (start && !stop && service.Status != ServiceControllerStatus.Stopped && service.Status != ServiceControllerStatus.StopPending)
+                    {
+                        Console.WriteLine("Service is already running.");
+                    }
+                    else if (start)
                     {
                         // Waits for Stopped first so a restart does not call Start while the stop
-                        // is still pending; for a plain start on a running service this wait times
-                        // out after 30 seconds and throws.
+                        // is still pending.
                         service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         Console.WriteLine("Starting service...");
                         service.Start();

@@ -20,9 +20,9 @@ namespace TokenVault.Helpers
             {
                 static string Escape(string text)
                 {
-                    // Escapes only single quotes so the text fits inside the single-quoted
-                    // JavaScript string literals below.
-                    return text.Replace("'", "\\'");
+                    // Encoded so the text (quotes, backslashes and line breaks too) fits inside
+                    // the single-quoted JavaScript string literals below.
+                    return System.Web.HttpUtility.JavaScriptStringEncode(text);
                 }
 
                 return html.Raw($"showModalDialog('{Escape(modalData.Message)}', '{Escape(modalData.Description)}', '{GlobalResources.Close}')");

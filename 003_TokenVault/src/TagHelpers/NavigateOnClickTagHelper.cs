@@ -69,9 +69,9 @@ namespace TokenVault.TagHelpers
                     var action = ViewContextData.RouteData.Values["action"].ToString();
                     // A url like "/Admin/Plugins/Edit" gives three segments, so the first is
                     // skipped; "/Plugins/Edit" gives two. With one segment the action is null and
-                    // never matches.
+                    // never matches; the site root "/" gives none, and neither matches.
                     var urlActions = url.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
-                    var urlController = urlActions.Length == 3 ? urlActions[1] : urlActions[0];
+                    var urlController = urlActions.Length == 3 ? urlActions[1] : urlActions.FirstOrDefault();
                     var urlAction = urlActions.Length == 3 ? urlActions[2] : (urlActions.Length == 2 ? urlActions[1] : null);
 
                     // Ordinal comparison means the case of the url must match the route values
