@@ -89,9 +89,8 @@ public class AdminRepository : IAdminRepository
         using FunctionLogger log = Logger.CreateFunctionLogger("user: " + user);
 
         var userPrincipalName = user.Name;
-        // LIKE gives a case-insensitive match under the default collation, but any % or _ in the
-        // name acts as a wildcard.
-        var u = db.UserEntities.FirstOrDefault(x => EF.Functions.Like(x.UserPrincipalName, userPrincipalName));
+        // Equality is case-insensitive under the default collation; the name is no pattern.
+        var u = db.UserEntities.FirstOrDefault(x => x.UserPrincipalName == userPrincipalName);
         if (u == null)
         {
             u = new User
@@ -143,7 +142,7 @@ public class AdminRepository : IAdminRepository
             {
                 // Someone else won the race; this caller counts as admin only if that winner was
                 // this same user.
-                register = db.UserEntities.FirstOrDefault(u => EF.Functions.Like(u.UserPrincipalName, userPrincipalName))?.AdminStatus == AdminStatus.Explicit;
+                register = db.UserEntities.FirstOrDefault(u => u.UserPrincipalName == userPrincipalName)?.AdminStatus == AdminStatus.Explicit;
             }
 
             trans.Commit();

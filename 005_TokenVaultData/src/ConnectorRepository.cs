@@ -124,7 +124,7 @@ namespace TokenVault.Data
          // AsEnumerable loads every connector and compares in memory, so the case-insensitive
          // invariant comparison does not depend on database collation. Passing the connector's own
          // Id excludes it from the check.
-         return db.ConnectorEntities.AsNoTracking().AsEnumerable().Any(x => x.Id != pluginID && string.Equals(x.DisplayName, displayName, StringComparison.InvariantCultureIgnoreCase));
+         return !db.ConnectorEntities.AsNoTracking().AsEnumerable().Any(x => x.Id != pluginID && string.Equals(x.DisplayName, displayName, StringComparison.InvariantCultureIgnoreCase));
       }
    }
 }

@@ -122,6 +122,7 @@ public class RefreshTokenRepository : IRefreshTokenRepository
             catch (DbUpdateConcurrencyException e)
             {
                 functionLogger.Warning($"Failed to delete refresh tokens (IDs: [{string.Join(", ", refreshTokensToRevoke)}] and insert the new refresh tokens. Trying to insert again...", e);
+                DiscardUnsavedRefreshTokenChanges();
             }
         }
     }
@@ -186,7 +187,18 @@ public class RefreshTokenRepository : IRefreshTokenRepository
             catch (DbUpdateConcurrencyException e)
             {
                 functionLogger.Warning($"Failed to remove refresh tokens [{string.Join(", ", refreshTokenIDs)}]. Trying to remove them again...", e);
+                DiscardUnsavedRefreshTokenChanges();
             }
         }
+    }
+
+    /// <summary>
+    /// Stops tracking the refresh tokens that a failed SaveChanges left added or deleted, so a retry
+    /// starts from what it reads again.
+    /// </summary>
+    private void DiscardUnsavedRefreshTokenChanges()
+    {
+        foreach (var entry in db.ChangeTracker.Entries<RefreshToken>().Where(e => e.State is EntityState.Added or EntityState.Deleted).ToArray())
+            entry.State = EntityState.Detached;
     }
 }

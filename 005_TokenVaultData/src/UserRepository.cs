@@ -41,11 +41,10 @@ namespace TokenVault.Data
         {
             using (var funcLogger = Logger.CreateFunctionLogger($"samAccountName: {samAccountName}"))
             {
-                // SamAccountName is matched with SQL LIKE, so the argument acts as a pattern: '%'
-                // and '_' are wildcards and more than one user can match. Rows with a null
-                // SamAccountName are left out. The query is materialized before its names are
-                // logged.
-                var users = db.UserEntities.Where(x => x.SamAccountName != null && EF.Functions.Like(x.SamAccountName, samAccountName)).ToArray();
+                // SamAccountName is matched by equality, and more than one user (of several
+                // domains) can match. Rows with a null SamAccountName are left out. The query is
+                // materialized before its names are logged.
+                var users = db.UserEntities.Where(x => x.SamAccountName != null && x.SamAccountName == samAccountName).ToArray();
                 funcLogger.ReturnValue = string.Join(",", users.Select(u => u.UserPrincipalName));
 
                 return users;
@@ -68,9 +67,7 @@ namespace TokenVault.Data
                 // A single timestamp is taken so that a new user gets identical created and
                 // modified times.
                 var utcNow = System.DateTime.UtcNow;
-                // The lookup uses LIKE rather than equality, so wildcard characters in the
-                // principal name can match an existing user other than the one named.
-                var user = db.UserEntities.FirstOrDefault(x => EF.Functions.Like(x.UserPrincipalName, userPrincipalName));
+                var user = db.UserEntities.FirstOrDefault(x => x.UserPrincipalName == userPrincipalName);
                 string action = null;
                 if (user == null)
                 {

@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using TokenVault.Connectors;
+using TokenVault.Core;
 using TokenVault.Data;
 using TokenVault.RepositoryMeta;
 using Xunit;
@@ -52,6 +54,55 @@ public class RepositoryTests(SqlServerFixture sql)
 
         Assert.Contains("in the meantime", error.Message);
         Assert.Equal(["second"], new RefreshTokenRepository(new DB(cs)).GetAll(userId, connectorId).Select(t => t.EncryptedToken));
+    }
+
+    [Fact]
+    public void NameLookups_TakeTheNameAsItIs_NotAsAPattern()
+    {
+        var cs = sql.NewDatabase();
+        IUserRepository Users() => new UserRepository(new DB(cs));
+        var other = Users().GetOrAdd("johnxdoe@contoso.example", "CONTOSO", "johnxdoe", "johnxdoe@contoso.example");
+        var user = Users().GetOrAdd("john_doe@contoso.example", "CONTOSO", "john_doe", "john_doe@contoso.example");
+        new AdminRepository(new DB(cs)).RegisterAdminUser(new Administrator { Name = "JOHN_DOE@contoso.example" });
+
+        Assert.NotEqual(other.Id, user.Id);
+        Assert.Equal([user.Id], new AdminRepository(new DB(cs)).GetAdminUsers().Select(a => a.Id));
+
+        var (_, connectorId) = AddUserAndConnector(cs);
+        var displayName = new DB(cs).ConnectorEntities.Single(c => c.Id == connectorId).DisplayName;
+        IConnectorRepository connectors = new ConnectorRepository(new DB(cs));
+        Assert.False(connectors.IsDisplayNameUnique(0, displayName.ToUpperInvariant()));
+        Assert.True(connectors.IsDisplayNameUnique(connectorId, displayName));
+    }
+
+    [Fact]
+    public void RevokeRefreshTokens_TriesAgainWhenAnotherRequestRemovedOneInTheMeantime()
+    {
+        var cs = sql.NewDatabase();
+        var (userId, connectorId) = AddUserAndConnector(cs);
+        RefreshToken[] tokens = [new() { UserId = userId, ConnectorId = connectorId, EncryptedToken = "a" }, new() { UserId = userId, ConnectorId = connectorId, EncryptedToken = "b" }];
+        new RefreshTokenRepository(new DB(cs)).Insert([], tokens);
+        var options = new DbContextOptionsBuilder<DB>().AddInterceptors(new RevokedBeforeTheFirstSave(cs, tokens[1].Id)).Options;
+
+        var revoke = Task.Run(() => new RefreshTokenRepository(new DB(options, new ConnectionData(cs))).RevokeRefreshTokens(userId, tokens.Select(t => t.Id).ToArray()));
+
+        Assert.True(revoke.Wait(TimeSpan.FromSeconds(30)), "The revocation is still retrying.");
+        Assert.Empty(new RefreshTokenRepository(new DB(cs)).GetAll(userId, connectorId));
+    }
+
+    private sealed class RevokedBeforeTheFirstSave(string cs, int refreshTokenId) : SaveChangesInterceptor
+    {
+        private bool revoked;
+
+        public override InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
+        {
+            if (!revoked)
+            {
+                revoked = true;
+                new RefreshTokenRepository(new DB(cs)).RevokeRefreshTokens(null, [refreshTokenId]);
+            }
+            return result;
+        }
     }
 
     [Fact]
