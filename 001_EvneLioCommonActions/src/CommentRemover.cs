@@ -49,9 +49,14 @@ namespace EvneLio.CommonActions
 
                         break;
                     case ParseState.InString:
-                        // Backslash escapes are not tracked, so an escaped quote character ends
-                        // the string at that point.
-                        if (c == closingStringToken)
+                        // A backslash and the character it escapes are written as they are, so an
+                        // escaped quote does not end the string.
+                        if (c == '\\' && reader.Peek() != -1)
+                        {
+                            writer.Write(c);
+                            c = (char)reader.Read();
+                        }
+                        else if (c == closingStringToken)
                         {
                             state = ParseState.Default;
                         }

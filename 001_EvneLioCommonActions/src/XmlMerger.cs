@@ -41,16 +41,15 @@ namespace EvneLio.CommonActions
                         if (targetElement == null)
                         {
                             logger.LogMessage($"XmlMerge Adding {GetXPath(sourceElement)}");
-                            // Adding moves nothing out of the source; XLinq clones an element that
-                            // already has a parent.
-                            target.Add(sourceElement);
+                            // A copy is added, without the excluded elements below it.
+                            target.Add(WithoutExcluded(sourceElement));
                         }
                         else if (!targetElement.HasElements)
                         {
                             logger.LogMessage($"XmlMerge Replacing {GetXPath(sourceElement)}");
                             // Matching is by name only, so for arrays (all items named "item")
                             // only the first target item is merged into.
-                            targetElement.ReplaceWith(sourceElement);
+                            targetElement.ReplaceWith(WithoutExcluded(sourceElement));
                         }
                         else
                         {
@@ -59,6 +58,12 @@ namespace EvneLio.CommonActions
                     }
                 }
             }
+        }
+
+        private XElement WithoutExcluded(XElement element)
+        {
+            return new XElement(element.Name, element.Attributes(),
+                element.Nodes().Select(node => node is XElement child ? (excludedFromSource.Contains(child) ? null : WithoutExcluded(child)) : node));
         }
 
         private string GetXPath(XElement element)

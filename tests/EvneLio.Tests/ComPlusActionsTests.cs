@@ -79,6 +79,7 @@ namespace EvneLio.Tests
             XElement app = App("Tungsten Printer API");
             Assert.Equal(AppID, app.Attribute("ID").Value);
             Assert.Equal("LocalSystem", app.Attribute("Identity").Value);
+            Assert.Equal("true", app.Attribute("ApplicationAccessChecksEnabled").Value);
             Assert.Equal(dir, app.Attribute("ApplicationDirectory").Value);
             Assert.Equal("Tungsten Printer API", app.Element("Service").Attribute("Name").Value);
 
@@ -91,6 +92,10 @@ namespace EvneLio.Tests
             actions.UnregisterPrinterAPICOMPlusService();
             Assert.Null(App("Tungsten Printer API"));
             Assert.NotNull(App("System Application"));
+
+            // A DLL without an ApplicationID: the application gets the catalog's new ID.
+            Assert.Throws<NotImplementedException>(() => actions.RegisterPrinterAPICOMPlusService(typeof(FileLogger).Assembly.Location, dir, false, false));
+            Assert.True(Guid.TryParse(App("Tungsten Printer API").Attribute("ID").Value, out _));
         }
 
         [Fact]

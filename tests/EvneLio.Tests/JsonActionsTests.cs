@@ -60,13 +60,13 @@ namespace EvneLio.Tests
         [Fact]
         public void MergeJsonFileTo_AddsReplacesAndRecurses_SkippingExcludes()
         {
-            string source = Write("s.json", "{ \"A\": 1, /* c */ \"B\": { \"C\": 2, \"D\": 3 }, \"X\": { \"Y\": 9 } }");
+            string source = Write("s.json", "{ \"A\": 1, /* c */ \"B\": { \"C\": 2, \"D\": 3 }, \"X\": { \"Y\": 9 }, \"N\": { \"P\": 1, \"Q\": 2 } }");
             string target = Write("t.json", "{ \"A\": 0, \"B\": { \"C\": 0, \"E\": 5 } } // t");
-            json.MergeJsonFileTo(source, target, "/X");
+            json.MergeJsonFileTo(source, target, "/X", "/N/Q");
             json.MergeJsonFileTo(Path.Combine(dir, "none.json"), target);
 
-            var merged = new[] { "/A", "/B/C", "/B/D", "/B/E", "/X/Y" }.Select(p => json.GetJsonValue(target, p));
-            Assert.Equal(new[] { "1", "2", "3", "5", null }, merged);
+            var merged = new[] { "/A", "/B/C", "/B/D", "/B/E", "/X/Y", "/N/P", "/N/Q" }.Select(p => json.GetJsonValue(target, p));
+            Assert.Equal(new[] { "1", "2", "3", "5", null, "1", null }, merged);
         }
 
         [Theory]

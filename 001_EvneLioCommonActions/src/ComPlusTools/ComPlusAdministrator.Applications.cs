@@ -31,7 +31,9 @@ namespace EvneLio.CommonActions.ComPlusTools
         private COMAdminCatalogObject CreateComPlusApplication(COMAdminCatalogCollection applications, ComPlusServiceCreationInfo creationInfo)
         {
             COMAdminCatalogObject app = (COMAdminCatalogObject)applications.Add();
-            app.Value["ID"] = creationInfo.ID;
+            // Without an ID of the DLL's, the catalog's new one stays.
+            if(creationInfo.ID != null)
+                app.Value["ID"] = creationInfo.ID;
             app.Value["Name"] = creationInfo.Name;
             app.Value["Description"] = creationInfo.Description;
             app.Value["CreatedBy"] = creationInfo.CreatedBy;

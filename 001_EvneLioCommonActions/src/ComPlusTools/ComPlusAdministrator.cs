@@ -106,9 +106,9 @@ namespace EvneLio.CommonActions.ComPlusTools
             {
                 COMAdminCatalogObject app = (COMAdminCatalogObject)applications.Item[i];
                 string appName = app.Name.ToString();
-                // creationInfo.ID must be non-null here; a DLL without ApplicationIDAttribute
-                // leaves it null and this call throws.
-                if(creationInfo.ID.Equals((string)app.Key, StringComparison.InvariantCultureIgnoreCase))
+                // A DLL without ApplicationIDAttribute leaves creationInfo.ID null, which matches
+                // no application.
+                if(string.Equals(creationInfo.ID, (string)app.Key, StringComparison.InvariantCultureIgnoreCase))
                     return;
             }
             COMAdminCatalogObject NewApp = CreateComPlusApplication(applications, creationInfo);

@@ -29,7 +29,7 @@ namespace EvneLio.CommonActions.ComPlusTools.ParameterFactories
                 ServiceName = registerUnderInteractiveUser ? string.Empty : ComPlusApplicationName,
                 AccessChecksLevel = COMAdminAccessChecksLevelOptions.COMAdminAccessChecksApplicationComponentLevel,
                 Activation = COMAdminActivationOptions.COMAdminActivationLocal,
-                ApplicationAccessChecksEnabled = false,
+                ApplicationAccessChecksEnabled = true,
                 Authentication = COMAdminAuthenticationLevelOptions.COMAdminAuthenticationPrivacy,
                 AuthenticationCapability = COMAdminAuthenticationCapabilitiesOptions.COMAdminAuthenticationCapabilitiesDynamicCloaking,
                 CreatedBy = "aldeNex ShareScan",
