@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using EvneLio.ManagedCustomActions.Suite;
 using EvneLio.ManagedCustomActions.Suite.CustomActions;
 using EvneLio.ManagedCustomActions.SuiteExtension;
+using EvneLio.Utilities;
 using Xunit;
 
 namespace EvneLio.Tests
@@ -110,6 +111,27 @@ namespace EvneLio.Tests
         public void VerifyDBNameTarget_ChecksTheCatalogNameCharacters(string catalog, string error)
         {
             Assert.Equal(error, Suite.Run(new DatabaseTools().VerifyDBNameTarget, CustomActionReturnValue.Success, "DBNameTarget=" + catalog).Get(SuiteProperty.UIErr_Text));
+        }
+
+        /// <summary>An installer whose texts hold the line break placeholder "{\n}".</summary>
+        private sealed class LocalizedSuite : ISuiteWrapper
+        {
+            private readonly SuiteWrapperHash properties;
+            public LocalizedSuite(Hashtable table) => properties = new SuiteWrapperHash(table);
+            public string GetProperty(SuiteProperty name) => properties.GetProperty(name);
+            public void SetProperty(SuiteProperty name, string value) => properties.SetProperty(name, value);
+            public void LogInfo(string text) { }
+            public string ResolveString(InstallerTextId id) => id + @":{\n}{0} {1}";
+        }
+
+        [Theory]
+        [InlineData(InstallerTextId.IDS_ERROR_SECADMIN, "IDS_ERROR_SECADMIN:\nsscan sa")]
+        [InlineData(InstallerTextId.IDS_ERROR_DBEXISTS_INFO, "IDS_ERROR_DBEXISTS_INFO:\nShareScan sa")]
+        public void ErrorPage_BreaksTheLinesAndFillsInTheNames(InstallerTextId id, string expected)
+        {
+            var properties = new Hashtable { [SuiteProperty.DBName] = "ShareScan", [SuiteProperty.DBUser] = "sscan", [SuiteProperty.SAUser] = "sa" };
+            new ErrorDialogHandler(new LocalizedSuite(properties), new FileLogger(Path.GetTempFileName())).SetErrorPage(id);
+            Assert.Equal(expected, properties.Get(SuiteProperty.UIErr_Text));
         }
 
         [Theory]

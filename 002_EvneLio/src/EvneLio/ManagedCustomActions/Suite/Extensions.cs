@@ -42,14 +42,13 @@ namespace EvneLio.ManagedCustomActions.Suite
                 {
                     result = $"{timeSpan.Days} days";
                 }
-                else if (timeSpan.TotalHours > 0)
+                else if (timeSpan.Hours > 0)
                 {
                     result = $"{(int)timeSpan.TotalHours} hours";
                 }
                 else
                 {
-                    // This branch is reached only for zero, which has already been set to "now",
-                    // so it never runs.
+                    // Spans under an hour show as hours, minutes and seconds.
                     result = timeSpan.ToString();
                 }
             }

@@ -6,14 +6,15 @@ namespace EvneLio.ManagedCustomActions.Suite
   {
     /// <summary>
     /// Returns defaultValue when the parent key or subkey is missing, the value is absent, or the
-    /// value is not a string such as a DWORD. The opened subkey is not disposed here.
+    /// value is not a string such as a DWORD.
     /// </summary>
     public static string GetRegistryValue(this RegistryKey parentKey, string path, string valueName,
       string defaultValue = null)
     {
-      var registryKey = parentKey?.OpenSubKey(path);
-
-      return registryKey?.GetValue(valueName, defaultValue) as string ?? defaultValue;
+      using (var registryKey = parentKey?.OpenSubKey(path))
+      {
+        return registryKey?.GetValue(valueName, defaultValue) as string ?? defaultValue;
+      }
     }
   }
 }

@@ -90,9 +90,8 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
           {
             string dbName = suiteWrapper.GetProperty(SuiteProperty.DBName);
             string userName = suiteWrapper.GetProperty(SuiteProperty.SAUser);
-            // Formats the unreplaced localized text, so "{\n}" placeholders are not converted for
-            // these ids; the text takes the database name as {0} and the user as {1}.
-            formattedString = String.Format(localizedText, dbName, userName);
+            // The text takes the database name as {0} and the user as {1}.
+            formattedString = String.Format(formattedString, dbName, userName);
             break;
           }
 
@@ -101,7 +100,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
             string dbUser = suiteWrapper.GetProperty(SuiteProperty.DBUser);
             string userName = suiteWrapper.GetProperty(SuiteProperty.SAUser);
             // Here {0} is the database user and {1} the administrator user name.
-            formattedString = String.Format(localizedText, dbUser, userName);
+            formattedString = String.Format(formattedString, dbUser, userName);
             break;
           }
       }

@@ -22,7 +22,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
             {
                 return null;
             }
-            return properties[propertyName].ToString();
+            return properties[propertyName]?.ToString();
         }
         public void SetProperty(SuiteProperty propertyName, string propertyValue)
         {

@@ -38,12 +38,11 @@ namespace ShareScan.Core.SqlLocalDbTools
 
     public override string ToString()
     {
-      // WaitOne(0) on an AutoResetEvent consumes a pending signal, so calling ToString resets
-      // WaitForExit and SqlConnectionTested as a side effect; only WaitForStop, a manual-reset
-      // event, survives being inspected.
-      bool isExited = WaitForExit.WaitOne(0);
+      // WaitOne(0) on an AutoResetEvent consumes a pending signal, so a signal seen on
+      // WaitForExit or SqlConnectionTested is set again for the waiters.
+      bool isExited = WaitForExit.WaitOne(0) && WaitForExit.Set();
       bool isStopped = WaitForStop.WaitOne(0);
-      bool isTested = SqlConnectionTested.WaitOne(0);
+      bool isTested = SqlConnectionTested.WaitOne(0) && SqlConnectionTested.Set();
 
       return string.Format("Id:{0}, IsExited:{1}, IsStopped:{2}, isTested:{3}", ConnectionId, isExited, isStopped, isTested);
     }

@@ -48,6 +48,9 @@ namespace ShareScan.Core.SqlLocalDbTools
        string lpCurrentDirectory, [In] ref STARTUPINFO lpStartupInfo,
        out PROCESS_INFORMATION lpProcessInformation);
 
+    [DllImport("kernel32.dll")]
+    private static extern bool CloseHandle(IntPtr hObject);
+
     private const int STARTF_USESHOWWINDOW = 0x00000001;
 
     private const short SW_HIDE = 0;
@@ -68,12 +71,14 @@ namespace ShareScan.Core.SqlLocalDbTools
 
       Process proc = null;
       // bInheritHandles is false and the creation flags are zero, so the child gets no handles
-      // from this process and the parent's environment.
-      if (CreateProcess(fileName, arguments, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, currentDirectory, ref sInfo, out pInfo))
+      // from this process and the parent's environment. The command line starts with the program
+      // name, which the child takes as its first argument.
+      if (CreateProcess(fileName, $"\"{fileName}\" {arguments}", IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, currentDirectory, ref sInfo, out pInfo))
       {
-        // The native process and thread handles in pInfo are never closed here; the returned
-        // Process object opens its own handle by id.
+        // The returned Process object opens its own handle by id, so the native ones are closed.
         proc = Process.GetProcessById(pInfo.dwProcessId);
+        CloseHandle(pInfo.hProcess);
+        CloseHandle(pInfo.hThread);
       }
 
       return proc;

@@ -69,7 +69,7 @@ namespace ShareScan.Core.SqlLocalDbTools
         }
       }
 
-      return instance;
+      return IsLocalServer(installParameters.SqlServername) ? instance : null;
     }
 
     public string NamedPipeName { get; }

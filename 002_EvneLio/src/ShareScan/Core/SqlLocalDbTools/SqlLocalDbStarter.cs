@@ -107,17 +107,17 @@ namespace ShareScan.Core.SqlLocalDbTools
         throw new Exception("Localdb version not found");  // No SQL Server instance found
       }
 
-      // To be used as URL into command line we need to limit to <= 12, because for versions above
-      // it requires this URL to be changed, but at same time it fails on lower versions,
-      // which recognize only the original URL...
-      return Math.Min(12, sqlServerLatestVersion);
+      return sqlServerLatestVersion;
     }
 
     private string GetCommandlineArguments(string errorLogPath)
     {
+      // To be used as URL into command line we need to limit to <= 12, because for versions above
+      // it requires this URL to be changed, but at same time it fails on lower versions,
+      // which recognize only the original URL...
       return string.Format(
          commandlineArgumentsPattern,
-         sqlServerVersion,
+         Math.Min(12, sqlServerVersion),
          this.namedPipeId,
          this.instanceDataFolder,
          errorLogPath);
@@ -147,12 +147,13 @@ namespace ShareScan.Core.SqlLocalDbTools
         // connection state.
         if (HasAdministratorRights)
         {
+          // Listed before the keep-alive thread starts, so the thread's end removes it again.
+          AddConnectionStateToOpenedConnectionStateList(connectionId, pendingConnectionState);
           // The background thread which watches the LocalDB and hence keeps it alive
           ThreadPool.QueueUserWorkItem(KeepAliveSqlServer, pendingConnectionState);
           // Waits up to three minutes for the keep-alive thread to find or start the server; on
           // timeout the id is still returned.
           pendingConnectionState.SqlConnectionTested.WaitOne(new TimeSpan(0, 3, 0));
-          AddConnectionStateToOpenedConnectionStateList(connectionId, pendingConnectionState);
         }
 
         return connectionId;
@@ -317,6 +318,9 @@ namespace ShareScan.Core.SqlLocalDbTools
 
       if (!startupFinished)
       {
+        // Only the handle is released: a server still starting is found again by the keep-alive
+        // loop's search.
+        process?.Close();
         process = null;
       }
 
@@ -382,6 +386,7 @@ namespace ShareScan.Core.SqlLocalDbTools
           // minutes pass without a running instance.
           while (!state.WaitForStop.WaitOne(1) && watch.Elapsed < maxStartupTime)
           {
+            instanceProcess?.Close();
             instanceProcess = GetLocalDbSqlServerProcess();
 
             if (instanceProcess != null && instanceProcess.Id != sqlLocalDbPID)

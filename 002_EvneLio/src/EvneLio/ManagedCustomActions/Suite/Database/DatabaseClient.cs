@@ -157,7 +157,9 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
         }
         catch (Exception)
         {
-          transaction?.Rollback();
+          // A transaction the server already aborted has no connection left to roll back on.
+          if (transaction?.Connection != null)
+            transaction.Rollback();
           throw;
         }
         finally
