@@ -63,7 +63,7 @@ public sealed class DropBoxConnector : ConnectorBase<Config, Settings>
     public override async Task<AccessTokenResult> AcquireAccessTokenAsync(string refreshToken, string redirectUri, string tokenInfo)
     {
         // Client ID and secret go in the form body alongside the stored refresh token.
-        var response = await httpClient.PostAsync(
+        using var response = await httpClient.PostAsync(
             "https://api.dropbox.com/oauth2/token",
             new FormUrlEncodedContent(
             [
