@@ -79,8 +79,9 @@ namespace TokenVaultClient
 			set
 			{
 				// A missing or unparsable value leaves DateTime.MinValue, so a failed parse looks
-				// like an already expired token rather than an error.
-				DateTime.TryParse(value, out var validUntilUtc);
+				// like an already expired token rather than an error. A trailing "Z" keeps the
+				// value in UTC.
+				DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var validUntilUtc);
 				this.ValidUntilUtc = validUntilUtc;
 			}
 		}

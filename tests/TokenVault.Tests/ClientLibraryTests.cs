@@ -21,7 +21,7 @@ public class ClientLibraryTests
         Assert.Equal(TokenVaultErrorCode.Ok, response.ErrorCode);
         Assert.Equal("AT-1", response.AccessToken);
         Assert.Equal("42", response.UserClaims.Single(c => c.Name == "oid").Value);
-        Assert.Equal(new DateTime(2030, 1, 1), response.ValidUntilUtc.ToUniversalTime());
+        Assert.Equal((new DateTime(2030, 1, 1), DateTimeKind.Utc), (response.ValidUntilUtc, response.ValidUntilUtc.Kind));
         Assert.Equal("?user=u%40contoso.example&scopeSetName=files&lang=en", query);
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("provider-1")), auth);
     }
