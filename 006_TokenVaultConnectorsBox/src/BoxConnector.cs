@@ -85,7 +85,7 @@ namespace TokenVault.Connectors.Box
             var state = Guid.NewGuid().ToString("N");
             yield return new TokenRequestInfo()
             {
-                RequestUri = $"{BOX_AUTH_URL}?response_type=code&client_id={settings.ClientID.Value}&redirect_uri={redirectUri}&state={state}",
+                RequestUri = $"{BOX_AUTH_URL}?response_type=code&client_id={settings.ClientID.Value}&redirect_uri={Uri.EscapeDataString(redirectUri)}&state={state}",
                 State = state
             };
         }

@@ -14,7 +14,7 @@ public class ConnectorTests
     private const string Redirect = "https://tv.example/authorize";
 
     [Theory]
-    [InlineData("Box", "https://account.box.com/api/oauth2/authorize?response_type=code&client_id=cid&redirect_uri=https://tv.example/authorize&state={0}")]
+    [InlineData("Box", "https://account.box.com/api/oauth2/authorize?response_type=code&client_id=cid&redirect_uri=https%3A%2F%2Ftv.example%2Fauthorize&state={0}")]
     [InlineData("DropBox", "https://www.dropbox.com/oauth2/authorize?response_type=code&client_id=cid&redirect_uri=https%3A%2F%2Ftv.example%2Fauthorize&state={0}&token_access_type=offline")]
     [InlineData("iManageWork", "https://cloudimanage.com/auth/oauth2/authorize?response_type=code&scope=user&redirect_uri=https%3a%2f%2ftv.example%2fauthorize&client_id=cid&state={0}")]
     public void GetTokenRequests_OneSignInRequestCarryingItsState(string plugin, string expected)
