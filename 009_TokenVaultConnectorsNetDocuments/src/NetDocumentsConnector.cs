@@ -120,7 +120,7 @@ public sealed class NetDocumentsConnector : ConnectorBase<Config, Settings>
 
         try
         {
-            HttpResponseMessage httpResponse = await httpClient.SendAsync(new HttpRequestMessage
+            using HttpResponseMessage httpResponse = await httpClient.SendAsync(new HttpRequestMessage
             {
                 Method = HttpMethod.Get,
                 RequestUri = new Uri($"https://api.{WebServiceUri}/v1/user/info"),
