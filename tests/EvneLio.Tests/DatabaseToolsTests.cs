@@ -151,7 +151,7 @@ namespace EvneLio.Tests
         [Fact]
         public void CreateCatalog_InstallDB_GetTokenVaultDBVersion_InstallTheTokenVaultSchema()
         {
-            var schema = Path.Combine(sql.Root, "005_TokenVaultData", "TokenVault.sql");
+            var schema = Path.Combine(sql.Root, "TokenVault.Data", "TokenVault.sql");
             sql.Run(tools.CreateCatalog, CustomActionReturnValue.Success, "TV");
             sql.Run(tools.InstallDB, CustomActionReturnValue.InstallFailure, "TV", "Feat_Database=True", "DBSQLFile=" + schema + ".missing");
             Assert.Equal("", sql.Run(tools.GetTokenVaultDBVersion, CustomActionReturnValue.Success, "TV").Get(SuiteProperty.Feat_Database_VersionFound));
