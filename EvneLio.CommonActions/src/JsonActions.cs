@@ -4,6 +4,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using EvneLio.Utilities;
 
 namespace EvneLio.CommonActions
@@ -26,7 +27,7 @@ namespace EvneLio.CommonActions
             using (new StackTracer(logger, "filePath: " + filePath + ", xPath: " + xPath))
             {
                 var rootElement = ParseJson(filePath);
-                return System.Xml.XPath.Extensions.XPathSelectElement(rootElement, xPath)?.Value;
+                return rootElement.XPathSelectElement(xPath)?.Value;
             }
         }
 
@@ -36,7 +37,7 @@ namespace EvneLio.CommonActions
             {
                 var root = ParseJson(filePath);
 
-                var item = System.Xml.XPath.Extensions.XPathSelectElement(root, xPath);
+                var item = root.XPathSelectElement(xPath);
                 if (item == null)
                 {
                     // Missing levels are created on the way down; CreateItem returns null when no
@@ -55,7 +56,7 @@ namespace EvneLio.CommonActions
             {
                 var root = ParseJson(filePath);
 
-                var item = System.Xml.XPath.Extensions.XPathSelectElement(root, xPath);
+                var item = root.XPathSelectElement(xPath);
                 if (item != null)
                 {
                     item.Remove();
@@ -112,7 +113,7 @@ namespace EvneLio.CommonActions
                     break;
                 }
 
-                parentElement = System.Xml.XPath.Extensions.XPathSelectElement(root, closestMatchingPath);
+                parentElement = root.XPathSelectElement(closestMatchingPath);
                 if (parentElement != null)
                 {
                     break;
@@ -153,9 +154,8 @@ namespace EvneLio.CommonActions
             var cleanText = CommentRemover.RemoveComments(text);
             var byteArray = Encoding.UTF8.GetBytes(cleanText);
             // Max quotas avoid the default limits on large settings files.
-            var xDocument = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(byteArray, 0, byteArray.Length,
+            return XElement.Load(JsonReaderWriterFactory.CreateJsonReader(byteArray, 0, byteArray.Length,
                 Encoding.UTF8, XmlDictionaryReaderQuotas.Max, null));
-            return xDocument;
         }
 
         private void SaveJson(string filePath, XElement content)
