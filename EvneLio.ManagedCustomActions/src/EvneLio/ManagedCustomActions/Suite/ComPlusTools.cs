@@ -28,9 +28,8 @@ namespace EvneLio.ManagedCustomActions.Suite
                 action(comPlus);
             };
 
-            var result = customActionHandler.HandleCustomAction(dispatchObject, wrappedAction,
+            return customActionHandler.HandleCustomAction(dispatchObject, wrappedAction,
                 callerFunctionName);
-            return result;
         }
 
         public CustomActionReturnValue ShutdownPrinterAPICOMPlusApp(object dispatchObject)

@@ -19,9 +19,9 @@ namespace EvneLio.ManagedCustomActions.Suite
     {
       var jsonActions = new JsonActions(logger);
       var strSettingsFile = suiteWrapper.GetProperty(SuiteProperty.Found_JsonFile);
-      var val = jsonActions.GetJsonValue(strSettingsFile, "/AppSettings/DatabaseConnectionString");
+      var connectionString = jsonActions.GetJsonValue(strSettingsFile, "/AppSettings/DatabaseConnectionString");
 
-      suiteWrapper.SetProperty(SuiteProperty.Found_ConnStr, val);
+      suiteWrapper.SetProperty(SuiteProperty.Found_ConnStr, connectionString);
     }
 
 
@@ -36,8 +36,8 @@ namespace EvneLio.ManagedCustomActions.Suite
       var strSettingsFile = suiteWrapper.GetProperty(SuiteProperty.JsonFile_appsettings);
       var strPort = jsonActions.GetJsonValue(strSettingsFile, "/AppSettings/Port");
 
-      var val = "http://localhost:"+strPort;
-      suiteWrapper.SetProperty(SuiteProperty.Found_Hyperlink, val);
+      var hyperlink = "http://localhost:"+strPort;
+      suiteWrapper.SetProperty(SuiteProperty.Found_Hyperlink, hyperlink);
     }
   }
 }

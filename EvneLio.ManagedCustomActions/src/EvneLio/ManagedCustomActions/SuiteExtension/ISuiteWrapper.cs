@@ -8,7 +8,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
     {
         string GetProperty(SuiteProperty propertyName);
         void SetProperty(SuiteProperty propertyName, string propertyValue);
-        void LogInfo(string bstr);
+        void LogInfo(string message);
         /// <summary>
         /// Looks up localized installer text by ID.
         /// </summary>

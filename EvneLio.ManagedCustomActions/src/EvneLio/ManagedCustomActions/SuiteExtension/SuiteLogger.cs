@@ -26,7 +26,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
     {
       // Only a COM-backed wrapper logs to the suite log; the hashtable wrapper or no wrapper falls
       // back to the temp file log.
-      if (SuiteWrapper is SuiteWrapper casted)
+      if (SuiteWrapper is SuiteWrapper comSuiteWrapper)
       {
         string time = DateTime.Now.ToString("[HH:mm:ss.fff]: ");
 
@@ -37,7 +37,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         Trace.WriteLine(fullString);
         // Trace logger cannot write to log file - it sends nothing to TraceEvent so nothing is written.
         // Thats why is is here asi TextFile writing copy as well.
-        casted.LogInfo(fullString);
+        comSuiteWrapper.LogInfo(fullString);
       }
       else
       {

@@ -23,9 +23,9 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
       suiteExtension[propertyName.ToString()] = propertyValue;
     }
 
-    public void LogInfo(string bstr)
+    public void LogInfo(string message)
     {
-      suiteExtension.LogInfo(bstr);
+      suiteExtension.LogInfo(message);
     }
 
     public string ResolveString(InstallerTextId stringId)

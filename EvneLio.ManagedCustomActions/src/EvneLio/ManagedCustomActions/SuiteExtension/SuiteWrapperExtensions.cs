@@ -18,8 +18,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         public static bool GetBoolProperty(this ISuiteWrapper suiteWrapper, SuiteProperty propertyName)
         {
             var propVal = suiteWrapper.GetProperty(propertyName);
-            var result = string.Equals(propVal, bool.TrueString, StringComparison.InvariantCultureIgnoreCase);
-            return result;
+            return string.Equals(propVal, bool.TrueString, StringComparison.InvariantCultureIgnoreCase);
         }
 
         /// <summary>
@@ -44,8 +43,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
 
         public static bool IsDatabaseInstalling(this ISuiteWrapper suiteWrapper)
         {
-            var installingDb = suiteWrapper.GetBoolProperty(SuiteProperty.Feat_Database);
-            return installingDb;
+            return suiteWrapper.GetBoolProperty(SuiteProperty.Feat_Database);
         }
 
         /// <summary>
@@ -56,8 +54,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         {
             var releaseTypeValue = suiteWrapper.GetProperty(SuiteProperty.ReleaseType);
 
-            var isRtmRelease = string.Equals("RTM", releaseTypeValue, StringComparison.InvariantCultureIgnoreCase);
-            return isRtmRelease;
+            return string.Equals("RTM", releaseTypeValue, StringComparison.InvariantCultureIgnoreCase);
         }
 
 
@@ -69,8 +66,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         public static ConnectionData ReadConnectionDataForDbName(this ISuiteWrapper suiteWrapper, CommandTimeout commandTimeout = CommandTimeout.Default)
         {
             var dbName = suiteWrapper.GetProperty(SuiteProperty.DBName);
-            var result = suiteWrapper.ReadConnectionData(dbName, commandTimeout);
-            return result;
+            return suiteWrapper.ReadConnectionData(dbName, commandTimeout);
         }
 
         /// <summary>
@@ -80,8 +76,7 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
         public static ConnectionData ReadConnectionDataForDbNameTarget(this ISuiteWrapper suiteWrapper, CommandTimeout commandTimeout = CommandTimeout.Default)
         {
             var dbName = suiteWrapper.GetProperty(SuiteProperty.DBNameTarget);
-            var result = suiteWrapper.ReadConnectionData(dbName, commandTimeout);
-            return result;
+            return suiteWrapper.ReadConnectionData(dbName, commandTimeout);
         }
 
         /// <summary>

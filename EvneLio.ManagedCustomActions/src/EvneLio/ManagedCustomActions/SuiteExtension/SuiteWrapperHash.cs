@@ -29,9 +29,9 @@ namespace EvneLio.ManagedCustomActions.SuiteExtension
             // Adds the key, or overwrites it if already present.
             properties[propertyName] = propertyValue;
         }
-        public void LogInfo(string bstr)
+        public void LogInfo(string message)
         {
-            Trace.WriteLine(bstr);
+            Trace.WriteLine(message);
         }
         public string ResolveString(InstallerTextId stringId)
         {

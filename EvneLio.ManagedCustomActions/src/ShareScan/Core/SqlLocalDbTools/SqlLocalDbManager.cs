@@ -42,17 +42,17 @@ namespace ShareScan.Core.SqlLocalDbTools
             // These earlier versions keep their data and registry key under the "Nuance" folder,
             // all others under "Galtarix".
             bool isNuance = new[] { "6.0", "6.1RTM", "6.1SP1", "6.2" }.Contains(installParameters.VersionFound);
-            var version = isNuance ? "Nuance" : "Galtarix";
+            var vendorFolder = isNuance ? "Nuance" : "Galtarix";
 
             var instanceDataFolder =
               Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                $"{version}\\ShareScan\\LocalDb\\aldeNexShareScan");
+                $"{vendorFolder}\\ShareScan\\LocalDb\\{InstanceName}");
             // The 32-bit registry view is read so the key is found whatever the bitness of the
             // running process.
-            using (var rkHklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-            using (var rkSharedscan = rkHklm.OpenSubKey($"SOFTWARE\\{version}\\ShareScan", false))
+            using (var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (var shareScanKey = localMachineKey.OpenSubKey($"SOFTWARE\\{vendorFolder}\\ShareScan", false))
             {
-              string localDbId = rkSharedscan?.GetValue("localDbId", string.Empty)?.ToString();
+              string localDbId = shareScanKey?.GetValue("localDbId", string.Empty)?.ToString();
   
               if (!string.IsNullOrWhiteSpace(localDbId))
               {

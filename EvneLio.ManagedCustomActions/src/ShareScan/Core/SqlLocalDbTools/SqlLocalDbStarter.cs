@@ -240,7 +240,7 @@ namespace ShareScan.Core.SqlLocalDbTools
       // the LocalDB instance was started with. LocalDB instances must use
       // '-sLOCALDB#{namedPipeId}' in the command line, and we know our own namedPipeId
       using (ManagementObjectSearcher mos
-              = new ManagementObjectSearcher($"select ProcessId, CommandLine from Win32_Process where Name='{"sqlservr.exe"}'"))
+              = new ManagementObjectSearcher("select ProcessId, CommandLine from Win32_Process where Name='sqlservr.exe'"))
       {
         var instances = mos.Get();
         WriteTrace($"GetLocalDbSqlServerProcess WMI query returned");
@@ -294,8 +294,8 @@ namespace ShareScan.Core.SqlLocalDbTools
             {
               if (reader.Peek() > 0)
               {
-                var error = reader.ReadLine();
-                if (error.Contains(logText))
+                var logLine = reader.ReadLine();
+                if (logLine.Contains(logText))
                 {
                   startupFinished = true;
                   // Pooled connections opened before the server was ready are cleared.

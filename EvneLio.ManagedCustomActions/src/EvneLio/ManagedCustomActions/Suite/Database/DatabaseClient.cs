@@ -350,16 +350,14 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
         builder.Password = connectionData.AdminCredentials.Password;
       }
 
-      var result = new SqlConnection(builder.ConnectionString);
-      return result;
+      return new SqlConnection(builder.ConnectionString);
     }
 
     private bool ExecuteBooleanQuery(ConnectionData connectionData, string sqlQuery, params SqlParameter[] parameters)
     {
       // NULL or no rows map to null and so to false; a scalar that is not an int makes the cast
       // throw.
-      var result = ExecuteScalar<int?>(connectionData, sqlQuery, parameters) == 1;
-      return result;
+      return ExecuteScalar<int?>(connectionData, sqlQuery, parameters) == 1;
     }
 
     private IEnumerable<TFieldType> ExecuteQuery<TFieldType>(ConnectionData connectionData, string sqlQuery)

@@ -71,13 +71,13 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
 			return LaunchDatabasePatcher(databaseInstallParameters);
 		}
 
-		public bool InstallShareScanDatabaseSchema(ConnectionData connectionData, RuntimeCredentials runtimeCredentials, string lpszSqlFile)
+		public bool InstallShareScanDatabaseSchema(ConnectionData connectionData, RuntimeCredentials runtimeCredentials, string sqlFile)
 		{
 			var databaseInstallParameters = CreateConnectionDataArguments(connectionData);
 			databaseInstallParameters.DbServiceUsername = runtimeCredentials.User;
 			databaseInstallParameters.DbServiceUserPassword = runtimeCredentials.Password;
 			databaseInstallParameters.IsServiceUserWindowsAuthenticated = runtimeCredentials.IsWindowsAuthenticated;
-			databaseInstallParameters.SqlFile = lpszSqlFile;
+			databaseInstallParameters.SqlFile = sqlFile;
 			return LaunchDatabasePatcher(databaseInstallParameters);
 		}
 

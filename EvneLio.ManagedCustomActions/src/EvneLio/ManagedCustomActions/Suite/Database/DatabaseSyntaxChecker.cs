@@ -14,7 +14,7 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
 
 		public void CheckCatalogSyntax(ConnectionData connectionData)
 		{
-			using (IStackTracer t = new StackTracer(Logger, "catalog: " + connectionData.Catalog))
+			using (IStackTracer tracer = new StackTracer(Logger, "catalog: " + connectionData.Catalog))
 			{
 				// Blank and invalid catalog names raise different installer messages. An empty
 				// name is reported before any character check runs.
@@ -32,20 +32,20 @@ namespace EvneLio.ManagedCustomActions.Suite.Database
 						throw new ValidationException(InstallerTextId.IDS_ERROR_INVALIDCATALOGNAME);
 				}
 
-				t.ReturnValue<bool>(true);
+				tracer.ReturnValue<bool>(true);
 			}
 		}
 
 		public void CheckSqlServerName(ConnectionData connectionData)
 		{
-			using (IStackTracer t = new StackTracer(Logger, "serverHost: " + connectionData.ServerHost))
+			using (IStackTracer tracer = new StackTracer(Logger, "serverHost: " + connectionData.ServerHost))
 			{
 				// Only blankness is checked for the host. Any other form is left for the
 				// connection attempt to reject.
 				if (string.IsNullOrWhiteSpace(connectionData.ServerHost))
 					throw new ValidationException(InstallerTextId.IDS_ERROR_EMPTYHOST);
 
-				t.ReturnValue<bool>(true);
+				tracer.ReturnValue<bool>(true);
 			}
 		}
 	}
