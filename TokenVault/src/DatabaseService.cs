@@ -34,12 +34,12 @@ public class DatabaseService
     /// <returns>True if the role exists.</returns>
     public bool SecurityAdminServerLevelRoleExist(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data:{connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data:{connectionData}");
         const string sqlQuery = "SELECT 1 FROM sys.server_principals WHERE type = 'R' AND name='securityadmin' AND is_fixed_role=1";
         // The role lives at server level, so the query always runs against the master catalog
         // whatever catalog the caller configured.
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -51,12 +51,12 @@ public class DatabaseService
     /// <returns>True if the login exists.</returns>
     public bool DoesLoginExist(ConnectionData connectionData, string loginName)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data:{connectionData}, LoginName:{loginName}");
+        using var log = Logger.CreateFunctionLogger($"Connection data:{connectionData}, LoginName:{loginName}");
         const string sqlQuery = "SELECT 1 FROM sys.syslogins WHERE [name] = @loginName";
         // The login name goes in as a parameter, not concatenated, so quotes in it cannot alter
         // the statement.
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery, new SqlParameter("@loginName", loginName));
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -67,10 +67,10 @@ public class DatabaseService
     /// <returns>True if the principal has the right.</returns>
     public bool HasAlterAnyLoginRight(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT 1 FROM fn_my_permissions(NULL, 'server') WHERE permission_name = 'ALTER ANY LOGIN'";
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -81,10 +81,10 @@ public class DatabaseService
     /// <returns>True if the principal has the right.</returns>
     public bool HasCreateAnyDatabaseRight(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT 1 FROM fn_my_permissions(NULL, 'server') WHERE permission_name = 'CREATE ANY DATABASE'";
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -93,14 +93,14 @@ public class DatabaseService
     /// </summary>
     /// <param name="connectionData">Datbase connection settings.</param>
     /// <returns>True if the principal has the right.</returns>
-    public bool HasAlterAnyUserRightRight(ConnectionData connectionData)
+    public bool HasAlterAnyUserRight(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT 1 FROM fn_my_permissions(NULL, 'database') WHERE permission_name = 'ALTER ANY USER'";
         // fn_my_permissions with 'database' scope reports rights in the connected database, which
         // here is master, not the configured catalog.
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -111,12 +111,12 @@ public class DatabaseService
     /// <returns>True if the database exists.</returns>
     public bool IsCatalogExists(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT 1 FROM sys.sysdatabases WHERE name = @catalog";
         // The catalog name is read from the original connection data before the override, while
         // the query itself runs in master.
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery, new SqlParameter("@catalog", connectionData.Catalog));
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -127,12 +127,12 @@ public class DatabaseService
     /// <returns>True if the principal is ‘db_owner’.</returns>
     public bool IsDbOwner(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT CASE WHEN IS_ROLEMEMBER ('db_owner') = 1 THEN 1 ELSE 0 END AS dbowner";
         // Role membership is checked in the configured catalog, unlike the login-level checks that
         // switch to master.
         var returnValue = ExecuteBooleanQuery(connectionData, sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -143,10 +143,10 @@ public class DatabaseService
     /// <returns>True if the principal is ‘loginmanager’.</returns>
     public bool IsLoginManager(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         const string sqlQuery = "SELECT CASE WHEN IS_ROLEMEMBER ('loginmanager') = 1 THEN 1 ELSE 0 END AS loginmanager";
         var returnValue = ExecuteBooleanQuery(connectionData.OverrideCatalog("master"), sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -157,12 +157,12 @@ public class DatabaseService
     /// <returns>True if the database server is an Azure SQL.</returns>
     public bool IsAzureSql(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         // Engine edition 5 is the value this check treats as Azure SQL; any other edition yields
         // false.
         const string sqlQuery = "SELECT CASE WHEN SERVERPROPERTY('EngineEdition') = 5 THEN 1 ELSE 0 END AS azureSql";
         var returnValue = ExecuteBooleanQuery(connectionData, sqlQuery);
-        ___.ReturnValue = returnValue.ToString();
+        log.ReturnValue = returnValue.ToString();
         return returnValue;
     }
 
@@ -236,12 +236,12 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
     /// <returns>True if the user has all the permissions.</returns>
     public bool UserHasReadWritePermissionsOnDatabase(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         // The count is 5 only when all five listed permissions are present, since each permission
         // appears once in the result.
         const string sqlQuery = @"SELECT COUNT(*) from sys.fn_my_permissions(null, 'DATABASE') WHERE permission_name in ('CONNECT', 'SELECT', 'DELETE', 'INSERT', 'UPDATE')";
         var permissionCount = ExecuteScalar<int>(connectionData, sqlQuery);
-        ___.ReturnValue = permissionCount.ToString();
+        log.ReturnValue = permissionCount.ToString();
         return permissionCount == 5;
     }
 
@@ -252,7 +252,7 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
     /// <returns>True if the user has all the permissions on all the tables.</returns>
     public bool UserHasReadWritePermissionsOnAllTables(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         var tableNames = new[] { "ActiveDirectoryDomains", "Administrators", "AdministratorGroups", "Cache", "ClientConnectorPermissions", "Clients", "Connectors", "DatabaseVersions", "DataProtectionKeys", "RefreshTokens", "ServerNodes", "Settings", "Users", "Users2" };
         // Each subquery yields one row; a missing table counts as a full 4 so that it does not
         // fail the check.
@@ -266,7 +266,7 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
         // With 14 tables the sum must be 56; any missing table-level permission lowers it.
         var sqlQuery = "SELECT SUM(permissionCount) FROM (" + string.Join(" UNION ALL ", childQueries) + ") AS PC";
         var permissionCount = ExecuteScalar<int>(connectionData, sqlQuery);
-        ___.ReturnValue = permissionCount.ToString();
+        log.ReturnValue = permissionCount.ToString();
         return permissionCount == tableNames.Length * 4;
     }
 
@@ -277,7 +277,7 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
     /// <returns>True if the user has no DENY privileges on the database tables.</returns>
     public bool UserHasReadWritePermissionsOnAllObjects(ConnectionData connectionData)
     {
-        using var ___ = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
+        using var log = Logger.CreateFunctionLogger($"Connection data: {connectionData}");
         // Any DENY on an object for the original login makes the count nonzero and the check
         // false.
         const string sqlQuery = @"SELECT COUNT(*)
@@ -286,7 +286,7 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
                                 JOIN sys.sysobjects O ON p.major_id = O.id
                                 WHERE l.name=ORIGINAL_LOGIN() AND p.permission_name in ('CONNECT', 'SELECT', 'DELETE', 'INSERT', 'UPDATE') AND p.state_desc='DENY'";
         var permissionCount = ExecuteScalar<int>(connectionData, sqlQuery);
-        ___.ReturnValue = permissionCount.ToString();
+        log.ReturnValue = permissionCount.ToString();
         return permissionCount == 0;
     }
 
@@ -335,14 +335,14 @@ VALUES ({qt(setting.SettingName)},{qt(setting.Value)},NULL)");
     {
         // The source cancels after the short timeout, which ends both the query and the delay
         // task.
-        using var cancellationToken = new CancellationTokenSource(shortTimeout);
+        using var cancellationTokenSource = new CancellationTokenSource(shortTimeout);
         // WhenAny returns whichever finishes first; on timeout the delay task is cancelled, so the
         // outer GetResult throws a cancellation exception rather than returning default.
         return Task.WhenAny(
-            ExecuteScalarAsync<TFieldType>(connectionData, sqlQuery, parameters, cancellationToken.Token),
+            ExecuteScalarAsync<TFieldType>(connectionData, sqlQuery, parameters, cancellationTokenSource.Token),
             Task.Run(async () =>
             {
-                await Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken.Token);
+                await Task.Delay(Timeout.InfiniteTimeSpan, cancellationTokenSource.Token);
                 return default(TFieldType);
             })
         ).GetAwaiter().GetResult().GetAwaiter().GetResult();

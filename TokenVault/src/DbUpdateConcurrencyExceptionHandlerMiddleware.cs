@@ -53,7 +53,7 @@ namespace TokenVault
                 context.Response.Clear();
                 // 422 marks this as a validation-style conflict that the connector UI shows as a
                 // warning, not a server failure.
-                context.Response.StatusCode = 422;
+                context.Response.StatusCode = StatusCodes.Status422UnprocessableEntity;
                 await context.Response.WriteAsJsonAsync(validationResult);
             }
         }

@@ -156,7 +156,7 @@ public class Startup
                     {
                         var redirectUri = message.CreateAuthenticationRequestUrl();
                         context.Response.Headers["Location"] = redirectUri;
-                        context.Response.StatusCode = 401; // Force the Response Code to 401 instead of 200 so we can intercept the REDIRECT in the JS Ajax call.
+                        context.Response.StatusCode = StatusCodes.Status401Unauthorized; // Force the Response Code to 401 instead of 200 so we can intercept the REDIRECT in the JS Ajax call.
                     }
                     else
                     {

@@ -24,7 +24,7 @@ public class CommandRunner
 
     public void Run(string arguments)
     {
-        using var f = Logger.CreateFunctionLogger("arguments: " + arguments);
+        using var log = Logger.CreateFunctionLogger("arguments: " + arguments);
         // The shared start info is mutated on each call, so concurrent calls may race on
         // Arguments.
         processStartInfo.Arguments = arguments;

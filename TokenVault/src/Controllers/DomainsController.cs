@@ -121,7 +121,7 @@ public class DomainsController : Controller {
 
 			var adDomain = new ActiveDirectoryDomain {
 				Id = fldName.DbID,
-				Timestamp = fldName.DbTimestamp is null ? null : fldName.DbTimestamp,
+				Timestamp = fldName.DbTimestamp,
 				Name = fldName.Value,
 				Server = fldServer.Value,
 				BaseDN = fldBaseDN.Value,

@@ -20,12 +20,12 @@ namespace TokenVault.Models
         [Display(ResourceType = typeof(GlobalResources), Name = "RememberMe")]
         public bool RememberMe { get; init; }
 
+        public bool ShowSignInWithMicrosoft { get; init; }
+
         /// <summary>
         /// Message and Description stay settable so a failed sign-in can attach feedback to the
         /// posted model.
         /// </summary>
-        public bool ShowSignInWithMicrosoft { get; init; }
-
         public string Message { get; set; }
 
         public string Description { get; set; }
