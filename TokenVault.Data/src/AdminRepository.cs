@@ -63,24 +63,24 @@ public class AdminRepository : IAdminRepository
 
         // Groups are matched on GroupID, not Id, so registering the same directory group twice is
         // a no-op.
-        var u = db.AdministratorGroups.FirstOrDefault(x => x.GroupID == group.GroupID);
-        if (u == null)
+        var adminGroup = db.AdministratorGroups.FirstOrDefault(x => x.GroupID == group.GroupID);
+        if (adminGroup == null)
         {
-            u = new AdministratorGroup
+            adminGroup = new AdministratorGroup
             {
                 Domain = group.Domain,
                 GroupID = group.GroupID,
                 Name = group.Name
             };
 
-            var entry = db.AdministratorGroups.Add(u);
+            var entry = db.AdministratorGroups.Add(adminGroup);
             db.SaveChanges();
 
             log.ReturnValue = $"Success, created new (adminGroupID: {entry.Entity.Id})";
         }
         else
         {
-            log.ReturnValue = $"Skipped, already existed (adminGroupID: {u.Id})";
+            log.ReturnValue = $"Skipped, already existed (adminGroupID: {adminGroup.Id})";
         }
     }
 
@@ -90,10 +90,10 @@ public class AdminRepository : IAdminRepository
 
         var userPrincipalName = user.Name;
         // Equality is case-insensitive under the default collation; the name is no pattern.
-        var u = db.UserEntities.FirstOrDefault(x => x.UserPrincipalName == userPrincipalName);
-        if (u == null)
+        var account = db.UserEntities.FirstOrDefault(x => x.UserPrincipalName == userPrincipalName);
+        if (account == null)
         {
-            u = new User
+            account = new User
             {
                 AdminStatus = AdminStatus.Explicit,
                 UserPrincipalName = userPrincipalName,
@@ -101,7 +101,7 @@ public class AdminRepository : IAdminRepository
                 DateModified = DateTime.UtcNow,
             };
 
-            var entry = db.UserEntities.Add(u);
+            var entry = db.UserEntities.Add(account);
             db.SaveChanges();
 
             log.ReturnValue = $"Success, created new user account (userID: {entry.Entity.Id})";
@@ -109,10 +109,10 @@ public class AdminRepository : IAdminRepository
         else
         {
             // An existing account is promoted in place; its other fields are left unchanged.
-            u.AdminStatus = AdminStatus.Explicit;
+            account.AdminStatus = AdminStatus.Explicit;
             db.SaveChanges();
 
-            log.ReturnValue = $"Success, updated user account (userID: {u.Id})";
+            log.ReturnValue = $"Success, updated user account (userID: {account.Id})";
         }
     }
 
@@ -155,10 +155,10 @@ public class AdminRepository : IAdminRepository
     {
         using FunctionLogger log = Logger.CreateFunctionLogger("adminGroupID: " + adminGroupID);
 
-        var u = db.AdministratorGroups.FirstOrDefault(x => x.Id == adminGroupID);
-        if (u != null)
+        var adminGroup = db.AdministratorGroups.FirstOrDefault(x => x.Id == adminGroupID);
+        if (adminGroup != null)
         {
-            db.AdministratorGroups.Remove(u);
+            db.AdministratorGroups.Remove(adminGroup);
             db.SaveChanges();
             log.ReturnValue = "Succees";
         }
@@ -172,11 +172,11 @@ public class AdminRepository : IAdminRepository
     {
         using FunctionLogger log = Logger.CreateFunctionLogger("userID: " + userID);
 
-        var u = db.UserEntities.FirstOrDefault(x => x.Id == userID);
-        if (u != null)
+        var user = db.UserEntities.FirstOrDefault(x => x.Id == userID);
+        if (user != null)
         {
             // Clearing the status removes admin rights but keeps the user row.
-            u.AdminStatus = null;
+            user.AdminStatus = null;
             db.SaveChanges();
             log.ReturnValue = "Succees";
         }
@@ -190,10 +190,10 @@ public class AdminRepository : IAdminRepository
     {
         using var log = Logger.CreateFunctionLogger($"userID: {userID}, adminStatus: {adminStatus}");
 
-        var u = db.UserEntities.FirstOrDefault(u => u.Id == userID);
-        if (u != null)
+        var user = db.UserEntities.FirstOrDefault(u => u.Id == userID);
+        if (user != null)
         {
-            u.AdminStatus = adminStatus;
+            user.AdminStatus = adminStatus;
             db.SaveChanges();
             log.ReturnValue = "Success";
         }

@@ -20,10 +20,10 @@ namespace TokenVault.Data
 
       void IClientRepository.Add(string subject, string thumbnail, byte[] publicKey)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(subject)}: {subject}, {nameof(thumbnail)}: {thumbnail}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(subject)}: {subject}, {nameof(thumbnail)}: {thumbnail}");
          db.Clients.Add(new Client { ClientName = subject, PublicKey = publicKey, Thumbprint = thumbnail });
          db.SaveChanges();
-         g.ReturnValue = "Success";
+         log.ReturnValue = "Success";
       }
 
       bool IClientRepository.ExistsWithSubject(string subject)
@@ -56,23 +56,23 @@ namespace TokenVault.Data
       /// </summary>
       void IClientRepository.Remove(params int[] clientIDs)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(clientIDs)}: {string.Join(", ", clientIDs)}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(clientIDs)}: {string.Join(", ", clientIDs)}");
          foreach (var clientID in clientIDs)
          {
             var client = db.Clients.FirstOrDefault(client => client.Id == clientID);
             if (client is not null)
             {
-               g.Verbose($"Deleting client ({client})");
+               log.Verbose($"Deleting client ({client})");
                db.Clients.Remove(client);
             }
             else
             {
-               g.Warning($"Deleting client failed ({nameof(clientID)}: {clientID}). Client is missing.");
+               log.Warning($"Deleting client failed ({nameof(clientID)}: {clientID}). Client is missing.");
             }
          }
 
          db.SaveChanges();
-         g.ReturnValue = "Succees";
+         log.ReturnValue = "Succees";
       }
    }
 }

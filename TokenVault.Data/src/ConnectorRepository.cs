@@ -21,23 +21,23 @@ namespace TokenVault.Data
 
       public Connector Get(int connectorId)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}");
          // AsNoTracking returns a detached copy, so edits to the result are not saved unless
          // passed back through AddOrUpdate.
          var result = db.ConnectorEntities.AsNoTracking().FirstOrDefault(c => c.Id == connectorId);
          if (result is null)
          {
-            g.ReturnValue = "Failed, not found";
+            log.ReturnValue = "Failed, not found";
             throw new ArgumentException($"Connector (id:{connectorId}) is not found.", nameof(connectorId));
          }
 
-         g.ReturnValue = result.ToString();
+         log.ReturnValue = result.ToString();
          return result;
       }
 
       public IEnumerable<Connector> GetAll()
       {
-         using var g = Logger.CreateFunctionLogger();
+         using var log = Logger.CreateFunctionLogger();
          return db.ConnectorEntities.ToArray();
       }
 
@@ -47,14 +47,14 @@ namespace TokenVault.Data
       /// </summary>
       public int GetNumberOfAuthorizedUsers(int connectorID)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(connectorID)}: {connectorID}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(connectorID)}: {connectorID}");
          var result = db.RefreshTokenEntities
              .Where(refreshToken => refreshToken.ConnectorId == connectorID)
              .Select(refreshToken => refreshToken.UserId)
              .Distinct()
              .Count();
 
-         g.ReturnValue = result.ToString();
+         log.ReturnValue = result.ToString();
          return result;
       }
 
@@ -64,7 +64,7 @@ namespace TokenVault.Data
       /// </summary>
       public void AddOrUpdate(Connector connector)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(connector)}: {connector}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(connector)}: {connector}");
          connector.DateModified = DateTime.UtcNow;
          if (connector.Id == 0)
          {
@@ -73,13 +73,13 @@ namespace TokenVault.Data
             db.SaveChanges();
             // The database-generated key is copied back so callers see the new Id.
             connector.Id = entry.Entity.Id;
-            g.ReturnValue = $"Success, created new - ID: {connector.Id}";
+            log.ReturnValue = $"Success, created new - ID: {connector.Id}";
          }
          else
          {
             db.ConnectorEntities.Update(connector);
             db.SaveChanges();
-            g.ReturnValue = "Success, updated";
+            log.ReturnValue = "Success, updated";
          }
       }
 
@@ -88,39 +88,39 @@ namespace TokenVault.Data
       /// </summary>
       public void Delete(int connectorId)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}");
          var connector = db.ConnectorEntities.FirstOrDefault(x => x.Id == connectorId);
          if (connector is not null)
          {
             db.ConnectorEntities.Remove(connector);
             db.SaveChanges();
-            g.ReturnValue = "Success";
+            log.ReturnValue = "Success";
          }
          else
          {
-            g.ReturnValue = "Failed, not found";
+            log.ReturnValue = "Failed, not found";
          }
       }
 
       public void EnableConnector(int connectorId, bool enabled)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}, {nameof(enabled)}: {enabled}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(connectorId)}: {connectorId}, {nameof(enabled)}: {enabled}");
          var connector = db.ConnectorEntities.FirstOrDefault(x => x.Id == connectorId);
          if (connector is not null)
          {
             connector.Enabled = enabled;
             db.SaveChanges();
-            g.ReturnValue = "Succeeded";
+            log.ReturnValue = "Succeeded";
          }
          else
          {
-            g.ReturnValue = "Failed, not found";
+            log.ReturnValue = "Failed, not found";
          }
       }
 
       public bool IsDisplayNameUnique(int pluginID, string displayName)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(pluginID)}: {pluginID}, {nameof(displayName)}: {displayName}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(pluginID)}: {pluginID}, {nameof(displayName)}: {displayName}");
          // AsEnumerable loads every connector and compares in memory, so the case-insensitive
          // invariant comparison does not depend on database collation. Passing the connector's own
          // Id excludes it from the check.

@@ -24,23 +24,23 @@ namespace TokenVault.Data
       /// </summary>
       void IPasscodeRepository.DeleteSecrets(params int[] userIDs)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(userIDs)}: {string.Join(", ", userIDs)}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(userIDs)}: {string.Join(", ", userIDs)}");
          foreach (var userID in userIDs)
          {
             var secret = db.PasscodeEntities.FirstOrDefault(x => x.UserID == userID);
             if (secret is not null)
             {
-               g.Verbose($"Deleting secret ({secret})");
+               log.Verbose($"Deleting secret ({secret})");
                db.PasscodeEntities.Remove(secret);
             }
             else
             {
-               g.Warning($"Deleting secret failed ({nameof(userID)}: {userID}). Secret is missing.");
+               log.Warning($"Deleting secret failed ({nameof(userID)}: {userID}). Secret is missing.");
             }
          }
 
          db.SaveChanges();
-         g.ReturnValue = "Succees";
+         log.ReturnValue = "Succees";
       }
 
       /// <summary>
@@ -49,22 +49,22 @@ namespace TokenVault.Data
       /// </summary>
       void IPasscodeRepository.DeleteSecrets(bool includingAuthenticatorAppSecrets, bool includingTokenVaultSecrets)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(includingAuthenticatorAppSecrets)}: {includingAuthenticatorAppSecrets}, {nameof(includingTokenVaultSecrets)}: {includingTokenVaultSecrets}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(includingAuthenticatorAppSecrets)}: {includingAuthenticatorAppSecrets}, {nameof(includingTokenVaultSecrets)}: {includingTokenVaultSecrets}");
          if (includingAuthenticatorAppSecrets || includingTokenVaultSecrets)
          {
             foreach (var secret in db.PasscodeEntities
                .Where(x => (includingAuthenticatorAppSecrets && x.UseAuthenticatorApp || includingTokenVaultSecrets && !x.UseAuthenticatorApp)))
             {
-               g.Verbose($"Deleting secret (userID: {secret.UserID}, useAuthenticatorApp: {secret.UseAuthenticatorApp})");
+               log.Verbose($"Deleting secret (userID: {secret.UserID}, useAuthenticatorApp: {secret.UseAuthenticatorApp})");
                db.PasscodeEntities.Remove(secret);
             }
 
             db.SaveChanges();
-            g.ReturnValue = "Succees";
+            log.ReturnValue = "Succees";
          }
          else
          {
-            g.ReturnValue = "Skipped, all secrets are excluded";
+            log.ReturnValue = "Skipped, all secrets are excluded";
          }
       }
 
@@ -117,7 +117,7 @@ namespace TokenVault.Data
             throw new ArgumentNullException(nameof(secret));
          }
 
-         using var g = Logger.CreateFunctionLogger($"{nameof(userID)}: {userID}, useAuthenticatorApp: {secret.UseAuthenticatorApp}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(userID)}: {userID}, useAuthenticatorApp: {secret.UseAuthenticatorApp}");
          var stored = db.PasscodeEntities.FirstOrDefault(x => x.UserID == userID);
          if (stored is null)
          {
@@ -130,7 +130,7 @@ namespace TokenVault.Data
          stored.EncryptedSecretKey = secret.EncryptedSecretKey;
          stored.UseAuthenticatorApp = secret.UseAuthenticatorApp;
          db.SaveChanges();
-         g.ReturnValue = "Succees";
+         log.ReturnValue = "Succees";
       }
 
       /// <summary>
@@ -138,7 +138,7 @@ namespace TokenVault.Data
       /// </summary>
       void IPasscodeRepository.UnblockSecrets(params int[] userIDs)
       {
-         using var g = Logger.CreateFunctionLogger($"{nameof(userIDs)}: {string.Join(", ", userIDs.Select(x => x.ToString()))}");
+         using var log = Logger.CreateFunctionLogger($"{nameof(userIDs)}: {string.Join(", ", userIDs.Select(x => x.ToString()))}");
          foreach (var userID in userIDs)
          {
             var stored = db.PasscodeEntities.FirstOrDefault(x => x.UserID == userID);
@@ -149,12 +149,12 @@ namespace TokenVault.Data
             }
             else
             {
-               g.Warning("Cannot find secret for user " + userID);
+               log.Warning("Cannot find secret for user " + userID);
             }
          }
 
          db.SaveChanges();
-         g.ReturnValue = "Succees";
+         log.ReturnValue = "Succees";
       }
    }
 }

@@ -141,7 +141,7 @@ public class RefreshTokenRepository : IRefreshTokenRepository
     }
 
     /// <summary>
-    /// Removes refresh tokens with specified IDs. Also removes corresponding roleconnections. 
+    /// Removes refresh tokens with specified IDs.
     /// </summary>
     public void RevokeRefreshTokens(int? currentUserId, int[] refreshTokenIDs)
     {

@@ -65,7 +65,7 @@ public class SettingRepository : ISettingRepository
             Id = field.DbID,
             Name = field.SettingName,
             PluginID = pluginID,
-            Timestamp = field.DbTimestamp ?? null,
+            Timestamp = field.DbTimestamp,
             Value = field.Value
         };
         // Changes are only staged; nothing is written until SaveChanges is called.

@@ -56,8 +56,7 @@ namespace TokenVault.Data
             using (Logger.CreateFunctionLogger())
             {
                 // The whole table is loaded into memory before the function logger is disposed.
-                var query = db.UserEntities.ToArray();
-                return query;
+                return db.UserEntities.ToArray();
             }
         }
         User IUserRepository.GetOrAdd(string userPrincipalName, string domainName, string samAccountName, string email)
