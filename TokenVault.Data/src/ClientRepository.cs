@@ -18,10 +18,10 @@ namespace TokenVault.Data
          this.db = db;
       }
 
-      void IClientRepository.Add(string subject, string thumbnail, byte[] publicKey)
+      void IClientRepository.Add(string subject, string thumbprint, byte[] publicKey)
       {
-         using var log = Logger.CreateFunctionLogger($"{nameof(subject)}: {subject}, {nameof(thumbnail)}: {thumbnail}");
-         db.Clients.Add(new Client { ClientName = subject, PublicKey = publicKey, Thumbprint = thumbnail });
+         using var log = Logger.CreateFunctionLogger($"{nameof(subject)}: {subject}, {nameof(thumbprint)}: {thumbprint}");
+         db.Clients.Add(new Client { ClientName = subject, PublicKey = publicKey, Thumbprint = thumbprint });
          db.SaveChanges();
          log.ReturnValue = "Success";
       }

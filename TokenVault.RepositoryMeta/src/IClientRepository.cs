@@ -4,10 +4,7 @@ namespace TokenVault.RepositoryMeta
 {
     public interface IClientRepository
     {
-        /// <summary>
-        /// The thumbnail parameter holds the certificate thumbprint.
-        /// </summary>
-        void Add(string clientName, string thumbnail, byte[] publicKey);
+        void Add(string clientName, string thumbprint, byte[] publicKey);
 
         bool ExistsWithSubject(string subject);
 

@@ -8,7 +8,7 @@ namespace TokenVault.RepositoryMeta
     /// </summary>
     public interface ISettingRepository
     {
-        IEnumerable<(int PluginID, string PluginName)> GetAuthProviderIDs();
+        IEnumerable<(int PluginID, string AuthProviderID)> GetAuthProviderIDs();
 
         /// <summary>
         /// Returns the typed setting field for a plugin. A null plugin ID means a global setting.

@@ -164,7 +164,7 @@ public class ConnectorTests
         public void EnableConnector(int connectorId, bool enabled) => throw new NotSupportedException();
         public bool IsDisplayNameUnique(int pluginID, string displayName) => throw new NotSupportedException();
         public int GetNumberOfAuthorizedUsers(int connectorID) => throw new NotSupportedException();
-        public IEnumerable<(int PluginID, string PluginName)> GetAuthProviderIDs() => throw new NotSupportedException();
+        public IEnumerable<(int PluginID, string AuthProviderID)> GetAuthProviderIDs() => throw new NotSupportedException();
         public string GetValue(int? pluginID, string settingName) => throw new NotSupportedException();
         public bool IsAuthProviderAvailableFor(int pluginID, string userName) => throw new NotSupportedException();
         public void Set(int? pluginID, SettingField field) => throw new NotSupportedException();

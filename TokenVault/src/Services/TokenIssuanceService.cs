@@ -121,7 +121,7 @@ public class TokenIssuanceService : ITokenIssuanceService
     internal static Connector? FindConnector(ISettingRepository settingRepository, IConnectorRepository connectorRepository, string authProviderID)
     {
         var connectorID = settingRepository.GetAuthProviderIDs()
-            .Where(p => string.Equals(p.PluginName, authProviderID, StringComparison.OrdinalIgnoreCase))
+            .Where(p => string.Equals(p.AuthProviderID, authProviderID, StringComparison.OrdinalIgnoreCase))
             .Select(p => (int?)p.PluginID).FirstOrDefault();
         return connectorID == null ? null : connectorRepository.GetAll().FirstOrDefault(c => c.Id == connectorID);
     }
