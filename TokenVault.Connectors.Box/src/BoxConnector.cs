@@ -25,7 +25,7 @@ namespace TokenVault.Connectors.Box
         public override async Task<AccessTokenResult> AcquireAccessTokenAsync(string refreshToken, string redirectUri, string tokenInfo)
         {
             //Build Refresh Token Request
-            var request = new BoxRequest(new Uri($"{BOX_API_URL}"), $"oauth2/token")
+            var request = new BoxRequest(new Uri(BOX_API_URL), "oauth2/token")
                 .Method(RequestMethod.Post)
                 .Payload("grant_type", "refresh_token")
                 .Payload("refresh_token", refreshToken)
