@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace TokenVault.Connectors.DropBox;
 
 /// <summary>
-/// DropBox token管理连接器
+/// DropBox token management connector
 /// </summary>
 public sealed class DropBoxConnector : ConnectorBase<Config, Settings>
 {
