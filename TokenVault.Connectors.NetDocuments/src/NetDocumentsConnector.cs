@@ -57,11 +57,11 @@ public sealed class NetDocumentsConnector : ConnectorBase<Config, Settings>
         // Only this path looks up the user's e-mail; the refresh path in AcquireAccessTokenAsync
         // makes a single token call.
         Oauth2Response response = await PostTokenRequest(settings.ClientID.Value, settings.ClientSecret.Value, new KeyValuePair<string, string>("grant_type", "authorization_code"), new KeyValuePair<string, string>(responseType, accessCode), new KeyValuePair<string, string>("redirect_uri", redirectUri));
-        UserInfo response1 = await GetUserInfo(response.AccessToken);
+        UserInfo userInfo = await GetUserInfo(response.AccessToken);
 
         // E-mail is null when the user-info call failed or returned no email field; the token
         // result is still returned.
-        return new RefreshTokenResult(response, response1?.Email);
+        return new RefreshTokenResult(response, userInfo?.Email);
     }
 
     /// <summary>
