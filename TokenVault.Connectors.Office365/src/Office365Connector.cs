@@ -65,11 +65,11 @@ namespace TokenVault.Connectors.Office365
 			var initialAuthorizationUrl = string.Format(createOAuth2AuthorizationUrlPreTemplate, openIdProfileScope + ' ' + tokenRequests[0].scopes);
 
 			// Then we need an extra token
-			var oauth2LogoutUrl = HttpUtility.UrlEncode(initialAuthorizationUrl);
+			var postLogoutRedirectUri = HttpUtility.UrlEncode(initialAuthorizationUrl);
 			yield return new TokenRequestInfo
 			{
 				TokenName = tokenRequests[0].tokenName,
-				RequestUri = AzureAdEndpointUrl + "/common/oauth2/logout?post_logout_redirect_uri=" + oauth2LogoutUrl,
+				RequestUri = AzureAdEndpointUrl + "/common/oauth2/logout?post_logout_redirect_uri=" + postLogoutRedirectUri,
 				State = state
 			};
 
