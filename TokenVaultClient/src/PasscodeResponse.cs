@@ -81,11 +81,11 @@ namespace TokenVaultClient
 				{
 					using (var stream = await response.Content.ReadAsStreamAsync())
 					{
-						var tokenResponse = (PasscodeResponse)jsonSerializer.ReadObject(stream);
+						var passcodeResponse = (PasscodeResponse)jsonSerializer.ReadObject(stream);
 						// This branch runs only for a success status, so IsValid is always true
 						// here; the flag comes from the status code, never from the body.
-						tokenResponse.IsValid = response.IsSuccessStatusCode;
-						return tokenResponse;
+						passcodeResponse.IsValid = response.IsSuccessStatusCode;
+						return passcodeResponse;
 					}
 				}
 				else

@@ -215,7 +215,7 @@ namespace TokenVaultClient
 
 		private static AuthenticationHeaderValue GetAuthenticationHeader(string authProviderID, X509Certificate2 clientCertificate)
 		{
-			var parameter = default(string);
+			var scheme = default(string);
 			var value = default(string);
 			var authProviderIDBytes = Encoding.UTF8.GetBytes(authProviderID);
 			if (clientCertificate != null)
@@ -223,7 +223,7 @@ namespace TokenVaultClient
 				// The private key signs the UTF-8 provider ID with SHA-256 and PSS padding; a
 				// certificate without an RSA private key fails here.
 				var signature /**/ = clientCertificate.GetRSAPrivateKey().SignData(authProviderIDBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
-				parameter  /**/  = "Signature";
+				scheme  /*   */  = "Signature";
 				// The value is three base64 parts joined by dots: thumbprint text, provider ID and
 				// signature.
 				value  /*    */  = Convert.ToBase64String(Encoding.UTF8.GetBytes(clientCertificate.Thumbprint)) + "." +
@@ -232,14 +232,13 @@ namespace TokenVaultClient
 			}
 			else
 			{
-				parameter  /**/  = "Basic";
+				scheme  /*   */  = "Basic";
 				// Without a certificate the header is "Basic" carrying only the base64 provider
 				// ID, with no password part.
 				value  /*    */  = Convert.ToBase64String(authProviderIDBytes);
 			}
 
-			var authenticationHeader = new AuthenticationHeaderValue(parameter, value);
-			return authenticationHeader;
+			return new AuthenticationHeaderValue(scheme, value);
 		}
 
 		private static TokenVaultResponse FromResponse(HttpStatusCode statusCode, Stream stream, X509Certificate2 clientCertificate)
@@ -274,16 +273,14 @@ namespace TokenVaultClient
 						using (var decryptor = aes.CreateDecryptor())
 						using (var responseStream = new MemoryStream(decryptor.TransformFinalBlock(aesEncryptedContent, 0, aesEncryptedContent.Length)))
 						{
-							var tokenResponse = (TokenVaultResponse)jsonSerializer.ReadObject(responseStream);
-							return tokenResponse;
+							return (TokenVaultResponse)jsonSerializer.ReadObject(responseStream);
 						}
 					}
 				}
 			}
 			else
 			{
-				var tokenResponse = (TokenVaultResponse)jsonSerializer.ReadObject(stream);
-				return tokenResponse;
+				return (TokenVaultResponse)jsonSerializer.ReadObject(stream);
 			}
 		}
 
